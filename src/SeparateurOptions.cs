@@ -42,7 +42,12 @@ public class SeparateurOptions : MonoBehaviour
         {
             Transform enfant = transform.GetChild(i);
             if (enfant.GetComponent<MarqueurSeparateur>() != null)
+            {
+                // Detached before Destroy, which only takes effect at the end of the frame, so the
+                // old bar no longer counts in childCount below.
+                enfant.SetParent(null);
                 Destroy(enfant.gameObject);
+            }
         }
 
         int nbBarres = transform.childCount - 1;

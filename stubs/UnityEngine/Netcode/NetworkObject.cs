@@ -1,0 +1,121 @@
+// Stand-in for the Unity engine's networking packages (Netcode for GameObjects): NetworkObject,
+// NetworkBehaviour and the RPC attributes. An object is spawned only through the internal hook
+// (the game spawns nothing itself); RPC methods are plain methods that run where they are called.
+using System;
+using UnityEngine;
+
+namespace Unity.Netcode
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ServerRpcAttribute : Attribute
+    {
+    }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ClientRpcAttribute : Attribute
+    {
+    }
+
+    [DisallowMultipleComponent]
+    public sealed class NetworkObject : MonoBehaviour
+    {
+        [NonSerialized] bool _spawned;
+        [NonSerialized] ulong _id;
+        [NonSerialized] ulong _owner;
+        [NonSerialized] NetworkManager _manager;
+
+        public bool IsSpawned => _spawned;
+        public ulong NetworkObjectId => _id;
+        public bool IsOwner
+        {
+            get
+            {
+                var nm = _spawned ? _manager : NetworkManager.Singleton;
+                return nm != null && _owner == nm.LocalClientId;
+            }
+        }
+
+        internal ulong OwnerClientIdInternal => _owner;
+        internal NetworkManager ManagerInternal => _spawned ? _manager : NetworkManager.Singleton;
+
+        /// <summary>Spawns the object on the running server (NetworkManager.Singleton): gives it an id and puts it in SpawnedObjects.</summary>
+        internal void SpawnInternal(ulong ownerClientId = 0)
+        {
+            var nm = NetworkManager.Singleton;
+            if (nm == null || !nm.IsServer) throw new InvalidOperationException("Only a running server or host can spawn a NetworkObject.");
+            if (_spawned) return;
+            _manager = nm;
+            _id = nm.NextObjectIdInternal();
+            _owner = ownerClientId;
+            _spawned = true;
+            nm.SpawnManager.SpawnedObjects[_id] = this;
+        }
+
+        internal void DespawnInternal()
+        {
+            if (!_spawned) return;
+            if (_manager != null) _manager.SpawnManager.SpawnedObjects.Remove(_id);
+            _spawned = false;
+            _manager = null;
+        }
+
+        void OnDestroy() => DespawnInternal();
+
+        internal override string DescribeInternal() =>
+            _spawned ? $"spawned id {_id}, owner {_owner}" : "not spawned";
+    }
+
+    public abstract class NetworkBehaviour : MonoBehaviour
+    {
+        public NetworkObject NetworkObject => gameObject != null ? GetComponentInParent<NetworkObject>(true) : null;
+        public NetworkManager NetworkManager
+        {
+            get
+            {
+                var no = NetworkObject;
+                return no != null ? no.ManagerInternal : NetworkManager.Singleton;
+            }
+        }
+
+        public bool IsSpawned
+        {
+            get
+            {
+                var no = NetworkObject;
+                return no != null && no.IsSpawned;
+            }
+        }
+        public bool IsOwner
+        {
+            get
+            {
+                var no = NetworkObject;
+                return no != null && no.IsOwner;
+            }
+        }
+        public bool IsServer
+        {
+            get
+            {
+                var nm = NetworkManager;
+                return nm != null && nm.IsServer;
+            }
+        }
+        public bool IsClient
+        {
+            get
+            {
+                var nm = NetworkManager;
+                return nm != null && nm.IsClient;
+            }
+        }
+        public bool IsHost
+        {
+            get
+            {
+                var nm = NetworkManager;
+                return nm != null && nm.IsHost;
+            }
+        }
+    }
+}
