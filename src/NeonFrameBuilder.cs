@@ -84,9 +84,17 @@ public class NeonFrameBuilder : MonoBehaviour
         set { if (Mathf.Approximately(ombreExterneTaille, value)) return; ombreExterneTaille = value; if (_built) BuildFrame(); }
     }
 
-    private void Start()
+    // Les calques existent dès l'activation, comme enregistrés avec la scène (ToggleAccentButton
+    // rend Layer_Base cliquable dans son OnEnable) ; Start reconstruit avec les réglages posés
+    // juste après AddComponent.
+    private void OnEnable()
     {
         if (!_built) BuildFrame();
+    }
+
+    private void Start()
+    {
+        BuildFrame();
     }
 
     private void Update()
@@ -259,6 +267,8 @@ public class NeonFrameBuilder : MonoBehaviour
             go = new GameObject(layerName, typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(LayoutElement));
             go.transform.SetParent(transform, false);
             go.GetComponent<LayoutElement>().ignoreLayout = true;
+            // Non cliquable à la création ; un appelant peut le rendre cliquable (ToggleAccentButton).
+            go.GetComponent<Image>().raycastTarget = false;
         }
         else go = t.gameObject;
         go.SetActive(true);
@@ -268,7 +278,6 @@ public class NeonFrameBuilder : MonoBehaviour
         rt.offsetMin = new Vector2(-extent, -extent);
         rt.offsetMax = new Vector2(extent, extent);
         var img = go.GetComponent<Image>();
-        img.raycastTarget = false;
         img.type = Image.Type.Simple;
         return img;
     }

@@ -188,6 +188,7 @@ namespace UnityEngine
             get => new Vector2(_localPosition.x, _localPosition.y);
             set => _localPosition = new Vector3(value.x, value.y, _localPosition.z);
         }
+        internal override string DescribeInternal() => "anchoredPosition=" + anchoredPosition;
         public Vector2 anchorMin { get => _anchorMin; set { _anchorMin = value; Changed(); } }
         public Vector2 anchorMax { get => _anchorMax; set { _anchorMax = value; Changed(); } }
         public Vector2 pivot { get => _pivot; set => _pivot = value; }

@@ -66,7 +66,8 @@ namespace TMPro
             float lineH = m_fontSize * LineHeight;
             float hMargins = m_margin.x + m_margin.z, vMargins = m_margin.y + m_margin.w;
             float wrapAt = enableWordWrapping && width > 0f ? Mathf.Max(charW, width - hMargins) : float.PositiveInfinity;
-            string plain = Tags.Replace(m_text ?? "", "");
+            // TMP parses the two characters \n in the text as a line break.
+            string plain = Tags.Replace(m_text ?? "", "").Replace("\\n", "\n");
             if (plain.Length == 0) return new Vector2(hMargins, vMargins);
             int lines = 0;
             float widest = 0f;
