@@ -1,0 +1,7 @@
+/// <summary>Origine d'un glisser-déposer de sort (icône de la bibliothèque, case de la barre).</summary>
+public interface ISpellDragSource
+{
+    SpellSaveData GetDraggedSpell();
+    void OnDragSuccessful();
+    void OnDragCancelled();
+}
