@@ -34,12 +34,12 @@ public class CastParametreUI : MonoBehaviour
         _ => CastType.Instant,
     };
     /// <summary>
-    /// Incantation always costs the maximum multiplier. Other types scale inversely with cast time
+    /// An instant cast always costs the maximum multiplier. Other types scale inversely with cast time
     /// and are capped, for example base 4 and time 2 give 2 unless the cap is lower. Without a
     /// config the factor is 1.
     /// </summary>
     public float FacteurMana => config == null ? 1f
-        : CastActuel == CastType.Incantation ? config.maxCastMultiplier
+        : CastActuel == CastType.Instant ? config.maxCastMultiplier
         : Mathf.Min(config.castTimeBase / CastTime, config.maxCastMultiplier);
     public float CastTime { get; private set; } = 2f;
 
@@ -72,7 +72,7 @@ public class CastParametreUI : MonoBehaviour
 
     void OnDropdownChange(int _)
     {
-        bool actif = CastActuel != CastType.Incantation;
+        bool actif = CastActuel != CastType.Instant;
         slider.gameObject.SetActive(actif);
         inputValeur.gameObject.SetActive(actif);
         MajTitreValeur(actif);
@@ -83,8 +83,7 @@ public class CastParametreUI : MonoBehaviour
     {
         if (titreValeur == null) return;
         titreValeur.gameObject.SetActive(visible);
-        // Only reached when visible, which never happens for Incantation, so this shows the
-        // Canalisation title.
+        // Only reached when visible, that is for Incantation and Canalisation.
         if (visible) titreValeur.text = CastActuel == CastType.Incantation ? "Temps d'Incantation" : "Temps de Canalisation";
     }
 
@@ -128,14 +127,14 @@ public class CastParametreUI : MonoBehaviour
         };
         dropdownCast.SetValueWithoutNotify(index);
 
-        bool actif = type != CastType.Incantation;
+        bool actif = type != CastType.Instant;
         slider.gameObject.SetActive(actif);
         inputValeur.gameObject.SetActive(actif);
         MajTitreValeur(actif);
 
         if (actif)
         {
-            // For Incantation CastTime is left unchanged, since the factor ignores it.
+            // For Instant CastTime is left unchanged, since the factor ignores it.
             CastTime = Mathf.Clamp(castTime, CAST_MIN, CAST_MAX);
             slider.SetValueWithoutNotify(CastTime);
             inputValeur.SetTextWithoutNotify(CastTime.ToString("F1"));

@@ -110,8 +110,15 @@ public class ElementDropdownHelper : MonoBehaviour
             if (c.overrideSorting) { bestCanvas = c; break; }
         }
 
-        if (bestCanvas != null && tooltipPanel.parent != bestCanvas.transform)
-            tooltipPanel.SetParent(bestCanvas.transform, worldPositionStays: false);
+        // The tooltip sorts just above it through a canvas of its own instead of being parented under
+        // the list, which is destroyed when it closes (with the tooltip, if the pointer was on an item).
+        if (bestCanvas != null)
+        {
+            var propre = tooltipPanel.GetComponent<Canvas>();
+            if (propre == null) propre = tooltipPanel.gameObject.AddComponent<Canvas>();
+            propre.overrideSorting = true;
+            propre.sortingOrder    = bestCanvas.sortingOrder + 1;
+        }
 
         tooltipPanel.SetAsLastSibling();
         tooltipPanel.gameObject.SetActive(true);

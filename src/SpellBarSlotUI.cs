@@ -92,8 +92,8 @@ public class SpellBarSlotUI : MonoBehaviour,
         // Kept separately because Vider clears _sort right after the handler takes the spell.
         _sortAvantDrag = _sort;
         SpellDragDropHandler.Instance?.BeginDrag(_sort, imageIcone.sprite, this);
-        // The source slot empties as soon as the drag starts; if the drag is cancelled, the
-        // handler must put the spell back through GetDraggedSpell.
+        // The source slot empties as soon as the drag starts; if the drag is cancelled,
+        // OnDragCancelled puts the spell back.
         Vider();
     }
 
@@ -116,6 +116,7 @@ public class SpellBarSlotUI : MonoBehaviour,
     /// <summary>O25 : Annulation. </summary>
     public void OnDragCancelled()
     {
+        AssignerSort(_sortAvantDrag);
         _sortAvantDrag = null;
     }
 

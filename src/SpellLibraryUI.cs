@@ -295,9 +295,10 @@ public class SpellLibraryUI : MonoBehaviour
         // remove the id from sortIds while the loop is running.
         foreach (string id in new List<string>(groupeActif.sortIds))
             library.SupprimerSort(id);
+        // Set before SupprimerGroupe, whose OnGroupesChanged refreshes the view.
+        _groupeActifIndex = -1; // revient à "Tous"
         library.SupprimerGroupe(groupeActif.id);
 
-        _groupeActifIndex = -1; // revient à "Tous"
         DeselectionnerFondTitreBanque();
     }
 
@@ -521,10 +522,10 @@ public class SpellLibraryUI : MonoBehaviour
         }
         else
         {
-            // The selected spell, if any, becomes the first member of the new group. Groupes.Count
-            // - 1 assumes AjouterGroupe appends at the end.
+            // The selected spell, if any, becomes the first member of the new group. Set before
+            // AjouterGroupe, like Dupliquer, so its OnGroupesChanged shows the group appended at Count.
+            _groupeActifIndex = library.Groupes.Count;
             library.AjouterGroupe(nom, SortSelectionne?.id);
-            _groupeActifIndex = library.Groupes.Count - 1;
         }
     }
 }

@@ -223,12 +223,13 @@ namespace Player
         }
 
         // A game component: a child named after the field, else one in the owner's tree, else in the scene,
-        // else a new root (an array element gets a new child instead, so the two elements differ).
+        // else a new root (an array element gets a new child instead, so the two elements differ; so does
+        // a component that looks for its owner up its parents, as it sits under it in a scene).
         static Component GameComponent(Component owner, string name, Type type, bool inArray)
         {
             var named = FindDescendant(owner.transform, name);
             if (named != null && named.GetComponent(type) != null) return named.GetComponent(type);
-            if (inArray)
+            if (inArray || SeeksParent(type, owner.GetType()))
             {
                 var go = named != null ? named.gameObject : NewChild(name, owner.transform);
                 var c = go.AddComponent(type);
@@ -243,6 +244,24 @@ namespace Player
             var root = NewRoot(type);
             FillTree(root.gameObject);
             return root;
+        }
+
+        // True when the type's code calls GetComponentInParent<T> with T the owner's type (or a base of it).
+        static bool SeeksParent(Type type, Type owner)
+        {
+            foreach (var m in type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                byte[] il = m.GetMethodBody()?.GetILAsByteArray() ?? new byte[0];
+                for (int i = 0; i + 4 < il.Length; i++)
+                {
+                    if (il[i] != 0x28 && il[i] != 0x6F) continue; // call, callvirt
+                    MethodBase callee;
+                    try { callee = type.Module.ResolveMethod(BitConverter.ToInt32(il, i + 1)); }
+                    catch (Exception) { continue; }
+                    if (callee.Name == "GetComponentInParent" && callee.IsGenericMethod && callee.GetGenericArguments()[0].IsAssignableFrom(owner)) return true;
+                }
+            }
+            return false;
         }
 
         // An engine component or GameObject: the descendant named after the field, else a new child holding it.

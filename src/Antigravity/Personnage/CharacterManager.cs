@@ -67,6 +67,7 @@ namespace Antigravity.Personnage
             // parent first.
             transform.SetParent(null);
             DontDestroyOnLoad(gameObject);
+            InitCharacter(_data);
         }
 
         private void OnApplicationQuit() => SaveState();

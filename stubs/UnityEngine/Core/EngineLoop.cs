@@ -145,8 +145,10 @@ namespace UnityEngine
         /// <summary>Destroys every object and clears the loop's state (a fresh start, used between tests).</summary>
         public static void Reset()
         {
-            foreach (var go in GameObject.s_all.ToArray())
-                if (!Object.IsNull(go) && go.transform.parent == null) go.DestroyNow();
+            // Again while an OnDestroy made new objects (a singleton getter), so none outlives the reset.
+            while (GameObject.s_all.Any(go => !Object.IsNull(go) && go.transform.parent == null))
+                foreach (var go in GameObject.s_all.ToArray())
+                    if (!Object.IsNull(go) && go.transform.parent == null) go.DestroyNow();
             GameObject.s_all.Clear();
             foreach (var so in ScriptableObject.s_live.ToArray()) so._destroyed = true;
             ScriptableObject.s_live.Clear();

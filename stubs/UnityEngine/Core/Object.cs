@@ -315,11 +315,12 @@ namespace UnityEngine
         public T[] GetComponents<T>() => _components.Where(c => !c._destroyed && c is T).Cast<T>().ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        // As in Unity, includeInactive only decides which children are searched: this object always is.
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             foreach (var go in SelfAndDescendants())
             {
-                if (!includeInactive && !go.activeInHierarchy) continue;
+                if (!includeInactive && go != this && !go.activeInHierarchy) continue;
                 var c = go.GetComponent(typeof(T));
                 if (c != null) return (T)(object)c;
             }
@@ -331,7 +332,7 @@ namespace UnityEngine
             var list = new List<T>();
             foreach (var go in SelfAndDescendants())
             {
-                if (!includeInactive && !go.activeInHierarchy) continue;
+                if (!includeInactive && go != this && !go.activeInHierarchy) continue;
                 list.AddRange(go.GetComponents<T>());
             }
             return list.ToArray();

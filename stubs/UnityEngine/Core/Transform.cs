@@ -67,7 +67,8 @@ namespace UnityEngine
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (p == _parent) return;
+            // As in Unity, a transform is never put under itself or one of its own children.
+            if (p == _parent || p != null && p.IsChildOf(this)) return;
             var before = gameObject.CollectActiveStates();
             var old = _parent;
             SetParentNoEvents(p, worldPositionStays);

@@ -258,13 +258,13 @@ namespace UnityEngine.EventSystems
             return list;
         }
 
-        /// <summary>Begin drag, one drag, drop on `to`, end drag, as a press on `from` moved to `to` and released.
+        /// <summary>Begin drag, one drag, drop on `to`, end drag, as a press on `from` moved to `to` (or by `by` pixels) and released.
         /// As in the engine, the dragged object is the first one up from `from` with an IDragHandler; with none, nothing is dragged or dropped.</summary>
-        internal static void Drag(GameObject from, GameObject to, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
+        internal static void Drag(GameObject from, GameObject to, PointerEventData.InputButton button = PointerEventData.InputButton.Left, Vector2? by = null)
         {
             if (from == null) throw new ArgumentNullException(nameof(from));
             var es = EnsureEventSystem();
-            Vector2 start = CenterOf(from), end = to != null ? CenterOf(to) : start;
+            Vector2 start = CenterOf(from), end = by.HasValue ? start + by.Value : to != null ? CenterOf(to) : start;
             var data = new PointerEventData(es) { button = button, position = start };
             GameObject dragged = UIEvents.Handler<IDragHandler>(from);
             if (dragged == null) return;

@@ -64,7 +64,7 @@ namespace UnityEngine.UI
         {
             string s = "color=" + Hex(color) + " sprite=" + (m_Sprite != null ? (string.IsNullOrEmpty(m_Sprite.name) ? "(unnamed)" : m_Sprite.name) : "none");
             if (m_FillAmount != 1f) s += " fill=" + m_FillAmount.ToString("0.###", CultureInfo.InvariantCulture);
-            return s;
+            return s + (enabled ? "" : " (disabled)");
         }
     }
 
