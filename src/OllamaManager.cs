@@ -427,6 +427,10 @@ public class OllamaManager : MonoBehaviour
 
         // Rafraichir la liste automatiquement pour faire appara�tre le nouveau mod�le
         RefreshList();
+
+        // Le modèle créé rejoint la liste des modèles MJ et passe au chat.
+        ModelSelectionMenu menu = FindFirstObjectByType<ModelSelectionMenu>();
+        if (menu != null) { menu.RefreshList(); menu.SelectModel(modelName); }
     }
 
     /// <summary>
@@ -437,7 +441,7 @@ public class OllamaManager : MonoBehaviour
     /// - Prend la plus petite puissance de 2 (� partir de 2048) couvrant ce total
     /// - Plafonn� � 32768
     /// </summary>
-    private static int ComputeNumCtx(string systemPromptCombined)
+    internal static int ComputeNumCtx(string systemPromptCombined)
     {
         const double CharsPerTokenEstimate = 3.5;
         const int HistoryMarginTokens = 3000;
@@ -478,7 +482,7 @@ public class OllamaManager : MonoBehaviour
         string file = Path.Combine(logsPath, $"logsConversation_{name}.txt");
         // RebuildModelFromConversation relies on these exact header lines and section markers to
         // read the instructions back.
-        string content = $"Mod�le : {name}\nFichierMDL : {mdl}\nMod�le de base : {baseM}\n\n[Instructions MJ]\n{mj}\n\n[Instructions du Jeu]\n{gameI}\n\n[Ce qui a d�j� �t� fait]\n";
+        string content = $"Mod�le : {name}\nFichierMDL : {mdl}\nMod�le de base : {baseM}\n\n[Instructions MJ]\n{mj}\n\n[Instructions du Jeu]\n{gameI}\n\n[Ce qui a deja ete fait]\n";
         File.WriteAllText(file, content);
     }
 
@@ -543,9 +547,9 @@ public static class OllamaMemoryUpdater
         {
             if (line.StartsWith("Mod�le de base"))
             {
-                // Only the text after the first colon is kept, and it is used as a template file
-                // name in the Templates folder.
-                templateFile = line.Split(':')[1].Trim();
+                // The base model's name before its tag gives the template written by GenerateAIModel,
+                // e.g. "llama3.2:3b" gives "llama3.2_template.mdl".
+                templateFile = line.Split(':')[1].Trim() + "_template.mdl";
                 break;
             }
         }
@@ -574,12 +578,12 @@ public static class OllamaMemoryUpdater
 
         string gameSection = string.Join("\n", conversationLines
             .SkipWhile(l => !l.StartsWith("[Instructions du Jeu]")).Skip(1)
-            .TakeWhile(l => !l.StartsWith("[Ce qui a d�j� �t� fait]")));
+            .TakeWhile(l => !l.StartsWith("[Ce qui a deja ete fait]")));
 
-        // Only SYSTEM_INSTRUCTIONS is replaced here, so a {{NUM_CTX}} placeholder in the template
-        // stays as written.
+        // num_ctx is computed again from the rebuilt instructions, as GenerateAIModel does.
         string modelContent = File.ReadAllText(templatePath)
-            .Replace("{{SYSTEM_INSTRUCTIONS}}", mjSection + "\n" + gameSection);
+            .Replace("{{SYSTEM_INSTRUCTIONS}}", mjSection + "\n" + gameSection)
+            .Replace("{{NUM_CTX}}", OllamaManager.ComputeNumCtx(mjSection + "\n" + gameSection).ToString());
 
         File.WriteAllText(mdlPath, modelContent);
         Debug.Log("[OllamaMemoryUpdater] Fichier mod�le cr�� : " + mdlPath);

@@ -3,6 +3,8 @@ using System.Collections;
 using Unity.Netcode;
 using UnityEngine;
 
+namespace Antigravity.Combat
+{
 [RequireComponent(typeof(Rigidbody))]
 public class PlayerCubeController : NetworkBehaviour, ICombatUnit, IStatBonusSource
 {
@@ -345,4 +347,5 @@ public class PlayerCubeController : NetworkBehaviour, ICombatUnit, IStatBonusSou
         Gizmos.color = Color.yellow;
         Gizmos.DrawWireSphere(transform.position, attackRange);
     }
+}
 }

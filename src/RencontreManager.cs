@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 
+namespace Antigravity.Combat
+{
 [Serializable]
 public class RencontreDefinition
 {
@@ -124,4 +126,5 @@ public class RencontreManager : MonoBehaviour
         }
         Debug.LogWarning("[RencontreManager] Aucune rencontre chargée à tester.");
     }
+}
 }

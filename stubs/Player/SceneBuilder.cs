@@ -52,12 +52,13 @@ namespace Player
         static bool IsGameComponent(Type t) => typeof(MonoBehaviour).IsAssignableFrom(t) && t.Assembly == GameAssembly;
 
         // ---------------------------------------------------------------- scene
-        /// <summary>The objects every scene starts with: "Main Camera" (tag MainCamera) and "EventSystem".</summary>
+        /// <summary>The objects every scene starts with: "Main Camera" (tag MainCamera), "Directional Light" and "EventSystem".</summary>
         internal static void CreateStandardObjects()
         {
             var cam = new GameObject("Main Camera");
             cam.tag = "MainCamera";
             cam.AddComponent<Camera>();
+            new GameObject("Directional Light").AddComponent<Light>().type = LightType.Directional;
             new GameObject("EventSystem").AddComponent<EventSystem>();
         }
 
@@ -129,6 +130,8 @@ namespace Player
             if (!s_filled.Add(target.GetInstanceID())) return;
             foreach (var f in SerializedFields(target.GetType()))
             {
+                // A layer mask left at Nothing tests every layer: a scene sets the layers it tests in the Inspector.
+                if (f.FieldType == typeof(LayerMask) && ((LayerMask)f.GetValue(target)).value == 0) f.SetValue(target, (LayerMask)~0);
                 if (f.GetValue(target) != null) continue;
                 try
                 {

@@ -11,7 +11,7 @@ namespace Antigravity.Tests
 {
     /// <summary>
     /// Base of the tests: a fresh engine state with its own persistentDataPath, and a scene built the
-    /// way the Player builds it (Main Camera, EventSystem, then the named components, their fields filled).
+    /// way the Player builds it (Main Camera, Directional Light, EventSystem, then the named components, their fields filled).
     /// </summary>
     public abstract class GameTest : IDisposable
     {

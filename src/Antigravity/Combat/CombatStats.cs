@@ -22,10 +22,10 @@ namespace Antigravity.Combat
             switch (e.Kind)
             {
                 case CombatEventKind.Damage:
-                    // Only allied sources count as damage dealt and only allied targets as damage
-                    // taken; Neutre goes into neither.
-                    if (e.SourceFaction == UnitFaction.Allie) DamageDealt += e.Amount;
-                    if (e.TargetFaction == UnitFaction.Allie) DamageTaken += e.Amount;
+                    // Only the player's side (Joueur, Allie) counts: its sources as damage dealt and
+                    // its targets as damage taken; Neutre goes into neither.
+                    if (e.SourceFaction == UnitFaction.Joueur || e.SourceFaction == UnitFaction.Allie) DamageDealt += e.Amount;
+                    if (e.TargetFaction == UnitFaction.Joueur || e.TargetFaction == UnitFaction.Allie) DamageTaken += e.Amount;
                     break;
                 case CombatEventKind.Heal:
                     // Every heal counts, whatever its faction, unlike damage.

@@ -314,7 +314,7 @@ namespace Antigravity.Combat
 						for (int i = 0; i < bestZone.pointsOfInterest.Count; i++)
 						{
 							var poi = bestZone.pointsOfInterest[i];
-							if (poi.type != POIType.Lac) continue;
+							if (poi.type != PoiType.Lac) continue;
 							LakeSample lake = SampleLake(poi, new Vector2(worldX, worldZ), 0f);
 							if (lake.lakeWeight <= 0f) continue;
 							finalH = Mathf.Lerp(finalH, meshH - lake.depthMeters, lake.lakeWeight);
@@ -420,7 +420,7 @@ namespace Antigravity.Combat
 						for (int i = 0; i < bestZone.pointsOfInterest.Count; i++)
 						{
 							var poi = bestZone.pointsOfInterest[i];
-							if (poi.type != POIType.Lac) continue;
+							if (poi.type != PoiType.Lac) continue;
 							LakeSample s = SampleLake(poi, worldPos, slope);
 							if (s.lakeWeight > lake.lakeWeight) lake = s;
 						}

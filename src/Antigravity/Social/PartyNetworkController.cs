@@ -75,8 +75,10 @@ namespace Antigravity.Social
 
             if (effectiveHost == GroupPanelUI.LocalPlayerId)
             {
-                // IsHosting stops a second allocation on the next tick once hosting has started.
-                if (!relay.IsHosting) BecomeHost(relay);
+                // Also runs while already hosting (the invite started the session) until the party
+                // shows this session's code: EnsureHostingAsync then keeps the session and only the
+                // report is sent, so no second allocation is made.
+                if (!relay.IsHosting || social.PartyJoinCode != relay.CurrentJoinCode) BecomeHost(relay);
             }
             else
             {

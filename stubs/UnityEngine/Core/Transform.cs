@@ -118,6 +118,7 @@ namespace UnityEngine
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
+        internal override string DescribeInternal() => "position=" + position + ", rotation=" + eulerAngles;
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
@@ -189,7 +190,9 @@ namespace UnityEngine
             get => new Vector2(_localPosition.x, _localPosition.y);
             set => _localPosition = new Vector3(value.x, value.y, _localPosition.z);
         }
-        internal override string DescribeInternal() => "anchoredPosition=" + anchoredPosition;
+        // Outside a canvas (a scene object built as a view) the world position is what matters.
+        internal override string DescribeInternal() =>
+            GetComponentInParent<Canvas>() != null ? "anchoredPosition=" + anchoredPosition : base.DescribeInternal();
         public Vector2 anchorMin { get => _anchorMin; set { _anchorMin = value; Changed(); } }
         public Vector2 anchorMax { get => _anchorMax; set { _anchorMax = value; Changed(); } }
         public Vector2 pivot { get => _pivot; set => _pivot = value; }

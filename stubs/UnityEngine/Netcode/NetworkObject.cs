@@ -9,6 +9,8 @@ namespace Unity.Netcode
     [AttributeUsage(AttributeTargets.Method)]
     public class ServerRpcAttribute : Attribute
     {
+        /// <summary>False lets any client call the RPC, not only the object's owner (kept, not checked).</summary>
+        public bool RequireOwnership { get; set; } = true;
     }
 
     [AttributeUsage(AttributeTargets.Method)]

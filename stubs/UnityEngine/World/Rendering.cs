@@ -341,6 +341,17 @@ namespace UnityEngine
             return new Ray(camPos + dir * nearClipPlane, dir);
         }
 
+        /// <summary>Where a world point shows on the screen (pixels from the bottom-left): the inverse of ScreenPointToRay.</summary>
+        internal Vector2 WorldToScreenInternal(Vector3 world)
+        {
+            Vector2 screen = RectTransform.ScreenSize;
+            Vector3 local = Quaternion.Inverse(transform.rotation) * (world - transform.position);
+            float tanHalf = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float nx = orthographic ? local.x / (orthographicSize * aspect) : local.x / (local.z * tanHalf * aspect);
+            float ny = orthographic ? local.y / orthographicSize : local.y / (local.z * tanHalf);
+            return new Vector2((nx + 1f) * 0.5f * screen.x, (ny + 1f) * 0.5f * screen.y);
+        }
+
         /// <summary>Nothing is drawn; counts the requests.</summary>
         public void Render() { _renderCount++; }
         [NonSerialized] internal int _renderCount;

@@ -338,9 +338,12 @@ namespace UnityEngine
         internal override string DescribeInternal()
         {
             TerrainData d = terrainData;
-            return d == null ? "terrain without data" : string.Format(CultureInfo.InvariantCulture,
-                "terrain {0}x{1}x{2}, heightmap {3}, {4} layers, {5} trees", d.size.x, d.size.y, d.size.z,
-                d.heightmapResolution, d.alphamapLayers, d.treeInstanceCount);
+            if (d == null) return "terrain without data";
+            float lo = 1f, hi = 0f;
+            foreach (float h in d.GetHeights(0, 0, d.heightmapResolution, d.heightmapResolution)) { lo = Math.Min(lo, h); hi = Math.Max(hi, h); }
+            return string.Format(CultureInfo.InvariantCulture,
+                "terrain {0}x{1}x{2}, heightmap {3}, {4} layers, {5} trees, ground y {6:0.##}..{7:0.##}", d.size.x, d.size.y, d.size.z,
+                d.heightmapResolution, d.alphamapLayers, d.treeInstanceCount, transform.position.y + lo * d.size.y, transform.position.y + hi * d.size.y);
         }
     }
 }

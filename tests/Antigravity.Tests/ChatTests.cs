@@ -1,0 +1,141 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Antigravity.Combat;
+using Antigravity.IA;
+using Antigravity.IA.Networking;
+using Antigravity.Personnage;
+using UnityEngine;
+using Xunit;
+
+namespace Antigravity.Tests
+{
+    public class ChatTests : AiServerTest
+    {
+        string Fichier(string name) => Path.Combine(DataDir, name);
+
+        static int Bulles => Find("ChatUI/contentParent").transform.childCount;
+        static string Bulle(int i) => Text($"ChatUI/contentParent/MessageTemplate(Clone)[{i}]/Body");
+
+        /// <summary>The chat scene, its commands on, with the game master of the story chosen (as ModelSelectionMenu hands it on).</summary>
+        void StartChat()
+        {
+            StartAi();
+            Ollama("pull", "llama3.2:3b");
+            File.WriteAllText(Fichier("Modelfile"), "FROM llama3.2:3b\nSYSTEM \"\"\"" + InstructionsMJ + Histoire + "\"\"\"\n");
+            Ollama("create", "La_Crypte", "-f", Fichier("Modelfile"));
+            RencontreParser.ExtractAndSave(Histoire, "La_Crypte");
+            Start<OllamaChat>();
+            Start<GameActionExecutor>();
+            Start<CharacterManager>();
+            Start<CombatBridge>();
+            Start<GameStateManager>();
+            Start<ModelSelectionMenu>();
+            Run("set OllamaChat.enableCommandProtocol true");
+            Run("call CharacterManager.InitCharacter {\"HP\":50,\"MaxHP\":100,\"Mana\":40,\"MaxMana\":100,\"Stats\":[{\"Name\":\"Force\",\"Value\":10}]}");
+            Run("call ModelSelectionMenu.SelectModel La_Crypte");
+            AttendsBulles(2);
+        }
+
+        static void Dis(string message)
+        {
+            Run("type OllamaChat/inputField " + message);
+            Run("click OllamaChat/sendButton");
+        }
+
+        /// <summary>Waits until the chat holds that many bubbles, the last one typed out to its end.</summary>
+        static void AttendsBulles(int n) => WaitFor(() => Bulles == n && Bulle(n - 1).EndsWith("</size>"));
+
+        List<OllamaMessage> Historique() => OllamaChat.LireHistoriqueJson("La_Crypte:latest");
+
+        [Fact]
+        public void OllamaChat_ShowsTheStreamedReply_SavesTheExchange_AndItsTagsChangeTheCharacterRollDiceAndStartTheCombat()
+        {
+            StartChat();
+            Run("click OllamaChat/sendButton");   // nothing typed: nothing sent
+            Assert.Equal(2, Bulles);
+
+            Dis("J'ouvre la porte [PV:-5] [MANA:+3] [STAT: Force, +2, 10s] [BUFF: Rage, 5s]");
+            AttendsBulles(4);
+            Assert.Equal("J'ouvre la porte [PV:-5] [MANA:+3] [STAT: Force, +2, 10s] [BUFF: Rage, 5s]", Bulle(2));
+            Assert.StartsWith("Tu dis : « J'ouvre la porte     »", Bulle(3));
+            var perso = CharacterManager.Instance;
+            Assert.Equal((45, 43, 12), (perso.HP, perso.Mana, perso.CurrentStats.Single(s => s.Name == "Force").Value));
+            Assert.Equal("Rage", perso.CurrentBuffs.Single().Name);
+            var dernier = Historique().Skip(2).Select(m => m.role + ": " + m.content);
+            Assert.Equal(new[]
+            {
+                "user: J'ouvre la porte [PV:-5] [MANA:+3] [STAT: Force, +2, 10s] [BUFF: Rage, 5s]",
+                "assistant: Tu dis : « J'ouvre la porte [PV:-5] [MANA:+3] [STAT: Force, +2, 10s] [BUFF: Rage, 5s] »",
+            }, dernier);
+            Assert.EndsWith("[Joueur] J'ouvre la porte\n[MJ] Tu dis : « J'ouvre la porte     »\n",
+                File.ReadAllText(Fichier("Logs/logsConversation_La_Crypte.txt")));
+
+            // A dice request is rolled and sent back to the game master.
+            Dis("Je tente ma chance [JET: 2d6]");
+            AttendsBulles(8);
+            var jet = Regex.Match(Bulle(6), @"^\[JET DE DÉ 2d6 : (\d+)\]");
+            Assert.True(jet.Success, Bulle(6));
+            Assert.InRange(int.Parse(jet.Groups[1].Value), 2, 12);
+
+            Dis("Deux gobelins surgissent ! [COMBAT: ennemis=gobelin*2, objectif=KILL_ALL] Et la suite.");
+            WaitFor(() => GameStateManager.Instance.CurrentState == GameState.Combat);
+            Assert.NotNull(Find("ArenaSetup/gobelin_2"));
+            Assert.Equal(CombatObjective.KILL_ALL, CombatBridge.Instance.CurrentRequest.objective);
+        }
+
+        [Fact]
+        public void ARencontreTag_StartsTheEncounterWrittenInTheStory_AnUnknownOneStartsNothing()
+        {
+            StartChat();
+            Dis("Je descends [RENCONTRE:inconnue]");
+            AttendsBulles(4);
+            Assert.Equal(GameState.Exploration, GameStateManager.Instance.CurrentState);
+
+            Dis("J'entre dans la salle du tombeau [RENCONTRE:gardiens_tombeau]");
+            WaitFor(() => GameStateManager.Instance.CurrentState == GameState.Combat);
+            foreach (string ennemi in new[] { "cube_noir_1", "cube_noir_2", "cube_rouge_1" })
+                Assert.NotNull(Find("ArenaSetup/" + ennemi));
+        }
+
+        [Fact]
+        public void DiceRollButton_PostsARollToTheGameMaster()
+        {
+            StartChat();
+            Start<DiceRollButton>();
+            Run("click DiceRollButton");
+            AttendsBulles(4);
+            var jet = Regex.Match(Bulle(2), @"^\[JET DE DÉ d20 : (\d+)\]$");
+            Assert.True(jet.Success, Bulle(2));
+            Assert.InRange(int.Parse(jet.Groups[1].Value), 1, 20);
+            Assert.Equal("Tu dis : « " + Bulle(2) + " »", Historique().Last().content);
+        }
+
+        [Fact]
+        public void Online_TheMessageGoesThroughNetworkedChatRelayToThePeersAI_WithoutTheRelayItIsNotSent()
+        {
+            var avertissements = new List<string>();
+            Application.LogCallback note = (message, stack, type) => avertissements.Add(message);
+            Application.logMessageReceived += note;
+            try
+            {
+                StartChat();
+                Run("add NetworkManager");
+                Run("call NetworkManager.StartHost");
+                Dis("Bonjour l'équipe");
+                Assert.Contains("[OllamaChat] Session réseau active mais NetworkedChatRelay absent : message non envoyé.", avertissements);
+                Assert.Equal(2, Bulles);
+
+                Start<NetworkedChatRelay>();
+                Dis("Bonjour l'équipe");
+                AttendsBulles(4);
+                Assert.Equal("Bonjour l'équipe", Bulle(2));
+                Assert.Equal("You", Text("ChatUI/contentParent/MessageTemplate(Clone)[2]/Name"));
+                Assert.Equal(new[] { "user: Bonjour l'équipe", "assistant: Tu dis : « Bonjour l'équipe »" },
+                    Historique().Skip(2).Select(m => m.role + ": " + m.content));
+            }
+            finally { Application.logMessageReceived -= note; }
+        }
+    }
+}
