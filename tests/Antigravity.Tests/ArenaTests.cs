@@ -14,6 +14,8 @@ namespace Antigravity.Tests
         // The generator, the zone banner and the player cube (its collider is the cube's), as a scene holds them.
         static (ProceduralArenaGenerator gen, PlayerCubeController player) StartArena()
         {
+            // One fixed draw of the generator's random choices, so a run is repeatable.
+            UnityEngine.Random.InitState(7);
             var gen = Start<ProceduralArenaGenerator>();
             Start<ArenaZoneBanner>();
             var player = Start<PlayerCubeController>();
