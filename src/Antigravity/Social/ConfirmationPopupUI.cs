@@ -9,6 +9,8 @@ namespace Antigravity.Social
     /// Fenetre modale construite en code sous le parent donne (Canvas ou panneau) : un message et
     /// un ou deux boutons. Chaque bouton ferme la fenetre puis appelle son action. Le fond couvre
     /// tout le parent et prend les clics, pour que rien ne reponde derriere tant qu'elle est ouverte.
+    /// Les aides internes (BuildModal, AddLabel, AddButton) servent aussi aux autres fenetres
+    /// construites en code : AddFriendPopupUI, FriendRequestsPopupUI, FriendContextMenuUI.
     /// </summary>
     public class ConfirmationPopupUI : MonoBehaviour
     {
@@ -21,8 +23,8 @@ namespace Antigravity.Social
                                                Action onOk, Action onCancel)
         {
             var popup = Build(parent, message);
-            popup.AddButton(okLabel, onOk);
-            popup.AddButton(cancelLabel, onCancel);
+            AddButton(popup.transform, okLabel, onOk);
+            AddButton(popup.transform, cancelLabel, onCancel);
             return popup;
         }
 
@@ -30,13 +32,25 @@ namespace Antigravity.Social
         public static ConfirmationPopupUI ShowInfo(Transform parent, string message, string closeLabel)
         {
             var popup = Build(parent, message);
-            popup.AddButton(closeLabel, null);
+            AddButton(popup.transform, closeLabel, null);
             return popup;
         }
 
         private static ConfirmationPopupUI Build(Transform parent, string message)
         {
-            var go = new GameObject("ConfirmationPopupUI", typeof(RectTransform), typeof(Image));
+            var go = BuildModal(parent, "ConfirmationPopupUI");
+            var popup = go.AddComponent<ConfirmationPopupUI>();
+            popup._message = AddLabel(go.transform, "Message", message, 20f, TextAlignmentOptions.Center);
+            return popup;
+        }
+
+        /// <summary>
+        /// Fond plein ecran nomme name, dernier enfant de parent, de la couleur donnee ; il prend les
+        /// clics (raycastTarget) pour que rien ne reponde derriere.
+        /// </summary>
+        internal static GameObject BuildBackground(Transform parent, string name, Color color)
+        {
+            var go = new GameObject(name, typeof(RectTransform), typeof(Image));
             go.transform.SetParent(parent, false);
             go.transform.SetAsLastSibling();
             var rt = (RectTransform)go.transform;
@@ -45,48 +59,63 @@ namespace Antigravity.Social
             rt.offsetMin = Vector2.zero;
             rt.offsetMax = Vector2.zero;
             var fond = go.GetComponent<Image>();
-            fond.color = new Color(0f, 0f, 0f, 0.6f);
+            fond.color = color;
             fond.raycastTarget = true;
+            return go;
+        }
 
+        /// <summary>Fond assombri plein ecran dont les enfants s'empilent au centre (VerticalLayoutGroup).</summary>
+        internal static GameObject BuildModal(Transform parent, string name, float spacing = 12f)
+        {
+            var go = BuildBackground(parent, name, new Color(0f, 0f, 0f, 0.6f));
             var layout = go.AddComponent<VerticalLayoutGroup>();
             layout.childAlignment = TextAnchor.MiddleCenter;
-            layout.spacing = 12f;
+            layout.spacing = spacing;
             layout.childForceExpandWidth = false;
             layout.childForceExpandHeight = false;
-
-            var popup = go.AddComponent<ConfirmationPopupUI>();
-            var messageGO = new GameObject("Message", typeof(RectTransform));
-            messageGO.transform.SetParent(go.transform, false);
-            popup._message = messageGO.AddComponent<TextMeshProUGUI>();
-            popup._message.text = message;
-            popup._message.fontSize = 20f;
-            popup._message.alignment = TextAlignmentOptions.Center;
-            popup._message.raycastTarget = false;
-            return popup;
+            return go;
         }
 
-        private void AddButton(string label, Action action)
+        /// <summary>Texte nomme name sous parent, sans clics ; l'alignement n'est change que s'il est donne.</summary>
+        internal static TextMeshProUGUI AddLabel(Transform parent, string name, string text, float size,
+                                                 TextAlignmentOptions? alignment = null)
         {
-            // Le texte du bouton nomme aussi son GameObject, comme les boutons de FriendsPanelUI.
-            var go = new GameObject(label + "Button", typeof(RectTransform), typeof(Image), typeof(Button), typeof(LayoutElement));
-            go.transform.SetParent(transform, false);
-            go.GetComponent<Image>().color = new Color(0.15f, 0.18f, 0.24f, 1f);
-            go.GetComponent<LayoutElement>().minWidth = 140f;
-            go.GetComponent<LayoutElement>().minHeight = 32f;
-            var textGO = new GameObject("Text", typeof(RectTransform));
-            textGO.transform.SetParent(go.transform, false);
-            var txt = textGO.AddComponent<TextMeshProUGUI>();
-            txt.text = label;
-            txt.fontSize = 16f;
-            txt.alignment = TextAlignmentOptions.Center;
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            var txt = go.AddComponent<TextMeshProUGUI>();
+            txt.text = text;
+            txt.fontSize = size;
+            if (alignment.HasValue) txt.alignment = alignment.Value;
             txt.raycastTarget = false;
-            go.GetComponent<Button>().onClick.AddListener(() => Close(action));
+            return txt;
         }
 
-        private void Close(Action action)
+        /// <summary>Bouton nomme name sous parent, avec son texte dans un enfant "Text" ; sans action.</summary>
+        internal static Button AddButton(Transform parent, string name, string label, float minWidth, float minHeight,
+                                         float fontSize, TextAlignmentOptions? alignment = TextAlignmentOptions.Center)
         {
-            Destroy(gameObject);
-            action?.Invoke();
+            var go = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button), typeof(LayoutElement));
+            go.transform.SetParent(parent, false);
+            go.GetComponent<Image>().color = new Color(0.15f, 0.18f, 0.24f, 1f);
+            go.GetComponent<LayoutElement>().minWidth = minWidth;
+            go.GetComponent<LayoutElement>().minHeight = minHeight;
+            AddLabel(go.transform, "Text", label, fontSize, alignment);
+            return go.GetComponent<Button>();
+        }
+
+        /// <summary>
+        /// Bouton de fenetre modale sous panel : le texte nomme aussi son GameObject (label + "Button"),
+        /// comme les boutons de FriendsPanelUI. Un clic detruit panel puis appelle onClick (null : rien).
+        /// </summary>
+        internal static Button AddButton(Transform panel, string label, Action onClick)
+        {
+            var button = AddButton(panel, label + "Button", label, 140f, 32f, 16f);
+            button.onClick.AddListener(() =>
+            {
+                Destroy(panel.gameObject);
+                onClick?.Invoke();
+            });
+            return button;
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -23,17 +22,10 @@ namespace Antigravity.Social
             var canvas = row.GetComponentInParent<Canvas>();
             Transform parent = canvas != null ? canvas.transform : row.root;
 
-            var go = new GameObject("FriendContextMenuUI", typeof(RectTransform), typeof(Image), typeof(Button));
-            go.transform.SetParent(parent, false);
-            go.transform.SetAsLastSibling();
-            var rt = (RectTransform)go.transform;
-            rt.anchorMin = Vector2.zero;
-            rt.anchorMax = Vector2.one;
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
-            go.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0f);
+            var go = ConfirmationPopupUI.BuildBackground(parent, "FriendContextMenuUI", new Color(0f, 0f, 0f, 0f));
+            var closeButton = go.AddComponent<Button>();
             var menu = go.AddComponent<FriendContextMenuUI>();
-            go.GetComponent<Button>().onClick.AddListener(menu.Close);
+            closeButton.onClick.AddListener(menu.Close);
             _current = menu;
 
             var panel = new GameObject("Menu", typeof(RectTransform), typeof(Image), typeof(VerticalLayoutGroup));
@@ -44,12 +36,7 @@ namespace Antigravity.Social
             prt.pivot = new Vector2(0f, 1f);
             prt.position = position;
 
-            var titleGO = new GameObject("Titre", typeof(RectTransform));
-            titleGO.transform.SetParent(panel.transform, false);
-            var title = titleGO.AddComponent<TextMeshProUGUI>();
-            title.text = friendName;
-            title.fontSize = 16f;
-            title.raycastTarget = false;
+            ConfirmationPopupUI.AddLabel(panel.transform, "Titre", friendName, 16f);
 
             menu.AddItem(panel.transform, "InviterButton", "Inviter",
                 amis => amis.InviteFromContextMenu(friendId, friendName));
@@ -63,18 +50,9 @@ namespace Antigravity.Social
         /// <summary>Chaque choix ferme le menu puis agit sur le panneau Amis courant (s'il existe encore).</summary>
         private void AddItem(Transform panel, string name, string label, Action<FriendsPanelUI> action)
         {
-            var go = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(Button), typeof(LayoutElement));
-            go.transform.SetParent(panel, false);
-            go.GetComponent<Image>().color = new Color(0.15f, 0.18f, 0.24f, 1f);
-            go.GetComponent<LayoutElement>().minWidth = 160f;
-            go.GetComponent<LayoutElement>().minHeight = 26f;
-            var textGO = new GameObject("Text", typeof(RectTransform));
-            textGO.transform.SetParent(go.transform, false);
-            var txt = textGO.AddComponent<TextMeshProUGUI>();
-            txt.text = label;
-            txt.fontSize = 14f;
-            txt.raycastTarget = false;
-            go.GetComponent<Button>().onClick.AddListener(() =>
+            // Texte laisse a l'alignement par defaut (non centre), au contraire des boutons de fenetre.
+            var button = ConfirmationPopupUI.AddButton(panel, name, label, 160f, 26f, 14f, null);
+            button.onClick.AddListener(() =>
             {
                 Close();
                 var friendsPanel = FriendsPanelUI.Instance;

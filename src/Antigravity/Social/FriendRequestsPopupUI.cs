@@ -19,31 +19,14 @@ namespace Antigravity.Social
 
         public static FriendRequestsPopupUI Show(Transform parent)
         {
-            var go = new GameObject("FriendRequestsPopupUI", typeof(RectTransform), typeof(Image));
-            go.transform.SetParent(parent, false);
-            go.transform.SetAsLastSibling();
-            var rt = (RectTransform)go.transform;
-            rt.anchorMin = Vector2.zero;
-            rt.anchorMax = Vector2.one;
-            rt.offsetMin = Vector2.zero;
-            rt.offsetMax = Vector2.zero;
-            var fond = go.GetComponent<Image>();
-            fond.color = new Color(0f, 0f, 0f, 0.6f);
-            fond.raycastTarget = true;
-
-            var layout = go.AddComponent<VerticalLayoutGroup>();
-            layout.childAlignment = TextAnchor.MiddleCenter;
-            layout.spacing = 10f;
-            layout.childForceExpandWidth = false;
-            layout.childForceExpandHeight = false;
-
+            var go = ConfirmationPopupUI.BuildModal(parent, "FriendRequestsPopupUI", 10f);
             var popup = go.AddComponent<FriendRequestsPopupUI>();
-            AddText(go.transform, "Titre", "Demandes d'ami", 20f);
+            ConfirmationPopupUI.AddLabel(go.transform, "Titre", "Demandes d'ami", 20f);
             var content = new GameObject("Demandes", typeof(RectTransform), typeof(VerticalLayoutGroup));
             content.transform.SetParent(go.transform, false);
             content.GetComponent<VerticalLayoutGroup>().spacing = 6f;
             popup._content = content.transform;
-            popup._status = AddText(go.transform, "Status", "", 14f);
+            popup._status = ConfirmationPopupUI.AddLabel(go.transform, "Status", "", 14f);
             AddButton(go.transform, "Fermer").onClick.AddListener(() => Destroy(go));
 
             popup.Rebuild();
@@ -76,7 +59,7 @@ namespace Antigravity.Social
                                                               : Array.Empty<FriendRequestInfo>();
             if (requests.Length == 0)
             {
-                AddText(_content, "Vide", "Aucune demande en attente.", 16f);
+                ConfirmationPopupUI.AddLabel(_content, "Vide", "Aucune demande en attente.", 16f);
                 return;
             }
             foreach (var r in requests)
@@ -84,7 +67,7 @@ namespace Antigravity.Social
                 var row = new GameObject("Row", typeof(RectTransform), typeof(HorizontalLayoutGroup));
                 row.transform.SetParent(_content, false);
                 row.GetComponent<HorizontalLayoutGroup>().spacing = 6f;
-                AddText(row.transform, "Label", $"{r.from_username} veut etre ami", 18f);
+                ConfirmationPopupUI.AddLabel(row.transform, "Label", $"{r.from_username} veut etre ami", 18f);
                 int requestId = r.request_id;
                 AddButton(row.transform, "Accepter").onClick.AddListener(() => Respond(requestId, true));
                 AddButton(row.transform, "Refuser").onClick.AddListener(() => Respond(requestId, false));
@@ -102,28 +85,10 @@ namespace Antigravity.Social
                 err => _status.text = err));
         }
 
-        private static TextMeshProUGUI AddText(Transform parent, string name, string label, float size)
-        {
-            var go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            var txt = go.AddComponent<TextMeshProUGUI>();
-            txt.text = label;
-            txt.fontSize = size;
-            txt.raycastTarget = false;
-            return txt;
-        }
-
         private static Button AddButton(Transform parent, string label)
         {
             // Meme style que les boutons Accepter/Refuser de FriendsPanelUI ; le texte nomme l'objet.
-            var go = new GameObject(label + "Button", typeof(RectTransform), typeof(Image), typeof(Button), typeof(LayoutElement));
-            go.transform.SetParent(parent, false);
-            go.GetComponent<Image>().color = new Color(0.15f, 0.18f, 0.24f, 1f);
-            go.GetComponent<LayoutElement>().minWidth = 80f;
-            go.GetComponent<LayoutElement>().minHeight = 26f;
-            var txt = AddText(go.transform, "Text", label, 14f);
-            txt.alignment = TextAlignmentOptions.Center;
-            return go.GetComponent<Button>();
+            return ConfirmationPopupUI.AddButton(parent, label + "Button", label, 80f, 26f, 14f);
         }
     }
 }
