@@ -73,13 +73,7 @@ namespace Servers
         /// <summary>Starts the server on this port of the machine (0: a free one), its models in that folder.</summary>
         public static AiServer Start(int port = DefaultPort, string modelsFolder = null)
         {
-            if (port == 0)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
+            if (port == 0) port = WebServers.FreePort();
             var server = new AiServer(port, modelsFolder ?? DefaultModelsFolder);
             // "*" takes every Host header: the game calls it "localhost:11434".
             server._listener.Prefixes.Add($"http://*:{port}/");
@@ -88,16 +82,7 @@ namespace Servers
             return server;
         }
 
-        void Serve()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = _listener.GetContext(); }
-                catch (Exception) { return; }
-                ThreadPool.QueueUserWorkItem(_ => Answer(context));
-            }
-        }
+        void Serve() => WebServers.Serve(_listener, Answer);
 
         // ---------------------------------------------------------------- models (the state file)
         public sealed class Model

@@ -62,7 +62,7 @@ namespace Servers
         public string HostsSetting =>
             string.Join(";", _sites.SelectMany(s => s.Hosts).Distinct().Select(h => $"{h}=127.0.0.1:{Port}"));
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -71,14 +71,17 @@ namespace Servers
             return port;
         }
 
-        void Serve()
+        void Serve() => Serve(_listener, Answer);
+
+        /// <summary>Hands each request the listener gets to <paramref name="answer"/> on the thread pool, until it stops.</summary>
+        internal static void Serve(HttpListener listener, Action<HttpListenerContext> answer)
         {
-            while (_listener.IsListening)
+            while (listener.IsListening)
             {
                 HttpListenerContext context;
-                try { context = _listener.GetContext(); }
+                try { context = listener.GetContext(); }
                 catch (Exception) { return; }
-                ThreadPool.QueueUserWorkItem(_ => Answer(context));
+                ThreadPool.QueueUserWorkItem(_ => answer(context));
             }
         }
 
