@@ -298,7 +298,7 @@ public class PlayerCubeController : NetworkBehaviour, ICombatUnit, IStatBonusSou
 
     private void HandleAutoAttack()
     {
-        if (Input.GetKeyDown(KeyCode.Escape))
+        if (Input.GetKeyDown(KeyCode.Escape) && !AllyTargetingController.IsTargeting)
         {
             _autoAttackTarget = null;
             return;

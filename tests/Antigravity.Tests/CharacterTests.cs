@@ -85,24 +85,30 @@ namespace Antigravity.Tests
         }
 
         [Fact]
-        public void CharacterSheet_ShowsDerivedStats_AndTogglesShut()
+        public void ANewGame_StartsWithALivingCharacter_TheSheetShowsItsStatsDerived_AnEquippedItemRaisesThem_AndTheSheetTogglesShut()
         {
             var fiche = Start<CharacterSheetUI>();
-            CharacterManager.Instance.AddStat("Force", 3);
-            CharacterManager.Instance.AddStat("Agilité", 2);
-            CharacterManager.Instance.AddStat("Dextérité", 0);
+            Start<InventoryUI>();
+            var perso = CharacterManager.Instance;
+            Assert.Equal((100, 100, 100, 100), (perso.HP, perso.MaxHP, perso.Mana, perso.MaxMana));
             const string Stats = "CharacterSheetUI/statsContainer/statSlotPrefab(Clone)";
-            Assert.Equal("Dextérité", Texte(Stats + "[2]/statNameText"));
-            Assert.Equal("5", Texte(Stats + "[2]/statValueText"));
+            Assert.Equal(13, Find("CharacterSheetUI/statsContainer").transform.childCount);
+            Assert.Equal("Dextérité", Texte(Stats + "[4]/statNameText"));
+            Assert.Equal("20", Texte(Stats + "[4]/statValueText"));              // Force 10 + Agilité 10
             Assert.Equal(FontStyles.Bold, Find(Stats + "[0]/statNameText").GetComponent<TMP_Text>().fontStyle);
-            Assert.Equal(FontStyles.Normal, Find(Stats + "[2]/statNameText").GetComponent<TMP_Text>().fontStyle);
+            Assert.Equal(FontStyles.Normal, Find(Stats + "[4]/statNameText").GetComponent<TMP_Text>().fontStyle);
+
+            perso.AddToInventory(Objet("Talisman de Force +16", EquipmentSlot.Bijou, "Force", 16));
+            Run($"rightclick {Sac}[0]");
+            Assert.Equal("26", Texte(Stats + "[0]/statValueText"));
+            Assert.Equal("36", Texte(Stats + "[4]/statValueText"));
 
             Run("call CharacterSheetUI.ToggleFiche");
             Assert.False(fiche.gameObject.activeSelf);
-            CharacterManager.Instance.AddStat("Force", 4);
+            perso.AddStat("Force", 4);
             Run("call CharacterSheetUI.ToggleFiche");
             Assert.True(fiche.gameObject.activeSelf);
-            Assert.Equal("6", Texte(Stats + "[2]/statValueText"));
+            Assert.Equal("14", Texte(Stats + "[4]/statValueText"));
         }
 
         [Fact]

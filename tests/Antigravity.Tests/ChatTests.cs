@@ -33,7 +33,6 @@ namespace Antigravity.Tests
             Start<GameStateManager>();
             Start<ModelSelectionMenu>();
             Run("set OllamaChat.enableCommandProtocol true");
-            Run("call CharacterManager.InitCharacter {\"HP\":50,\"MaxHP\":100,\"Mana\":40,\"MaxMana\":100,\"Stats\":[{\"Name\":\"Force\",\"Value\":10}]}");
             Run("call ModelSelectionMenu.SelectModel La_Crypte");
             AttendsBulles(2);
         }
@@ -56,18 +55,18 @@ namespace Antigravity.Tests
             Run("click OllamaChat/sendButton");   // nothing typed: nothing sent
             Assert.Equal(2, Bulles);
 
-            Dis("J'ouvre la porte [PV:-5] [MANA:+3] [STAT: Force, +2, 10s] [BUFF: Rage, 5s]");
+            Dis("J'ouvre la porte [PV:-5] [MANA:-3] [STAT: Force, +2, 10s] [BUFF: Rage, 5s]");
             AttendsBulles(4);
-            Assert.Equal("J'ouvre la porte [PV:-5] [MANA:+3] [STAT: Force, +2, 10s] [BUFF: Rage, 5s]", Bulle(2));
+            Assert.Equal("J'ouvre la porte [PV:-5] [MANA:-3] [STAT: Force, +2, 10s] [BUFF: Rage, 5s]", Bulle(2));
             Assert.StartsWith("Tu dis : « J'ouvre la porte     »", Bulle(3));
             var perso = CharacterManager.Instance;
-            Assert.Equal((45, 43, 12), (perso.HP, perso.Mana, perso.CurrentStats.Single(s => s.Name == "Force").Value));
+            Assert.Equal((95, 97, 12), (perso.HP, perso.Mana, perso.CurrentStats.Single(s => s.Name == "Force").Value));
             Assert.Equal("Rage", perso.CurrentBuffs.Single().Name);
             var dernier = Historique().Skip(2).Select(m => m.role + ": " + m.content);
             Assert.Equal(new[]
             {
-                "user: J'ouvre la porte [PV:-5] [MANA:+3] [STAT: Force, +2, 10s] [BUFF: Rage, 5s]",
-                "assistant: Tu dis : « J'ouvre la porte [PV:-5] [MANA:+3] [STAT: Force, +2, 10s] [BUFF: Rage, 5s] »",
+                "user: J'ouvre la porte [PV:-5] [MANA:-3] [STAT: Force, +2, 10s] [BUFF: Rage, 5s]",
+                "assistant: Tu dis : « J'ouvre la porte [PV:-5] [MANA:-3] [STAT: Force, +2, 10s] [BUFF: Rage, 5s] »",
             }, dernier);
             Assert.EndsWith("[Joueur] J'ouvre la porte\n[MJ] Tu dis : « J'ouvre la porte     »\n",
                 File.ReadAllText(Fichier("Logs/logsConversation_La_Crypte.txt")));
@@ -79,10 +78,14 @@ namespace Antigravity.Tests
             Assert.True(jet.Success, Bulle(6));
             Assert.InRange(int.Parse(jet.Groups[1].Value), 2, 12);
 
-            Dis("Deux gobelins surgissent ! [COMBAT: ennemis=gobelin*2, objectif=KILL_ALL] Et la suite.");
+            // A combat the player survives for its 2 s: the result goes back to the game master, who answers it.
+            Dis("Deux gobelins surgissent ! [COMBAT: ennemis=gobelin*2, objectif=SURVIVE_TIMER:2] Et la suite.");
             WaitFor(() => GameStateManager.Instance.CurrentState == GameState.Combat);
             Assert.NotNull(Find("ArenaSetup/gobelin_2"));
-            Assert.Equal(CombatObjective.KILL_ALL, CombatBridge.Instance.CurrentRequest.objective);
+            WaitFor(() => GameStateManager.Instance.CurrentState == GameState.Resolution);
+            const string Resultat = "[COMBAT_RESULT] Issue : Victoire. Ennemis vaincus : 0/2. Durée : 2 s.";
+            WaitFor(() => Historique().Last().content == "Tu dis : « " + Resultat + " »");
+            Assert.Contains(Enumerable.Range(0, Bulles).Select(Bulle), b => b.Contains(Resultat));
         }
 
         [Fact]

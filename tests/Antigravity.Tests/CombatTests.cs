@@ -138,10 +138,13 @@ namespace Antigravity.Tests
             Assert.Contains(Object.FindObjectsOfType<TextMeshPro>(), t => t.text == "+20");
             Assert.Equal(18, CharacterManager.Instance.Mana);
 
+            Run("rightclick ArenaSetup/cube_rouge_1");          // auto-attack target, out of reach
             Run($"click {Slot}[1]");
-            Run("key Escape");                                  // cancelled: nothing spent
+            Run("key Escape");                                  // cancels the targeting alone: nothing spent
             Assert.False(AllyTargetingController.IsTargeting);
             Assert.Equal(18, CharacterManager.Instance.Mana);
+            Assert.True(Object.FindObjectOfType<PlayerAnimatorBridge>().InCombat);
+            Assert.Same(cube, Object.FindObjectOfType<TargetSelector>().CurrentTarget);
         }
 
         [Fact]
@@ -208,6 +211,33 @@ namespace Antigravity.Tests
             Assert.Equal(105, log.totalDamageDealt);             // 7 hits of 15
             Assert.Equal(1, log.enemiesKilled);
             Assert.Equal(50, log.playerBuild.hp);
+        }
+
+        [Fact]
+        public void SurviveTimer_IsWonAfterItsSeconds_AndFleeReached_EndsInFleeAtTheWayOut_EachLogged()
+        {
+            Start<CombatLogRecorder>();
+            var joueur = StartArena();
+            joueur.gameObject.AddComponent<BoxCollider>();
+            Run("call CombatBridge.SetRequest {\"objective\":1,\"objectiveParam\":2,\"enemies\":[{\"typeId\":\"cube_rouge\",\"count\":1}]}");
+            Run("call GameStateManager.RequestCombat");
+            Run("frames 95");
+            Assert.Equal(GameState.Combat, GameStateManager.Instance.CurrentState);
+            Run("frames 10");                                   // 2 s survived
+            Assert.Equal(GameState.Resolution, GameStateManager.Instance.CurrentState);
+
+            Run("call CombatBridge.SetRequest {\"objective\":2,\"enemies\":[{\"typeId\":\"cube_rouge\",\"count\":1}]}");
+            Run("call GameStateManager.RequestCombat");
+            Run("hold S");                                      // backwards, away from the enemy
+            Run("frames 150");
+            Assert.Equal(GameState.Combat, GameStateManager.Instance.CurrentState);
+            Run("frames 100");                                  // the way out, 18 m behind
+            Run("release S");
+            Assert.Equal(GameState.Resolution, GameStateManager.Instance.CurrentState);
+            var logs = Directory.GetFiles(Path.Combine(DataDir, "CombatLogs"))
+                .Select(f => JsonUtility.FromJson<CombatSession>(File.ReadAllText(f))).ToList();
+            Assert.Equal(new[] { "Fuite", "Victoire" }, logs.Select(l => l.outcome).OrderBy(o => o));
+            Assert.Contains(logs.Single(l => l.outcome == "Fuite").events, e => e.kind == "Flee");
         }
 
         [Fact]

@@ -18,11 +18,10 @@ namespace Antigravity.Tests
         {
             Start<CharacterManager>();
             Start<PlayerHUD>();
-            Run("call CharacterManager.InitCharacter {\"HP\":50,\"MaxHP\":100,\"Mana\":40,\"MaxMana\":100}");
-            Run("call CharacterManager.ModifyHP -5");
+            Run("call CharacterManager.ModifyHP -55");
             Assert.Equal("45 / 100", Texte("PlayerHUD/hpText"));
             Assert.Equal(0.45f, Find("PlayerHUD/hpBar").GetComponent<Slider>().value, 3);
-            Assert.Equal("40 / 100", Texte("PlayerHUD/manaText"));
+            Assert.Equal("100 / 100", Texte("PlayerHUD/manaText"));
 
             // Four buffs go compact (4 columns of 32 px), the lone debuff keeps 3 columns of 45 px.
             var buffGrid = Find("PlayerHUD/buffContainer").AddComponent<GridLayoutGroup>();

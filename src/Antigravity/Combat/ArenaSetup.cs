@@ -1,13 +1,16 @@
 using System.Collections.Generic;
+using System.Linq;
+using Antigravity.Personnage;
 using UnityEngine;
 
 namespace Antigravity.Combat
 {
     /// <summary>
     /// Arène de combat (PoC) : un sol, et les ennemis de la CombatRequest alignés face au joueur.
-    /// Publie le début du combat sur CombatEvents quand les ennemis sont posés, et sa fin (victoire)
-    /// quand le dernier meurt. SpawnedEnemies garde l'ordre d'apparition : CombatSpellCaster y
-    /// désigne les ennemis par indice.
+    /// Publie le début du combat sur CombatEvents quand les ennemis sont posés, et sa fin : victoire
+    /// quand le dernier meurt ou, pour SURVIVE_TIMER:N, après N secondes tenues ; fuite quand le joueur
+    /// atteint la sortie (FLEE_REACHED). L'issue est envoyée au MJ ([COMBAT_RESULT]).
+    /// SpawnedEnemies garde l'ordre d'apparition : CombatSpellCaster y désigne les ennemis par indice.
     /// </summary>
     public class ArenaSetup : MonoBehaviour
     {
@@ -20,6 +23,10 @@ namespace Antigravity.Combat
         public List<EnemyCube> SpawnedEnemies { get; } = new List<EnemyCube>();
 
         public bool CombatEnCours { get; private set; }
+
+        private CombatRequest _request;
+        private float _debutCombat;
+        private GameObject _sortie;
 
         private void Awake()
         {
@@ -57,6 +64,11 @@ namespace Antigravity.Combat
                 }
             }
 
+            _request = request;
+            _debutCombat = Time.time;
+            if (_sortie != null) Destroy(_sortie);
+            if (request.objective == CombatObjective.FLEE_REACHED) _sortie = PlacerSortie();
+
             CombatEnCours = true;
             CombatEvents.RaiseCombatStart();
             Debug.Log($"[ArenaSetup] Combat lancé : {SpawnedEnemies.Count} ennemi(s), objectif {request.objective}.");
@@ -79,9 +91,51 @@ namespace Antigravity.Combat
             foreach (EnemyCube e in SpawnedEnemies)
                 if (e != null && !e.IsDead) return;
 
+            FinirCombat(CombatOutcome.Victoire);
+        }
+
+        private void Update()
+        {
+            // SURVIVE_TIMER:N : victoire une fois N secondes passées, le joueur en vie.
+            if (!CombatEnCours || _request.objective != CombatObjective.SURVIVE_TIMER) return;
+            if (Time.time - _debutCombat >= _request.objectiveParam && CharacterManager.Instance.HP > 0)
+                FinirCombat(CombatOutcome.Victoire);
+        }
+
+        /// <summary>FLEE_REACHED : une sortie au bord de l'arène, à l'opposé des ennemis.</summary>
+        private GameObject PlacerSortie()
+        {
+            var sortie = new GameObject("Sortie");
+            sortie.transform.SetParent(transform, false);
+            sortie.transform.localPosition = new Vector3(0f, 1f, 2f - tailleSol * 0.5f);
+            var zone = sortie.AddComponent<BoxCollider>();
+            zone.isTrigger = true;
+            zone.size = new Vector3(4f, 2f, 4f);
+            sortie.AddComponent<SortieArene>().arene = this;
+            return sortie;
+        }
+
+        /// <summary>Appelé par la sortie quand le joueur l'atteint.</summary>
+        public void Fuir(ICombatUnit joueur)
+        {
+            if (!CombatEnCours) return;
+            CombatEvents.RaiseFlee(joueur);
+            FinirCombat(CombatOutcome.Fuite);
+        }
+
+        private void FinirCombat(CombatOutcome issue)
+        {
             CombatEnCours = false;
-            CombatEvents.RaiseCombatEnd(CombatOutcome.Victoire);
-            if (GameStateManager.Instance != null) GameStateManager.Instance.EndCombat(CombatOutcome.Victoire);
+            if (_sortie != null) Destroy(_sortie);
+            CombatEvents.RaiseCombatEnd(issue);
+            if (GameStateManager.Instance != null) GameStateManager.Instance.EndCombat(issue);
+
+            // Le MJ reprend la narration à partir de l'issue (protocole de OllamaChat).
+            OllamaChat chat = FindObjectOfType<OllamaChat>();
+            if (chat == null) return;
+            int vaincus = SpawnedEnemies.Count(e => e != null && e.IsDead);
+            chat.AddMessage(OllamaChat.ChatActor.System, $"[COMBAT_RESULT] Issue : {issue}. Ennemis vaincus : {vaincus}/{SpawnedEnemies.Count}. " +
+                $"Durée : {Mathf.RoundToInt(Time.time - _debutCombat)} s.", sendToAI: true);
         }
     }
 }

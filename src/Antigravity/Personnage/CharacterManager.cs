@@ -38,7 +38,20 @@ namespace Antigravity.Personnage
 
         [SerializeField] private int inventorySize = 20;
 
-        private CharacterData _data = new CharacterData();
+        // The character a new game starts with: full HP and mana, the three main stats at 10, the
+        // derived ones holding only what StatDerivation adds. The save keeps bag and equipment only.
+        private CharacterData _data = new CharacterData
+        {
+            HP = 100, MaxHP = 100, Mana = 100, MaxMana = 100,
+            Stats = new List<Stat>
+            {
+                new Stat { Name = StatDerivation.Force, Value = 10 }, new Stat { Name = StatDerivation.Agilite, Value = 10 },
+                new Stat { Name = StatDerivation.Intelligence, Value = 10 }, new Stat { Name = "Précision", Value = 10 },
+                new Stat { Name = "Dextérité" }, new Stat { Name = "Pénétration" }, new Stat { Name = "Vigueur" },
+                new Stat { Name = "Instinct" }, new Stat { Name = "Astral" }, new Stat { Name = "Résistance" },
+                new Stat { Name = "Résilience" }, new Stat { Name = "Chance" }, new Stat { Name = "Déplacement" },
+            }
+        };
         private Dictionary<string, ItemData> _itemCache;
 
         public int HP => _data.HP;

@@ -439,7 +439,11 @@ namespace UnityEngine
                     Bounds bb = box.bounds;
                     if (foot.x + ext.x < bb.min.x || foot.x - ext.x > bb.max.x || foot.z + ext.z < bb.min.z || foot.z - ext.z > bb.max.z) continue;
                     float top = bb.max.y;
-                    if (newBottom < top && prevBottom >= top - StepTolerance) ground = Mathf.Max(ground, top);
+                    // A body that starts the step inside the box with its centre above the top is
+                    // pushed out upwards, as Unity's depenetration does.
+                    Vector3 was = oldPos + offset;
+                    bool inside = was.y >= top && was.x + ext.x > bb.min.x && was.x - ext.x < bb.max.x && was.z + ext.z > bb.min.z && was.z - ext.z < bb.max.z;
+                    if (newBottom < top && (prevBottom >= top - StepTolerance || inside)) ground = Mathf.Max(ground, top);
                 }
                 else if (c is TerrainCollider tc)
                 {
