@@ -1,9 +1,12 @@
 using UnityEngine;
+using UnityEngine.UI;
+using TMPro;
 using UnityEngine.Networking;
 using System.Collections;
 
 /// <summary>
 /// Gère la connexion au compte :
+/// - formulaire de connexion (identifiant, mot de passe, bouton), comme celui de CreationCompte ;
 /// - POST form vers login.php (username = pseudo ou email, password) ;
 /// - réponse JSON { ok, data { id, username, token } } ou { ok:false, error } ;
 /// - garde pour toute la partie le joueur connecté, son id et le jeton de session (statiques),
@@ -19,6 +22,10 @@ public class ConnectionCompte : MonoBehaviour
     public static string SessionToken;
     /// <summary>Id du joueur connecté sur le serveur (celui que GroupPanelUI.LocalPlayerId tient), -1 sinon.</summary>
     public static int LoggedInUserId = -1;
+
+    public TMP_InputField identifiantField;
+    public TMP_InputField passwordField;
+    public Button loginButton;
 
     private const string LoginUrl = "https://game-server.example/unity/login.php";
 
@@ -41,6 +48,25 @@ public class ConnectionCompte : MonoBehaviour
     private void Awake()
     {
         instance = this;
+    }
+
+    private void Start()
+    {
+        // Comme CreationCompte : un clic envoie une seule demande.
+        loginButton.onClick.RemoveAllListeners();
+        loginButton.onClick.AddListener(OnLogin);
+    }
+
+    public void OnLogin()
+    {
+        string identifiant = identifiantField.text;
+        string password = passwordField.text;
+        if (string.IsNullOrEmpty(identifiant) || string.IsNullOrEmpty(password))
+        {
+            Debug.LogError("Tous les champs doivent être remplis !");
+            return;
+        }
+        LoginWithCredentials(identifiant, password);
     }
 
     private void OnDestroy()

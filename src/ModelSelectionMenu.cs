@@ -55,7 +55,8 @@ public class ModelSelectionMenu : MonoBehaviour
         foreach (string line in task.Result.Skip(1))
         {
             string modelName = line.Split(' ')[0];
-            if (baseModelPrefixes.Any(prefix => modelName.ToLower().StartsWith(prefix.ToLower())))
+            // Les modèles de base et les classificateurs d'OllamaChat ne sont pas des MJ.
+            if (baseModelPrefixes.Any(prefix => modelName.ToLower().StartsWith(prefix.ToLower())) || modelName.StartsWith("classificateur_"))
                 continue;
 
             GameObject item = Instantiate(modelButtonPrefab, modelListContainer);

@@ -531,6 +531,7 @@ public class OllamaChat : MonoBehaviour
         ConversationLogger.Log("MJ", fullText);
         isWaitingForResponse = false;
         _streamDone = true;
+        if (_typewriterCoroutine != null) yield return _typewriterCoroutine;
 
         // Protocole de commandes IA : en cas d'interruption pour combat, on
         // réutilise le ParseResult obtenu pendant le stream au lieu de réparser.
@@ -738,6 +739,7 @@ public class OllamaChat : MonoBehaviour
         }
 
         chatUI.EndParagraph();
+        _typewriterCoroutine = null;
     }
 
     private int FindClosingBracketOrStreamEnd(int startPos)

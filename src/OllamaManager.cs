@@ -46,7 +46,7 @@ public class OllamaManager : MonoBehaviour
     public TMP_Text recommendedModelText;
 
     private string basePath;
-    private bool ignoreNextDropdownEvent = true;
+    private bool ignoreNextDropdownEvent = false;
     private string modelToDelete;
 
     // === HELPER : exécutable Ollama actif (portable IPEX-LLM si préférence matérielle et GPU Intel sans NVIDIA, sinon Ollama officiel) ===
@@ -376,6 +376,8 @@ public class OllamaManager : MonoBehaviour
 
         CreateMemoryFile(outputModelName, Path.GetFileName(newModelFile), realOllamaModel, mjContent, defaultContent);
 
+        yield return StartCoroutine(CreateClassifierModelsCoroutine());
+
         // Waiting on the creation coroutine makes onComplete run only after the ollama create
         // process has finished, including when it fails.
         yield return StartCoroutine(CreateOllamaModelCoroutine(outputModelName, newModelFile));
@@ -383,7 +385,24 @@ public class OllamaManager : MonoBehaviour
         onComplete?.Invoke();
     }
 
-    private IEnumerator CreateOllamaModelCoroutine(string modelName, string mdlPath)
+    /// <summary>
+    /// Les classificateurs d'OllamaChat (intention d'attaque, narration d'attaque) : créés depuis
+    /// leur fichier modèle (Templates/NOM.mdl) quand le serveur ne les a pas encore.
+    /// </summary>
+    private IEnumerator CreateClassifierModelsCoroutine()
+    {
+        string listed = "";
+        using (var req = UnityEngine.Networking.UnityWebRequest.Get("http://localhost:11434/api/tags"))
+        {
+            yield return req.SendWebRequest();
+            if (req.result == UnityEngine.Networking.UnityWebRequest.Result.Success) listed = req.downloadHandler.text;
+        }
+        foreach (string classifier in new[] { "classificateur_attaque", "classificateur_narration_attaque" })
+            if (!listed.Contains("\"" + classifier + ":latest\""))
+                yield return StartCoroutine(CreateOllamaModelCoroutine(classifier, Path.Combine(basePath, "Templates", classifier + ".mdl"), false));
+    }
+
+    private IEnumerator CreateOllamaModelCoroutine(string modelName, string mdlPath, bool modeleMJ = true)
     {
         Debug.Log($"[OllamaManager] Cr�ation du mod�le '{modelName}'...");
 
@@ -430,7 +449,7 @@ public class OllamaManager : MonoBehaviour
 
         // Le modèle créé rejoint la liste des modèles MJ et passe au chat.
         ModelSelectionMenu menu = FindFirstObjectByType<ModelSelectionMenu>();
-        if (menu != null) { menu.RefreshList(); menu.SelectModel(modelName); }
+        if (menu != null && modeleMJ) { menu.RefreshList(); menu.SelectModel(modelName); }
     }
 
     /// <summary>
@@ -495,8 +514,8 @@ public class OllamaManager : MonoBehaviour
 
     void OnDropdownChanged(int index)
     {
-        // The first change event after startup is dropped, so selectedModel keeps the value read
-        // in InitDropdown for that one event.
+        // One change event is dropped only while the flag is set; it starts unset, so the
+        // player's first choice counts.
         if (ignoreNextDropdownEvent) { ignoreNextDropdownEvent = false; return; }
         selectedModel = modelDropdown.options[index].text;
     }

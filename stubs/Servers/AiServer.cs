@@ -9,8 +9,8 @@
 //                          {"status":"success"}; the model is listed (size from its tag: "3b" is 3 billion
 //                          parameters, about 2 GB)
 //   POST   /api/create     {"model"|"name", "modelfile"} (FROM, SYSTEM, PARAMETER, TEMPLATE lines) or
-//                          {"model", "from", "system", "parameters"}: a model made FROM a listed one (a
-//                          number parameter such as num_ctx must hold a number)
+//                          {"model", "from", "system", "parameters"}: a model made FROM another, pulled
+//                          first when it is not listed (a number parameter such as num_ctx must hold a number)
 //   DELETE /api/delete     {"model"|"name"}
 //   POST   /api/generate   {"model","prompt"}: "response" quotes the prompt
 //   POST   /api/chat       {"model","messages"}: "message" quotes the last user message, tags included
@@ -190,26 +190,31 @@ namespace Servers
         int Pull(HttpListenerResponse response, string name, bool stream)
         {
             if (string.IsNullOrWhiteSpace(name)) return Send(response, 400, new JObject { ["error"] = "model is required" });
-            string full = FullName(name);
+            var pulled = Pulled(FullName(name), out var lines);
+            lines.Add(new JObject { ["status"] = "success" });
+            return Stream(response, stream, lines, 5 * StreamDelayMs, () =>
+            {
+                var models = Models;
+                models.RemoveAll(m => m.name == pulled.name);
+                models.Add(pulled);
+                Save(models);
+            });
+        }
+
+        /// <summary>A model as a pull brings it, and the progress lines of that pull (without the last "success").</summary>
+        static Model Pulled(string full, out List<JObject> lines)
+        {
             // The size follows the parameter count in the tag ("3b"), at about 0.67 byte a parameter.
             var billions = Regex.Match(full.Substring(full.IndexOf(':') + 1), @"(\d+(?:\.\d+)?)b", RegexOptions.IgnoreCase);
             double parameters = billions.Success ? double.Parse(billions.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : 3;
             long size = (long)(parameters * 673_000_000);
             string digest = "sha256:" + Digest(full);
-            var lines = new List<JObject> { new JObject { ["status"] = "pulling manifest" } };
+            lines = new List<JObject> { new JObject { ["status"] = "pulling manifest" } };
             for (int i = 0; i <= 10; i++)
                 lines.Add(new JObject { ["status"] = "pulling " + digest.Substring(7, 12), ["digest"] = digest, ["total"] = size, ["completed"] = size * i / 10 });
             lines.Add(new JObject { ["status"] = "verifying sha256 digest" });
             lines.Add(new JObject { ["status"] = "writing manifest" });
-
-            lines.Add(new JObject { ["status"] = "success" });
-            return Stream(response, stream, lines, 5 * StreamDelayMs, () =>
-            {
-                var models = Models;
-                models.RemoveAll(m => m.name == full);
-                models.Add(new Model { name = full, size = size, digest = digest.Substring(7), modified_at = DateTime.UtcNow });
-                Save(models);
-            });
+            return new Model { name = full, size = size, digest = digest.Substring(7), modified_at = DateTime.UtcNow };
         }
 
         int Create(HttpListenerResponse response, string name, JObject body, bool stream)
@@ -230,23 +235,23 @@ namespace Servers
                 if (FloatParameters.Contains(p.Key) && !double.TryParse(p.Value, System.Globalization.NumberStyles.Float, ci, out _))
                     return Send(response, 400, new JObject { ["error"] = $"invalid float value [{p.Value}]" });
             }
+            var models = Models;
             Model parent = Find(model.from);
-            if (parent == null) return Send(response, 404, NotFound(model.from));
+            var lines = new List<JObject>();
+            // A base not pulled yet is pulled first, as the real server does.
+            if (parent == null) models.Add(parent = Pulled(FullName(model.from), out lines));
 
             model.from = parent.name;
             model.size = parent.size + Encoding.UTF8.GetByteCount(model.system ?? "");
             model.digest = Digest(JsonConvert.SerializeObject(model));
             model.modified_at = DateTime.UtcNow;
-            var models = Models;
             models.RemoveAll(m => m.name == model.name);
             models.Add(model);
             Save(models);
-            return Stream(response, stream, new List<JObject>
-            {
-                new JObject { ["status"] = "using existing layer sha256:" + parent.digest },
-                new JObject { ["status"] = "writing manifest" },
-                new JObject { ["status"] = "success" },
-            });
+            lines.Add(new JObject { ["status"] = "using existing layer sha256:" + parent.digest });
+            lines.Add(new JObject { ["status"] = "writing manifest" });
+            lines.Add(new JObject { ["status"] = "success" });
+            return Stream(response, stream, lines);
         }
 
         // The typed parameters, checked as the real server does.

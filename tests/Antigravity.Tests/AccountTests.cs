@@ -92,11 +92,19 @@ namespace Antigravity.Tests
         }
 
         [Fact]
-        public void NomJoueur_GreetsTheLoggedInPlayerWithTheNameTheServerGives()
+        public void ConnectionCompte_LogsInFromItsForm_ButNotWithAnEmptyFieldOrAWrongPassword_AndNomJoueurGreetsThePlayer()
         {
             Servers.Game.AddUser("Lea", "lea@exemple.fr", "secret1");
             Start<ConnectionCompte>();
-            Run("call ConnectionCompte.LoginWithCredentials lea@exemple.fr secret1");
+            Run("type ConnectionCompte/identifiantField lea@exemple.fr");
+            Run("click ConnectionCompte/loginButton");
+            Assert.Contains("Tous les champs doivent être remplis !", Errors);
+            Run("type ConnectionCompte/passwordField faux");
+            Run("click ConnectionCompte/loginButton");
+            WaitFor(() => Errors.Contains("Erreur connexion : Identifiant ou mot de passe incorrect."));
+            Assert.Null(ConnectionCompte.LoggedInUser);
+            Run("select ConnectionCompte/passwordField secret1");
+            Run("click ConnectionCompte/loginButton");
             WaitFor(() => ConnectionCompte.LoggedInUser != null);
 
             Start<NomJoueur>();

@@ -32,11 +32,21 @@ namespace Antigravity.Tests
             AiPort = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             ModelsDir = Path.Combine(DataDir, "ollama");
-            string stubsBin = Path.Combine(Path.GetDirectoryName(Application.dataPath.TrimEnd('/')), "stubs", "bin");
             Environment.SetEnvironmentVariable("UNITY_WEB_HOSTS", Servers.HostsSetting + ";localhost=127.0.0.1:" + AiPort);
             Environment.SetEnvironmentVariable("OLLAMA_HOST", "127.0.0.1:" + AiPort);
             Environment.SetEnvironmentVariable("OLLAMA_MODELS", ModelsDir);
-            Environment.SetEnvironmentVariable("PATH", stubsBin + Path.PathSeparator + _path);
+            Environment.SetEnvironmentVariable("PATH", StubsBin + Path.PathSeparator + _path);
+        }
+
+        /// <summary>The stand-ins of the ollama client and of PowerShell.</summary>
+        protected static string StubsBin => Path.Combine(Path.GetDirectoryName(Application.dataPath.TrimEnd('/')), "stubs", "bin");
+
+        /// <summary>`ollama serve` started by hand, once its process carries the name "ollama".</summary>
+        protected static Process StartOllamaServe()
+        {
+            var serve = Process.Start(Path.Combine(StubsBin, "ollama"), "serve");
+            WaitFor(() => Process.GetProcessesByName("ollama").Any(p => p.Id == serve.Id));
+            return serve;
         }
 
         protected AiServer StartAi() => Ai = AiServer.Start(AiPort, ModelsDir);
@@ -104,9 +114,13 @@ namespace Antigravity.Tests
     public class AiServerTests : AiServerTest
     {
         [Fact]
-        public void OllamaLauncher_StartsOllamaServe_SeesItAnswer_AndPullsTheModelWithTheProgressBarOnceConfirmed()
+        public void OllamaLauncher_EndsARunningServer_StartsOllamaServe_SeesItAnswer_AndPullsTheModelWithTheProgressBarOnceConfirmed()
         {
-            Start<OllamaLauncher>();
+            using (var running = StartOllamaServe())
+            {
+                Start<OllamaLauncher>();
+                WaitFor(() => running.HasExited);
+            }
             WaitFor(() => Text("OllamaLauncher/confirmText") != "");
             Assert.Contains("Modele : llama3.2:3b", Text("OllamaLauncher/confirmText"));
 

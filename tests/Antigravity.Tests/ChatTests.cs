@@ -57,6 +57,7 @@ namespace Antigravity.Tests
 
             Dis("J'ouvre la porte [PV:-5] [MANA:-3] [STAT: Force, +2, 10s] [BUFF: Rage, 5s]");
             AttendsBulles(4);
+            Run("frames 1");                                     // the tags act once the reply is typed
             Assert.Equal("J'ouvre la porte [PV:-5] [MANA:-3] [STAT: Force, +2, 10s] [BUFF: Rage, 5s]", Bulle(2));
             Assert.StartsWith("Tu dis : « J'ouvre la porte     »", Bulle(3));
             var perso = CharacterManager.Instance;
@@ -71,10 +72,12 @@ namespace Antigravity.Tests
             Assert.EndsWith("[Joueur] J'ouvre la porte\n[MJ] Tu dis : « J'ouvre la porte     »\n",
                 File.ReadAllText(Fichier("Logs/logsConversation_La_Crypte.txt")));
 
-            // A dice request is rolled and sent back to the game master.
-            Dis("Je tente ma chance [JET: 2d6]");
+            // A dice request is rolled once the reply is typed whole, and sent back to the game master.
+            Dis("Je tente ma chance [DICE_REQUEST:2d6] et je lance les dés en retenant mon souffle !");
+            Run("wait 3");                                       // paced as the Player runs it: the reply is typed after the stream ends
             AttendsBulles(8);
-            var jet = Regex.Match(Bulle(6), @"^\[JET DE DÉ 2d6 : (\d+)\]");
+            Assert.StartsWith("Tu dis : « Je tente ma chance  et je lance les dés en retenant mon souffle ! »\n", Bulle(5));
+            var jet = Regex.Match(Bulle(6), @"^\[JET DE DÉ 2d6 : (\d+)\]$");
             Assert.True(jet.Success, Bulle(6));
             Assert.InRange(int.Parse(jet.Groups[1].Value), 2, 12);
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -49,13 +50,24 @@ namespace Antigravity.Tests
         }
 
         [Fact]
-        public void GenerateAIModel_WritesTheModelFileEncountersAndLog_CreatesTheModel_AndHandsItToTheChat_OnlyWithBothInstructionFiles()
+        public void OllamaManager_WithNoBaseModel_DownloadsLlama32ThroughPowerShell_AndTheNextRefreshListsIt()
         {
             StartAi();
-            Ollama("pull", "llama3.2:3b");
+            StartModelTab();
+            WaitLong(() => Ai.Models.Any(m => m.name == "llama3.2:3b"));
+            Run("call OngletModele.RefreshList");
+            WaitFor(() => Find(Rows).transform.childCount == 1);
+            Assert.Equal("llama3.2:3b", Text(Rows + "/ModelItem(Clone)/Name"));
+        }
+
+        [Fact]
+        public void GenerateAIModel_WritesTheModelFileEncountersAndLog_CreatesTheModel_AndHandsItToTheChat_OnlyWithBothInstructionFiles()
+        {
+            StartAi();                                          // no base model yet: creating pulls it
             File.WriteAllText(Fichier("Instructions.txt"), Histoire);
             StartModelTab();
             Start<ModelSelectionMenu>();
+            Run("select OngletModele/modelDropdown llama3.1:8b");  // the player's first pick
 
             Run("call OngletModele.GenerateAIModel");
             Assert.Contains("Fichiers requis manquants.", Errors);
@@ -65,19 +77,30 @@ namespace Antigravity.Tests
             Run("call OngletModele.GenerateAIModel");
             WaitFor(() => Find("ModelSelectionMenu/modelListContainer").transform.childCount == 1);
             Assert.Equal("La_Crypte_Oubliee:latest", Text("ModelSelectionMenu/modelListContainer/ModelButton(Clone)/Text (TMP)"));
-            Assert.Contains("La_Crypte_Oubliee:latest", ModelNames());
-            Assert.Equal($"FROM llama3.2:3b\nPARAMETER num_ctx 8192\nSYSTEM \"\"\"{InstructionsMJ}\n{Histoire}\"\"\"\n",
-                File.ReadAllText(Fichier("Generated/playerAI_llama3.2_3b.mdl")));
+            Assert.Equal(new[] { "llama3.2:3b", "classificateur_attaque:latest", "classificateur_narration_attaque:latest", "llama3.1:latest", "La_Crypte_Oubliee:latest" }, ModelNames());
+            Assert.Equal($"FROM llama3.1:latest\nPARAMETER num_ctx 8192\nSYSTEM \"\"\"{InstructionsMJ}\n{Histoire}\"\"\"\n",
+                File.ReadAllText(Fichier("Generated/playerAI_llama3.1_8b.mdl")));
             var rencontres = JsonUtility.FromJson<RencontreTable>(File.ReadAllText(Fichier("Rencontres_La_Crypte_Oubliee.json"))).rencontres;
             Assert.Equal("gardiens_tombeau:cube_noir*2,cube_rouge*1", rencontres.Single().id + ":" + string.Join(",", rencontres.Single().ennemis));
             string log = File.ReadAllText(Fichier("Logs/logsConversation_La_Crypte_Oubliee.txt"));
-            Assert.Contains("de base : llama3.2:3b\n\n[Instructions MJ]\n" + InstructionsMJ, log);
+            Assert.Contains("de base : llama3.1:latest\n\n[Instructions MJ]\n" + InstructionsMJ, log);
             Assert.Contains("[Ce qui a deja ete fait]\n", log);
 
             // The chat has the new model: the game master opens the story.
             WaitFor(() => Find("ChatUI/contentParent").transform.childCount == 2 && Text("ChatUI/contentParent/MessageTemplate(Clone)[1]/Body").EndsWith("</size>"));
             Assert.Equal("La_Crypte_Oubliee:latest", OllamaChat.Instance.modelName);
             Assert.StartsWith("Tu dis : « Le joueur commence la partie", Text("ChatUI/contentParent/MessageTemplate(Clone)[1]/Body"));
+
+            // The classifier exists: an attack (the stand-in's answer quotes the message) gets the reminder, a plain message doesn't.
+            List<string> Reponses() => OllamaChat.LireHistoriqueJson("La_Crypte_Oubliee:latest").Where(m => m.role == "assistant").Select(m => m.content).ToList();
+            foreach (var (message, reponse) in new[] { ("Je frappe le garde, oui !", "[Rappel système] Le joueur vient"), ("Je salue le garde", "Je salue le garde") })
+            {
+                int avant = Reponses().Count;
+                Run("type OllamaChat/inputField " + message);
+                Run("click OllamaChat/sendButton");
+                WaitFor(() => Reponses().Count > avant);
+                Assert.StartsWith("Tu dis : « " + reponse, Reponses().Last());
+            }
         }
 
         [Fact]

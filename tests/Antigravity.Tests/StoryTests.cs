@@ -1,7 +1,5 @@
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Player;
 using Servers;
 using TMPro;
@@ -60,14 +58,15 @@ namespace Antigravity.Tests
             Run("click FileUploader/uploadButton");
             Assert.Contains("Aucun fichier sélectionné !", Errors);
 
-            // The scene's filter choices, and the file the editor's file panel would have chosen.
+            // The scene's filter choices, and the file chosen in the editor's file panel.
             foreach (var (dropdown, options) in new[] { ("style", "Fantasy|Science-fiction"), ("combat", "Peu|Beaucoup"),
                 ("reflection", "Peu|Beaucoup"), ("duration", "Courte|Longue"), ("magic", "Oui|Non") })
                 Run($"call FileUploader/{dropdown}Dropdown.AddOptions {options}");
             string file = Path.Combine(DataDir, "donjon.txt");
             File.WriteAllText(file, "Le Donjon Oublie\nTu te reveilles au fond d'un donjon.");
-            typeof(FileUploader).GetField("selectedFilePath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(uploader, file);
-            uploader.filePreview.text = File.ReadAllText(file);
+            Run("file " + file);
+            Run("click FileUploader/selectFileButton");
+            Assert.Equal("donjon.txt", uploader.filePathText.text);
 
             Run("click FileUploader/modifierFichierButton");
             Assert.True(Find("FileUploader/editPanel").activeSelf);
@@ -93,9 +92,7 @@ namespace Antigravity.Tests
         [Fact]
         public void StopGamePanelHandler_NoGoesOnWithAChatMessage_YesEndsOllamaAndReloadsTheScene()
         {
-            string fake = Path.Combine(DataDir, "ollama");
-            File.Copy("/bin/sleep", fake);
-            using (var ollama = Process.Start(fake, "30"))
+            using (var ollama = StartOllamaServe())
             {
                 Start<StopGamePanelHandler>();
                 Run("click StopGamePanelHandler/buttonNo");
