@@ -217,10 +217,28 @@ namespace Player
             return null;
         }
 
+        /// <summary>
+        /// Fills the serialized fields still null inside a plain object handed to a component (set's JSON),
+        /// engine objects included, as the fields of a scene's components are filled.
+        /// </summary>
+        internal static void FillInside(Component owner, object value, int depth = 0)
+        {
+            if (value is IList list) { foreach (object item in list) FillInside(owner, item, depth); return; }
+            if (value == null || value is Object || value is string || !value.GetType().IsClass || depth > 7) return;
+            foreach (var f in value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            {
+                if (!(f.IsPublic || f.IsDefined(typeof(SerializeField))) || f.IsNotSerialized || f.IsInitOnly) continue;
+                object v = f.GetValue(value);
+                if (v == null) f.SetValue(value, MakeValue(owner, f.Name, f.FieldType, depth + 1));
+                else FillInside(owner, v, depth + 1);
+            }
+        }
+
+        // Missing art is blank: transparent black, so a mask read from a placeholder is empty.
         static Texture2D BlankTexture()
         {
             var tex = new Texture2D(4, 4, TextureFormat.RGBA32, false);
-            tex.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray());
+            tex.SetPixels(Enumerable.Repeat(Color.clear, 16).ToArray());
             tex.Apply();
             return tex;
         }

@@ -11,16 +11,15 @@ namespace Antigravity.Tests
     {
         const string ForestJson = "{\"biomeName\":\"Forêt\",\"undulatingTerrain\":true}";
 
-        // The generator, the zone banner and the player cube (its collider is the cube's), as a scene holds them.
+        // The generator, the zone banner and the player cube (the Player view, with the cube's collider), as a scene holds them.
         static (ProceduralArenaGenerator gen, PlayerCubeController player) StartArena()
         {
             // One fixed draw of the generator's random choices, so a run is repeatable.
             UnityEngine.Random.InitState(7);
             var gen = Start<ProceduralArenaGenerator>();
             Start<ArenaZoneBanner>();
-            var player = Start<PlayerCubeController>();
-            player.gameObject.AddComponent<BoxCollider>();
-            return (gen, player);
+            Run("add Player");
+            return (gen, Object.FindObjectOfType<PlayerCubeController>());
         }
 
         static GameObject Root(string prefix) =>
@@ -130,10 +129,10 @@ namespace Antigravity.Tests
         }
 
         [Fact]
-        public void ShowcaseArena_TwoRoomsTwentyMetresApart_MeetAtTheirDoor()
+        public void ShowcaseArena_TwoRoomsTwentyMetresApart_MeetAtTheirDoor_AndTheNextArenaReplacesIt()
         {
             var (gen, player) = StartArena();
-            gen.biomes = new[] { new ArenaBiomeDefinition { biomeName = "Forêt", undulatingTerrain = true } };
+            Run($"set ProceduralArenaGenerator.biomes [{ForestJson}]");
             Run("call ProceduralArenaGenerator.GenerateShowcaseArena");
 
             var rooms = Rooms(Root("ArenaDemo_Denivele"));
@@ -142,6 +141,10 @@ namespace Antigravity.Tests
             Assert.InRange(player.transform.position.y, 19.5f, 21f);
             // Each room climbs half the gap to the door in switchbacks.
             AssertNeighboursMeet(gen, rooms);
+
+            Run("call ProceduralArenaGenerator.GenerateShowcaseArena");
+            Run("call ProceduralArenaGenerator.GenerateRandomArena");
+            Assert.DoesNotContain(Object.FindObjectsOfType<Transform>(), t => t.parent == null && t.name.StartsWith("ArenaDemo"));
         }
 
         [Fact]
@@ -149,11 +152,7 @@ namespace Antigravity.Tests
         {
             var (gen, player) = StartArena();
             gen.roomCountRange = new Vector2Int(2, 3);
-            gen.biomes = new[]
-            {
-                new ArenaBiomeDefinition { biomeName = "Ville" },
-                new ArenaBiomeDefinition { biomeName = "Forêt", undulatingTerrain = true, lightColor = Color.green },
-            };
+            Run("set ProceduralArenaGenerator.biomes [{\"biomeName\":\"Ville\"},{\"biomeName\":\"Forêt\",\"undulatingTerrain\":true,\"lightColor\":{\"r\":0,\"g\":1,\"b\":0,\"a\":1}}]");
             Run("call ProceduralArenaGenerator.GenerateForestArena");
 
             var rooms = Rooms(Root("ArenaProcedurale_Forêt_"));
@@ -190,7 +189,7 @@ namespace Antigravity.Tests
         }
 
         [Fact]
-        public void ForestMountainDemo_RaisesTheMassifOfTheMountainZone_WithinTheTerrainHeight()
+        public void ForestMountainDemo_RaisesTheMassifOfTheMountainZone_WithinTheTerrainHeight_AndWalkingIntoItShowsItsName()
         {
             var (gen, player) = StartArena();
             Run("call ProceduralArenaGenerator.GenerateForestMountainDemo");
@@ -219,17 +218,35 @@ namespace Antigravity.Tests
             Assert.True(top - forestTop > massif * 0.5f, $"massif {massif}: mountain {top}, forest {forestTop}");
             // Nothing is cut at the top of the terrain: peaks included, the massifs fit its height.
             Assert.True(highest < 0.999f, $"highest {highest}");
+
+            // Facing the mountain, the player runs from the forest into it.
+            Run("frames 5");
+            Assert.StartsWith("Forêt", Banner());
+            Vector3 towards = mountain - player.transform.position;
+            player.transform.rotation = Quaternion.LookRotation(new Vector3(towards.x, 0f, towards.z));
+            Run("hold LeftShift");
+            Run("hold W");
+            for (int i = 0; i < 40 && Banner() != "Montagne"; i++) Run("frames 10");
+            Assert.Equal("Montagne", Banner());
         }
 
         [Fact]
-        public void ForestLakeDemo_DigsItsLakesUnderTheirWater()
+        public void ForestLakeDemo_DigsItsLakesUnderTheirWater_AndBlankLakeTemplatesDigNothing()
         {
             var (gen, player) = StartArena();
-            gen.lakeTemplates = new Texture2D[0];
-            gen.riverTemplates = new Texture2D[0];
-            gen.biomes = new[] { new ArenaBiomeDefinition { biomeName = "Forêt", densityGradient = true, decorationPrefabs = new[] { new GameObject("Chene") } } };
+            Run("set ProceduralArenaGenerator.biomes [{\"biomeName\":\"Forêt\",\"densityGradient\":true}]");
+            // The Player's lake and river templates are blank art: an empty mask, so no pit; the player stands on the ground.
             Run("call ProceduralArenaGenerator.GenerateForestLakeDemo");
+            Run("frames 20");
+            var data = Root("ArenaZones_1pieces").transform.Find("Terrain_Arene").GetComponent<Terrain>().terrainData;
+            float lowest = data.GetHeights(0, 0, data.heightmapResolution, data.heightmapResolution).Cast<float>().Min();
+            Assert.True(lowest * data.size.y + Root("ArenaZones_1pieces").transform.Find("Terrain_Arene").position.y > -2f);
+            Assert.InRange(player.transform.position.y, 0f, 2f);
 
+            // Without templates (a scene with none painted), the lakes follow the procedural recipe.
+            Run("set ProceduralArenaGenerator.lakeTemplates []");
+            Run("set ProceduralArenaGenerator.riverTemplates []");
+            Run("call ProceduralArenaGenerator.GenerateForestLakeDemo");
             var root = Root("ArenaZones_1pieces");
             Assert.StartsWith("Forêt", Rooms(root)[0].Find("ZoneMarker").GetComponent<ArenaZoneMarker>().displayName);
             var terrain = root.transform.Find("Terrain_Arene").GetComponent<Terrain>();
@@ -242,7 +259,7 @@ namespace Antigravity.Tests
                 Vector3 c = water.position;
                 Assert.True(GroundY(terrain, c.x, c.z) < c.y - 1f, $"lake bed {GroundY(terrain, c.x, c.z)} under water {c.y}");
             }
-            Assert.Contains(root.transform.Cast<Transform>(), t => t.name.StartsWith("Chene"));
+            Assert.Contains(root.transform.Cast<Transform>(), t => t.name.StartsWith("decorationPrefabs"));
         }
 
         [Fact]

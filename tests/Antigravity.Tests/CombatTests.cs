@@ -13,11 +13,12 @@ namespace Antigravity.Tests
     {
         const string Slot = "SpellBarUI/contenuBarre/SpellBarSlot(Clone)";
 
-        // The arena, the state managers and the orbit camera, then the player (the Player view); a spell
-        // bar first when spells are given, each dragged from the library to its slot.
+        // The arena, the state managers and the orbit camera on the main camera, then the player (the Player
+        // view), whom the camera follows; a spell bar first when spells are given, each dragged from the
+        // library to its slot.
         static PlayerCubeController StartArena(params SpellSaveData[] sorts)
         {
-            Start<RpgOrbitCamera>();
+            Run("add RpgOrbitCamera \"Main Camera\"");
             Start<ArenaSetup>();
             Start<GameStateManager>();
             Start<CombatBridge>();
@@ -33,6 +34,7 @@ namespace Antigravity.Tests
                     Run($"drag SpellLibraryUI/contenuGrille/prefabIcone(Clone)[{i}] {Slot}[{i}]");
             }
             Run("add Player");
+            Run("set \"Main Camera.target\" Player");
             return Object.FindObjectOfType<PlayerCubeController>();
         }
 
@@ -67,7 +69,8 @@ namespace Antigravity.Tests
             Run("frames 60");                                   // 5 m/s for 1.22 s
             Run("release W");
             Assert.Equal(6.1f, joueur.transform.position.z, 2);
-            Assert.Equal(0f, joueur.transform.position.y, 3);   // stands on the floor
+            Assert.Equal(0.5f, joueur.transform.position.y, 3); // the cube stands on the floor
+            Assert.Equal(6.1f - 6f * Mathf.Cos(15f * Mathf.Deg2Rad), Camera.main.transform.position.z, 2);   // the camera follows
 
             Run("rightclick ArenaSetup/cube_rouge_1");
             Assert.Same(cube, joueur.GetComponent<TargetSelector>().CurrentTarget);
@@ -82,6 +85,10 @@ namespace Antigravity.Tests
             Run("frames 24");                                   // 120°/s for 0.5 s
             Run("release D");
             Assert.Equal(60f, joueur.transform.eulerAngles.y, 0);
+            Run("hold Mouse1");
+            Run("drag Player 100 0");                           // a right-drag turns the player
+            Run("release Mouse1");
+            Assert.NotEqual(60f, joueur.transform.eulerAngles.y, 0);
         }
 
         [Fact]
@@ -218,7 +225,6 @@ namespace Antigravity.Tests
         {
             Start<CombatLogRecorder>();
             var joueur = StartArena();
-            joueur.gameObject.AddComponent<BoxCollider>();
             Run("call CombatBridge.SetRequest {\"objective\":1,\"objectiveParam\":2,\"enemies\":[{\"typeId\":\"cube_rouge\",\"count\":1}]}");
             Run("call GameStateManager.RequestCombat");
             Run("frames 95");

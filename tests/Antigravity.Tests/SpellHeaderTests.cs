@@ -25,14 +25,7 @@ namespace Antigravity.Tests
             var header = Find("SpellHeaderUI").GetComponent<SpellHeaderUI>();
             var image = Find("SpellHeaderUI/imageIcone").GetComponent<Image>();
 
-            Run("click SpellHeaderUI/boutonIcone");
-            // Mono's dialog: the player types the path into the focused file-name box and presses Enter.
-            var dialog = OpenForm("Choisir une icône de sort");
-            dialog.Invoke((Action)(() =>
-            {
-                dialog.ActiveControl.Text = png;
-                ((Forms.IButtonControl)dialog.AcceptButton).PerformClick();
-            }));
+            Pick(png);
             for (int i = 0; i < 50 && image.sprite?.texture.height != 2; i++) Run("wait 0.1");
 
             Assert.Equal(png, header.CheminIcone);
@@ -45,6 +38,26 @@ namespace Antigravity.Tests
             Run("click SpellForgeUI/boutonSauvegarder");
             Assert.Same(image.sprite, header.Icone);
             Assert.Equal(png, SpellLibrary.Instance.Sorts.Single().cheminIcone);
+
+            // A JPEG, which the dialog offers too, shows at its size.
+            string jpg = Path.Combine(DataDir, "icone.jpg");
+            using (var bitmap = new System.Drawing.Bitmap(6, 3)) bitmap.Save(jpg, System.Drawing.Imaging.ImageFormat.Jpeg);
+            Pick(jpg);
+            for (int i = 0; i < 50 && image.sprite?.texture.height != 3; i++) Run("wait 0.1");
+            Assert.Equal((6, 3), (image.sprite.texture.width, image.sprite.texture.height));
+            Assert.Equal(jpg, header.CheminIcone);
+        }
+
+        // Mono's dialog: the player types the path into the focused file-name box and presses Enter.
+        static void Pick(string file)
+        {
+            Run("click SpellHeaderUI/boutonIcone");
+            var dialog = OpenForm("Choisir une icône de sort");
+            dialog.Invoke((Action)(() =>
+            {
+                dialog.ActiveControl.Text = file;
+                ((Forms.IButtonControl)dialog.AcceptButton).PerformClick();
+            }));
         }
 
         static Forms.Form OpenForm(string title)

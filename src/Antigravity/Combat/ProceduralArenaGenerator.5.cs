@@ -340,7 +340,7 @@ namespace Antigravity.Combat
                     continue;
                 }
 
-                if (t.name.StartsWith("ArenaZones") || t.name.StartsWith("ArenaProcedurale"))
+                if (t.name.StartsWith("ArenaZones") || t.name.StartsWith("ArenaProcedurale") || t.name.StartsWith("ArenaDemo"))
                 {
                     // DestroyImmediate is used so the old roots are gone before a new arena is
                     // built in the same frame.

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: a small PNG decoder (non-interlaced, 8-bit gray, gray+alpha, RGB,
-// RGBA and palette images) filling a Texture2D, used by Resources and DownloadHandlerTexture.
+// RGBA and palette images) filling a Texture2D, used by Resources and DownloadHandlerTexture. JPEG, which
+// Unity's texture loading reads too, is decoded by System.Drawing (Mono's).
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -11,11 +12,41 @@ namespace UnityEngine
         /// <summary>A readable RGBA32 texture holding the image, or null when the bytes are not a PNG this decoder reads.</summary>
         internal static Texture2D ToTexture(byte[] bytes)
         {
-            if (!TryDecode(bytes, out int width, out int height, out Color32[] pixels)) return null;
+            if (!TryDecode(bytes, out int width, out int height, out Color32[] pixels)
+                && !TryDecodeJpeg(bytes, out width, out height, out pixels)) return null;
             var tex = new Texture2D(width, height, TextureFormat.RGBA32, false);
             tex.SetPixels32(pixels);
             tex.Apply();
             return tex;
+        }
+
+        /// <summary>A JPEG (starting with the SOI marker FF D8), bottom row first.</summary>
+        static bool TryDecodeJpeg(byte[] b, out int width, out int height, out Color32[] pixels)
+        {
+            width = height = 0;
+            pixels = null;
+            if (b == null || b.Length < 4 || b[0] != 0xFF || b[1] != 0xD8) return false;
+            System.Drawing.Bitmap image;
+            try { image = new System.Drawing.Bitmap(new MemoryStream(b)); }
+            catch (ArgumentException) { return false; }   // not an image System.Drawing reads
+            using (image)
+            {
+                width = image.Width;
+                height = image.Height;
+                var data = image.LockBits(new System.Drawing.Rectangle(0, 0, width, height),
+                    System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                var bgra = new byte[data.Stride * height];
+                System.Runtime.InteropServices.Marshal.Copy(data.Scan0, bgra, 0, bgra.Length);
+                image.UnlockBits(data);
+                pixels = new Color32[width * height];
+                for (int y = 0; y < height; y++)
+                    for (int x = 0; x < width; x++)
+                    {
+                        int i = (height - 1 - y) * data.Stride + x * 4;
+                        pixels[y * width + x] = new Color32(bgra[i + 2], bgra[i + 1], bgra[i], bgra[i + 3]);
+                    }
+            }
+            return true;
         }
 
         static int BigEndian(byte[] b, int i) => (b[i] << 24) | (b[i + 1] << 16) | (b[i + 2] << 8) | b[i + 3];
