@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using Antigravity.Combat;
 using Antigravity.IA;
 using Antigravity.IA.Networking;
+using Antigravity.Networking;
 using Antigravity.Personnage;
 using UnityEngine;
 using Xunit;
@@ -119,27 +120,42 @@ namespace Antigravity.Tests
         }
 
         [Fact]
-        public void Online_TheMessageGoesThroughNetworkedChatRelayToThePeersAI_WithoutTheRelayItIsNotSent()
+        public void Online_APlayersMessage_ShowsOnTheOtherPlayersChatAsTheirs_AndEachPlayersAIProcessesIt_WithoutTheRelayNothingIsSent()
         {
             var avertissements = new List<string>();
             Application.LogCallback note = (message, stack, type) => avertissements.Add(message);
             Application.logMessageReceived += note;
             try
             {
+                // lea hosts a session; the scene's NetworkManager holds the chat relay.
+                Servers.Game.AddUser("lea", "lea@exemple.fr", "secret");
                 StartChat();
+                Start<ConnectionCompte>();
+                Run("call ConnectionCompte.LoginWithCredentials lea secret");
                 Run("add NetworkManager");
-                Run("call NetworkManager.StartHost");
+                Run("add NetworkBootstrap");
+                Run("add RelayConnectionManager");
+                WaitFor(() => ConnectionCompte.LoggedInUser != null && Unity.Services.Authentication.AuthenticationService.Instance.IsSignedIn);
+                Run("call RelayConnectionManager.HostAsync");
+                WaitFor(() => RelayConnectionManager.Instance.CurrentJoinCode != null);
+
+                // noe's game, with the same game master, joins it.
+                using (var noe = new OtherPlayer(Fichier("noe"), "OllamaChat", "GameActionExecutor", "CharacterManager", "ModelSelectionMenu"))
+                {
+                    noe.Run("set OllamaChat.enableCommandProtocol true", "add NetworkManager", "add NetworkBootstrap", "add RelayConnectionManager",
+                        "call ModelSelectionMenu.SelectModel La_Crypte", "wait 2", "call RelayConnectionManager.JoinAsync " + RelayConnectionManager.Instance.CurrentJoinCode, "wait 1");
+                    WaitFor(() => Unity.Netcode.NetworkManager.Singleton.ConnectedClientsIds.Count == 2, 30);
+                    noe.Run("wait 5", "show ChatUI/contentParent/MessageTemplate(Clone)[2]/Name");
+                    Dis("Bonjour l'equipe [PV:-5]");
+                    WaitFor(() => noe.Output.Contains("TextMeshProUGUI: \"lea\""), 30);
+                    Assert.Contains("[GameActionExecutor] HP -5 → 95/100", noe.Output);
+                    WaitFor(() => CharacterManager.Instance.HP == 95);
+                    Assert.Equal("Bonjour l'equipe [PV:-5]", Bulle(2));
+                }
+
+                Object.DestroyImmediate(NetworkedChatRelay.Instance.gameObject);
                 Dis("Bonjour l'équipe");
                 Assert.Contains("[OllamaChat] Session réseau active mais NetworkedChatRelay absent : message non envoyé.", avertissements);
-                Assert.Equal(2, Bulles);
-
-                Start<NetworkedChatRelay>();
-                Dis("Bonjour l'équipe");
-                AttendsBulles(4);
-                Assert.Equal("Bonjour l'équipe", Bulle(2));
-                Assert.Equal("You", Text("ChatUI/contentParent/MessageTemplate(Clone)[2]/Name"));
-                Assert.Equal(new[] { "user: Bonjour l'équipe", "assistant: Tu dis : « Bonjour l'équipe »" },
-                    Historique().Skip(2).Select(m => m.role + ": " + m.content));
             }
             finally { Application.logMessageReceived -= note; }
         }

@@ -1,4 +1,6 @@
+using System.IO;
 using System.Linq;
+using Player;
 using Antigravity.Networking;
 using Antigravity.Social;
 using Unity.Netcode;
@@ -65,6 +67,52 @@ namespace Antigravity.Tests
             Run("click FriendsPanelUI/ConfirmationPopupUI/RejoindreButton");
             WaitFor(() => Texte("FriendsPanelUI/statusText") == "Connecte a la partie !");
             Assert.Equal(new[] { Id("lea"), Id("noe") }, Servers.Social.PartyOf(Id("noe")).Members);
+        }
+
+        [Fact]
+        public void AMembersInvite_GoesToTheLeadersScreenOnly_RefuserSendsNothing_AutoriserSendsIt_AndThePartyStaysOneSession()
+        {
+            Servers.Game.AddUser("zoe", "zoe@exemple.fr", "secret");
+            DevenirAmis("lea", "noe");
+            DevenirAmis("noe", "zoe");
+            Poste("noe", "sync.php");
+            Poste("zoe", "sync.php");                              // both online
+
+            // lea invites noe: she hosts the party's session and leads it, noe is a member.
+            JoueComme("lea");
+            StartParty();
+            Synchro();
+            Run("click FriendsPanelUI/contentAmis/ContactRow/Icon_+");
+            WaitFor(() => Texte("FriendsPanelUI/statusText") == "Invitation envoyee a noe.");
+            string code = RelayConnectionManager.Instance.CurrentJoinCode;
+            Poste("noe", "respond_invite.php", "invite_id", Servers.Social.Invites.Single().Id.ToString(), "accept", "1");
+
+            // noe's game joins the party's session, then asks to invite zoe (his second friend).
+            using (var noe = new OtherPlayer(Path.Combine(DataDir, "noe"), "ConnectionCompte", "SocialSyncManager", "FriendsPanelUI", "GroupPanelUI", "PartyNetworkController"))
+            {
+                noe.Run("add NetworkManager", "add NetworkBootstrap", "add RelayConnectionManager", "call ConnectionCompte.LoginWithCredentials noe secret", "wait 8");
+                WaitFor(() => NetworkManager.Singleton.ConnectedClientsIds.Count == 2, 30);
+                const string Popup = "GroupPanelUI/ConfirmationPopupUI";
+                noe.Run("click FriendsPanelUI/contentAmis/ContactRow[1]/Icon_+", "show " + Popup, "wait 2", "show FriendsPanelUI/statusText");
+                WaitFor(() => Commands.FindPath(Popup) != null, 30);
+                Assert.Equal("Un membre du groupe souhaite inviter zoe au groupe. Autoriser ?", Texte(Popup + "/Message"));
+                Run($"click {Popup}/RefuserButton");
+                WaitFor(() => noe.Output.Contains("Demande d'invitation de zoe envoyee au chef de groupe."), 30);
+                Assert.Contains($"! no object at '{Popup}'", noe.Output);
+
+                noe.Run("click FriendsPanelUI/contentAmis/ContactRow[1]/Icon_+", "wait 15");
+                WaitFor(() => Commands.FindPath(Popup) != null, 30);
+                Assert.DoesNotContain(Servers.Social.Invites, i => i.To == Id("zoe"));      // refused: none sent
+                Run($"click {Popup}/AutoriserButton");
+                WaitFor(() => Servers.Social.Invites.Any(i => i.To == Id("zoe")), 30);
+
+                // zoe's game accepts: she joins the party's session, and noe's game goes back to it.
+                var accept = Poste("zoe", "respond_invite.php", "invite_id", Servers.Social.Invites.Single(i => i.To == Id("zoe")).Id.ToString(), "accept", "1");
+                Assert.Equal(code, (string)accept["data"]["join_code"]);
+                WaitFor(() => System.Text.RegularExpressions.Regex.Matches(noe.Output, "Session rejointe").Count == 2, 30);
+                WaitFor(() => NetworkManager.Singleton.ConnectedClientsIds.Count == 2);
+                Assert.Equal(code, RelayConnectionManager.Instance.CurrentJoinCode);
+            }
         }
 
         static string[] Membres() =>

@@ -78,9 +78,13 @@ namespace Antigravity.Social
             return _localLeader && _simulatedMembers.Count > 0;
         }
 
-        /// <summary>Demande au chef d'autoriser une invitation (fenetre Autoriser / Refuser).</summary>
+        /// <summary>
+        /// Demande au chef d'autoriser une invitation (fenetre Autoriser / Refuser) : en session, elle
+        /// part a l'hote de la session (le chef) ; sinon le chef est sur cet ecran.
+        /// </summary>
         public void RequestInvite(string message, Action onApproved, Action onRefused)
         {
+            if (GroupInviteRelay.Instance != null && GroupInviteRelay.Instance.TrySend(message, onApproved, onRefused)) return;
             ConfirmationPopupUI.Show(transform, message, "Autoriser", "Refuser", onApproved, onRefused);
         }
 

@@ -18,7 +18,7 @@ namespace Antigravity.Social
     {
         /// <summary>
         /// Join code of the relay session this client last hosted or joined; a guest skips a code
-        /// equal to it, so each new code is joined only once.
+        /// equal to it while its session is that code, so each new code is joined only once.
         /// </summary>
         private string _lastAppliedJoinCode;
         /// <summary>
@@ -85,7 +85,7 @@ namespace Antigravity.Social
                 string joinCode = social.PartyJoinCode;
                 // An empty code means the host has not reported yet; the next update carrying a
                 // code triggers the join.
-                if (!string.IsNullOrEmpty(joinCode) && joinCode != _lastAppliedJoinCode)
+                if (!string.IsNullOrEmpty(joinCode) && (joinCode != _lastAppliedJoinCode || relay.CurrentJoinCode != joinCode))
                     JoinNewHost(relay, joinCode);
             }
         }

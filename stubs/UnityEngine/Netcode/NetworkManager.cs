@@ -1,6 +1,7 @@
-// Stand-in for the Unity engine's networking packages (Netcode for GameObjects): NetworkManager, a
-// single-process host. StartHost/StartServer/StartClient and Shutdown change its state; the approval
-// callback is only kept, since nothing connects remotely in one process.
+// Stand-in for the Unity engine's networking packages (Netcode for GameObjects): NetworkManager.
+// StartHost/StartServer/StartClient and Shutdown change its state and spawn the scene's NetworkObjects;
+// with relay data on the transport, the session connects the Players that joined it (NetworkSession),
+// else it stays in one process. The approval callback is only kept.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,6 +21,9 @@ namespace Unity.Netcode
         [NonSerialized] ulong _localClientId;
         [NonSerialized] ulong _nextObjectId = 1;
         [NonSerialized] NetworkSpawnManager _spawnManager = new NetworkSpawnManager();
+        [NonSerialized] NetworkSession _session;
+
+        internal NetworkSession SessionInternal => _session;
 
         public bool IsListening => _listening;
         public bool IsServer => _listening && _server;
@@ -30,9 +34,11 @@ namespace Unity.Netcode
         public bool ShutdownInProgress => _shutdownInProgress;
         public NetworkSpawnManager SpawnManager => _spawnManager;
 
-        /// <summary>The clients connected to this server: the host's own id 0 while hosting (only the local client on a client).</summary>
+        /// <summary>The clients connected to this server: the host's own id 0 and the Players that joined (only the local client on a client).</summary>
         public IReadOnlyList<ulong> ConnectedClientsIds =>
-            _listening && _client ? new[] { _localClientId } : new ulong[0];
+            !_listening ? new ulong[0]
+            : _server ? (_client ? new[] { _localClientId } : new ulong[0]).Concat(_session?.ClientIds ?? new List<ulong>()).ToArray()
+            : new[] { _localClientId };
 
         public sealed class ConnectionApprovalRequest
         {
@@ -56,6 +62,8 @@ namespace Unity.Netcode
         {
             if (Singleton == null) Singleton = this;
         }
+
+        void Update() => _session?.Pump();
 
         void OnDestroy()
         {
@@ -81,10 +89,29 @@ namespace Unity.Netcode
                 Debug.LogWarning($"[Netcode] Cannot start {mode} while an instance is already running.");
                 return false;
             }
+            var relay = GetComponent<UnityTransport>()?._relayData;
+            try
+            {
+                if (relay.HasValue)
+                    _session = server ? NetworkSession.Host(relay.Value.Host, relay.Value.Port)
+                        : NetworkSession.Join(relay.Value.Host, relay.Value.Port, localId);
+            }
+            catch (System.Net.Sockets.SocketException e) when (!server)
+            {
+                // No host answers (it left, or runs in this same process): the client stays on its own.
+                Debug.LogWarning($"[Netcode] No host at {relay.Value.Host}:{relay.Value.Port}: {e.Message}");
+            }
+            catch (System.Net.Sockets.SocketException e)
+            {
+                Debug.LogError($"[Netcode] Cannot start {mode}: {e.Message}");
+                return false;
+            }
             _server = server;
             _client = client;
             _localClientId = localId;
             _listening = true;
+            // The scene's NetworkObjects are spawned with the session, on every peer.
+            foreach (var no in FindObjectsOfType<NetworkObject>()) no.SpawnInternal(0, this);
             Debug.Log($"[Netcode] Started as {mode} (client id {localId}).");
             return true;
         }
@@ -98,6 +125,8 @@ namespace Unity.Netcode
             {
                 foreach (var no in _spawnManager.SpawnedObjects.Values.ToList()) no.DespawnInternal();
                 _spawnManager.SpawnedObjects.Clear();
+                _session?.Close();
+                _session = null;
                 _listening = _server = _client = false;
                 _localClientId = 0;
                 Debug.Log("[Netcode] Shut down.");

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's networking packages (Netcode for GameObjects): NetworkObject,
-// NetworkBehaviour and the RPC attributes. An object is spawned only through the internal hook
-// (the game spawns nothing itself); RPC methods are plain methods that run where they are called.
+// NetworkBehaviour and the RPC attributes. The scene's objects are spawned when a session starts (the
+// game spawns nothing itself); an RPC method runs where Netcode runs it (NetworkSession), else where it
+// is called.
 using System;
 using UnityEngine;
 
@@ -40,11 +41,11 @@ namespace Unity.Netcode
         internal ulong OwnerClientIdInternal => _owner;
         internal NetworkManager ManagerInternal => _spawned ? _manager : NetworkManager.Singleton;
 
-        /// <summary>Spawns the object on the running server (NetworkManager.Singleton): gives it an id and puts it in SpawnedObjects.</summary>
-        internal void SpawnInternal(ulong ownerClientId = 0)
+        /// <summary>Spawns the object on the running server (NetworkManager.Singleton), or a scene object on a peer of the session: gives it an id and puts it in SpawnedObjects.</summary>
+        internal void SpawnInternal(ulong ownerClientId = 0, NetworkManager sceneSession = null)
         {
-            var nm = NetworkManager.Singleton;
-            if (nm == null || !nm.IsServer) throw new InvalidOperationException("Only a running server or host can spawn a NetworkObject.");
+            var nm = sceneSession ?? NetworkManager.Singleton;
+            if (nm == null || sceneSession == null && !nm.IsServer) throw new InvalidOperationException("Only a running server or host can spawn a NetworkObject.");
             if (_spawned) return;
             _manager = nm;
             _id = nm.NextObjectIdInternal();
@@ -69,6 +70,10 @@ namespace Unity.Netcode
 
     public abstract class NetworkBehaviour : MonoBehaviour
     {
+        /// <summary>The start of every RPC method, woven in at build: true when the call went to the peers that run it.</summary>
+        [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+        protected bool __RpcStandIn(string method, object[] args) => NetworkSession.Route(this, method, args);
+
         public NetworkObject NetworkObject => gameObject != null ? GetComponentInParent<NetworkObject>(true) : null;
         public NetworkManager NetworkManager
         {
