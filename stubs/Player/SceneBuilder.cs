@@ -145,8 +145,22 @@ namespace Player
             }
         }
 
-        static Type ElementType(Type t) =>
+        internal static Type ElementType(Type t) =>
             t.IsArray ? t.GetElementType() : t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? t.GetGenericArguments()[0] : null;
+
+        /// <summary>An array or List&lt;T&gt; of that type holding the items.</summary>
+        internal static object Collection(Type type, Type element, List<object> items)
+        {
+            if (type.IsArray)
+            {
+                var array = Array.CreateInstance(element, items.Count);
+                for (int i = 0; i < items.Count; i++) array.SetValue(items[i], i);
+                return array;
+            }
+            var list = (IList)Activator.CreateInstance(type);
+            foreach (var item in items) list.Add(item);
+            return list;
+        }
 
         // target is the component or ScriptableObject holding the field (null inside a plain serializable object).
         static object MakeValue(Object target, string field, Type type, int depth)
@@ -161,15 +175,7 @@ namespace Player
                         object item = MakeOne(target, field, field + i, element, true);
                         if (item != null) items.Add(item);
                     }
-                if (type.IsArray)
-                {
-                    var array = Array.CreateInstance(element, items.Count);
-                    for (int i = 0; i < items.Count; i++) array.SetValue(items[i], i);
-                    return array;
-                }
-                var list = (IList)Activator.CreateInstance(type);
-                foreach (var item in items) list.Add(item);
-                return list;
+                return Collection(type, element, items);
             }
             if (typeof(Object).IsAssignableFrom(type)) return MakeOne(target, field, field, type, false);
             if (type == typeof(string)) return "";
