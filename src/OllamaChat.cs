@@ -146,9 +146,9 @@ public class OllamaChat : MonoBehaviour
 
     private void OnSendButtonClicked()
     {
-        // Empty input is ignored, as is input typed while a reply is still pending, so only one
-        // request runs at a time.
-        if (string.IsNullOrEmpty(inputField.text) || isWaitingForResponse) return;
+        // Empty input is ignored, as is input typed while a reply is still pending or being typed
+        // out, so only one request runs at a time.
+        if (string.IsNullOrEmpty(inputField.text) || isWaitingForResponse || _typewriterCoroutine != null) return;
         string userMsg = inputField.text;
         inputField.text = "";
 

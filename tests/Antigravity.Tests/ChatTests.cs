@@ -93,6 +93,23 @@ namespace Antigravity.Tests
         }
 
         [Fact]
+        public void AMessageSentWhileTheReplyIsTypedOut_WaitsInTheField_AndTheReplyStaysWholeInItsBubble()
+        {
+            StartChat();
+            const string Long = "Je fouille la salle de fond en comble, pierre par pierre, en quête d'un passage secret.";
+            Dis(Long);
+            WaitFor(() => Historique().Last().content == "Tu dis : « " + Long + " »");   // streamed whole, still being typed
+            Assert.False(Bulle(3).EndsWith("</size>"));
+            Dis("Un loup bloque le passage");
+            AttendsBulles(4);
+            Assert.StartsWith("Tu dis : « " + Long + " »", Bulle(3));
+
+            Run("click OllamaChat/sendButton");                  // typed out: the message in the field goes
+            AttendsBulles(6);
+            Assert.Equal("Un loup bloque le passage", Bulle(4));
+        }
+
+        [Fact]
         public void ARencontreTag_StartsTheEncounterWrittenInTheStory_AnUnknownOneStartsNothing()
         {
             StartChat();

@@ -92,6 +92,32 @@ namespace Antigravity.Tests
         }
 
         [Fact]
+        public void EachRightDragTurnsThePlayerByItsOwnMotion_ALeftDragTurnsTheCameraAlone_AndThePitchStopsAt60()
+        {
+            var joueur = StartArena();
+            var camera = Camera.main.transform;
+            void Drag(string bouton, int dx, int dy)
+            {
+                Run("hold " + bouton);
+                Run($"drag Player {dx} {dy}");
+                Run("release " + bouton);
+            }
+            // The player's heading, the camera's heading and its pitch, in whole degrees.
+            (float, float, float) Angles() => (Mathf.Round(joueur.transform.eulerAngles.y), Mathf.Round(camera.eulerAngles.y), Mathf.Round(camera.eulerAngles.x));
+
+            Drag("Mouse1", 100, 0);                             // 100 px at a sensitivity of 5: 50°
+            Assert.Equal((50f, 50f, 15f), Angles());
+            Drag("Mouse1", 100, 0);
+            Assert.Equal((100f, 100f, 15f), Angles());
+            Drag("Mouse0", -60, 0);
+            Assert.Equal((100f, 70f, 15f), Angles());
+            Drag("Mouse1", 0, -40);                             // downward: the camera tilts, back behind the player
+            Assert.Equal((100f, 100f, 35f), Angles());
+            Drag("Mouse1", 0, -200);
+            Assert.Equal(60f, camera.eulerAngles.x, 2);
+        }
+
+        [Fact]
         public void Tab_PicksTheNearestLivingEnemy_TheHudShowsItsHp_EscapeClears_AndADeadTargetIsReplaced()
         {
             var joueur = StartArena();

@@ -96,6 +96,7 @@ namespace Antigravity.Tests
             foreach (var (message, reponse) in new[] { ("Je frappe le garde, oui !", "[Rappel système] Le joueur vient"), ("Je salue le garde", "Je salue le garde") })
             {
                 int avant = Reponses().Count;
+                WaitFor(() => Text($"ChatUI/contentParent/MessageTemplate(Clone)[{Find("ChatUI/contentParent").transform.childCount - 1}]/Body").EndsWith("</size>"));   // the last reply is typed out
                 Run("type OllamaChat/inputField " + message);
                 Run("click OllamaChat/sendButton");
                 WaitFor(() => Reponses().Count > avant);

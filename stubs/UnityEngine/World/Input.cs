@@ -68,6 +68,9 @@ namespace UnityEngine
             s_mousePosition = p;
         }
 
+        /// <summary>Puts the mouse at p with no motion, as one already there.</summary>
+        internal static void PlaceMouse(Vector2 p) => s_mousePosition = p;
+
         /// <summary>Scrolls the wheel (y = +1 is one notch up) for the next frame.</summary>
         internal static void SetScroll(Vector2 delta) => s_scroll += delta;
 
