@@ -71,6 +71,13 @@ namespace Antigravity.Tests
 
         protected static string Text(string path) => Find(path).GetComponent<TMP_Text>().text;
 
+        // The chat's bubbles (ChatUI), from 0.
+        protected static int Bulles => Find("ChatUI/contentParent").transform.childCount;
+        protected static string Bulle(int i) => Text($"ChatUI/contentParent/MessageTemplate(Clone)[{i}]/Body");
+
+        /// <summary>Waits until the chat holds that many bubbles, the last one typed out to its end.</summary>
+        protected static void AttendsBulles(int n) => WaitFor(() => Bulles == n && Bulle(n - 1).EndsWith("</size>"));
+
         // A story as the story site hands it (its first line names the game-master model), with its encounters.
         protected const string Histoire =
             "Nom : La Crypte Oubliée\n" +

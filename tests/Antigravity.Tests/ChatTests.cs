@@ -16,9 +16,6 @@ namespace Antigravity.Tests
     {
         string Fichier(string name) => Path.Combine(DataDir, name);
 
-        static int Bulles => Find("ChatUI/contentParent").transform.childCount;
-        static string Bulle(int i) => Text($"ChatUI/contentParent/MessageTemplate(Clone)[{i}]/Body");
-
         /// <summary>The chat scene, its commands on, with the game master of the story chosen (as ModelSelectionMenu hands it on).</summary>
         void StartChat()
         {
@@ -43,9 +40,6 @@ namespace Antigravity.Tests
             Run("type OllamaChat/inputField " + message);
             Run("click OllamaChat/sendButton");
         }
-
-        /// <summary>Waits until the chat holds that many bubbles, the last one typed out to its end.</summary>
-        static void AttendsBulles(int n) => WaitFor(() => Bulles == n && Bulle(n - 1).EndsWith("</size>"));
 
         List<OllamaMessage> Historique() => OllamaChat.LireHistoriqueJson("La_Crypte:latest");
 

@@ -87,16 +87,16 @@ namespace Antigravity.Tests
             Assert.Contains("[Ce qui a deja ete fait]\n", log);
 
             // The chat has the new model: the game master opens the story.
-            WaitFor(() => Find("ChatUI/contentParent").transform.childCount == 2 && Text("ChatUI/contentParent/MessageTemplate(Clone)[1]/Body").EndsWith("</size>"));
+            AttendsBulles(2);
             Assert.Equal("La_Crypte_Oubliee:latest", OllamaChat.Instance.modelName);
-            Assert.StartsWith("Tu dis : « Le joueur commence la partie", Text("ChatUI/contentParent/MessageTemplate(Clone)[1]/Body"));
+            Assert.StartsWith("Tu dis : « Le joueur commence la partie", Bulle(1));
 
             // The classifier exists: an attack (the stand-in's answer quotes the message) gets the reminder, a plain message doesn't.
             List<string> Reponses() => OllamaChat.LireHistoriqueJson("La_Crypte_Oubliee:latest").Where(m => m.role == "assistant").Select(m => m.content).ToList();
             foreach (var (message, reponse) in new[] { ("Je frappe le garde, oui !", "[Rappel système] Le joueur vient"), ("Je salue le garde", "Je salue le garde") })
             {
                 int avant = Reponses().Count;
-                WaitFor(() => Text($"ChatUI/contentParent/MessageTemplate(Clone)[{Find("ChatUI/contentParent").transform.childCount - 1}]/Body").EndsWith("</size>"));   // the last reply is typed out
+                WaitFor(() => Bulle(Bulles - 1).EndsWith("</size>"));   // the last reply is typed out
                 Run("type OllamaChat/inputField " + message);
                 Run("click OllamaChat/sendButton");
                 WaitFor(() => Reponses().Count > avant);
@@ -133,7 +133,7 @@ namespace Antigravity.Tests
             Assert.StartsWith("FROM llama3.2:3b\nPARAMETER num_ctx 8192\nSYSTEM \"\"\"" + InstructionsMJ,
                 File.ReadAllText(Fichier("Generated/playerAI_La_Crypte_Oubliee.mdl")));
             Assert.True(Ai.Models.Single(m => m.name == "La_Crypte_Oubliee:latest").modified_at > built);
-            Assert.StartsWith("Tu dis : « Le joueur reprend sa partie", Text("ChatUI/contentParent/MessageTemplate(Clone)[1]/Body"));
+            Assert.StartsWith("Tu dis : « Le joueur reprend sa partie", Bulle(1));
         }
 
         [Fact]
