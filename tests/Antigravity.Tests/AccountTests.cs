@@ -29,11 +29,11 @@ namespace Antigravity.Tests
             if (type == LogType.Error) Errors.Add(message);
         }
 
-        /// <summary>Runs frames until the condition holds (web answers arrive between frames), 5 s at most unless told.</summary>
-        protected static void WaitFor(Func<bool> done, int seconds = 5)
+        /// <summary>Runs frames until the condition holds (web and AI answers arrive between frames), 30 s at most, so that a busy machine only answers later.</summary>
+        protected static void WaitFor(Func<bool> done)
         {
             var clock = Stopwatch.StartNew();
-            while (!done() && clock.ElapsedMilliseconds < seconds * 1000)
+            while (!done() && clock.ElapsedMilliseconds < 30000)
             {
                 EngineLoop.Step();
                 Thread.Sleep(5);

@@ -154,11 +154,11 @@ namespace Antigravity.Tests
                 using (var noe = new OtherPlayer(Fichier("noe"), "OllamaChat", "GameActionExecutor", "CharacterManager", "ModelSelectionMenu"))
                 {
                     noe.Run("set OllamaChat.enableCommandProtocol true", "add NetworkManager", "add NetworkBootstrap", "add RelayConnectionManager",
-                        "call ModelSelectionMenu.SelectModel La_Crypte", "wait 2", "call RelayConnectionManager.JoinAsync " + RelayConnectionManager.Instance.CurrentJoinCode, "wait 1");
-                    WaitFor(() => Unity.Netcode.NetworkManager.Singleton.ConnectedClientsIds.Count == 2, 30);
-                    noe.Run("wait 5", "show ChatUI/contentParent/MessageTemplate(Clone)[2]/Name");
+                        "call ModelSelectionMenu.SelectModel La_Crypte", "wait 2", "call RelayConnectionManager.JoinAsync " + RelayConnectionManager.Instance.CurrentJoinCode,
+                        "until [GameActionExecutor] HP", "show ChatUI/contentParent/MessageTemplate(Clone)[2]/Name");
+                    WaitFor(() => Unity.Netcode.NetworkManager.Singleton.ConnectedClientsIds.Count == 2);
                     Dis("Bonjour l'equipe [PV:-5]");
-                    WaitFor(() => noe.Output.Contains("TextMeshProUGUI: \"lea\""), 30);
+                    WaitFor(() => noe.Output.Contains("TextMeshProUGUI: \"lea\""));
                     Assert.Contains("[GameActionExecutor] HP -5 → 95/100", noe.Output);
                     WaitFor(() => CharacterManager.Instance.HP == 95);
                     Assert.Equal("Bonjour l'equipe [PV:-5]", Bulle(2));

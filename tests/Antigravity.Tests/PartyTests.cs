@@ -75,8 +75,7 @@ namespace Antigravity.Tests
             Servers.Game.AddUser("zoe", "zoe@exemple.fr", "secret");
             DevenirAmis("lea", "noe");
             DevenirAmis("noe", "zoe");
-            Poste("noe", "sync.php");
-            Poste("zoe", "sync.php");                              // both online
+            Poste("noe", "sync.php");                              // noe is online
 
             // lea invites noe: she hosts the party's session and leads it, noe is a member.
             JoueComme("lea");
@@ -88,28 +87,29 @@ namespace Antigravity.Tests
             Poste("noe", "respond_invite.php", "invite_id", Servers.Social.Invites.Single().Id.ToString(), "accept", "1");
 
             // noe's game joins the party's session, then asks to invite zoe (his second friend).
+            Poste("zoe", "sync.php");                              // zoe is online (for 30 s) while noe's game runs
             using (var noe = new OtherPlayer(Path.Combine(DataDir, "noe"), "ConnectionCompte", "SocialSyncManager", "FriendsPanelUI", "GroupPanelUI", "PartyNetworkController"))
             {
-                noe.Run("add NetworkManager", "add NetworkBootstrap", "add RelayConnectionManager", "call ConnectionCompte.LoginWithCredentials noe secret", "wait 8");
-                WaitFor(() => NetworkManager.Singleton.ConnectedClientsIds.Count == 2, 30);
+                noe.Run("add NetworkManager", "add NetworkBootstrap", "add RelayConnectionManager", "call ConnectionCompte.LoginWithCredentials noe secret", "until Started as client");
+                WaitFor(() => NetworkManager.Singleton.ConnectedClientsIds.Count == 2);
                 const string Popup = "GroupPanelUI/ConfirmationPopupUI";
                 noe.Run("click FriendsPanelUI/contentAmis/ContactRow[1]/Icon_+", "show " + Popup, "wait 2", "show FriendsPanelUI/statusText");
-                WaitFor(() => Commands.FindPath(Popup) != null, 30);
+                WaitFor(() => Commands.FindPath(Popup) != null);
                 Assert.Equal("Un membre du groupe souhaite inviter zoe au groupe. Autoriser ?", Texte(Popup + "/Message"));
                 Run($"click {Popup}/RefuserButton");
-                WaitFor(() => noe.Output.Contains("Demande d'invitation de zoe envoyee au chef de groupe."), 30);
+                WaitFor(() => noe.Output.Contains("Demande d'invitation de zoe envoyee au chef de groupe."));
                 Assert.Contains($"! no object at '{Popup}'", noe.Output);
 
-                noe.Run("click FriendsPanelUI/contentAmis/ContactRow[1]/Icon_+", "wait 15");
-                WaitFor(() => Commands.FindPath(Popup) != null, 30);
+                noe.Run("click FriendsPanelUI/contentAmis/ContactRow[1]/Icon_+", "until Started as client");
+                WaitFor(() => Commands.FindPath(Popup) != null);
                 Assert.DoesNotContain(Servers.Social.Invites, i => i.To == Id("zoe"));      // refused: none sent
                 Run($"click {Popup}/AutoriserButton");
-                WaitFor(() => Servers.Social.Invites.Any(i => i.To == Id("zoe")), 30);
+                WaitFor(() => Servers.Social.Invites.Any(i => i.To == Id("zoe")));
 
                 // zoe's game accepts: she joins the party's session, and noe's game goes back to it.
                 var accept = Poste("zoe", "respond_invite.php", "invite_id", Servers.Social.Invites.Single(i => i.To == Id("zoe")).Id.ToString(), "accept", "1");
                 Assert.Equal(code, (string)accept["data"]["join_code"]);
-                WaitFor(() => System.Text.RegularExpressions.Regex.Matches(noe.Output, "Session rejointe").Count == 2, 30);
+                WaitFor(() => System.Text.RegularExpressions.Regex.Matches(noe.Output, "Session rejointe").Count == 2);
                 WaitFor(() => NetworkManager.Singleton.ConnectedClientsIds.Count == 2);
                 Assert.Equal(code, RelayConnectionManager.Instance.CurrentJoinCode);
             }
