@@ -126,6 +126,16 @@ namespace Antigravity.Tests
             var first = rooms[0].Find("Terrain").GetComponent<Terrain>();
             Assert.InRange(player.transform.position.y - GroundY(first, player.transform.position.x, player.transform.position.z), 0f, 2f);
             AssertNeighboursMeet(gen, rooms);
+            // The path paint lies on the room's paths: the terrain's outer edge, 25 m past the walls, holds none.
+            foreach (var room in rooms)
+            {
+                var data = room.Find("Terrain").GetComponent<Terrain>().terrainData;
+                int last = data.alphamapResolution - 1;
+                var paint = data.GetAlphamaps(0, 0, last + 1, last + 1);
+                Assert.True(Enumerable.Range(0, (last + 1) * (last + 1)).Max(k => paint[k / (last + 1), k % (last + 1), 1]) > 0.9f);
+                for (int i = 0; i <= last; i++)
+                    Assert.Equal(new[] { 0f, 0f, 0f, 0f }, new[] { paint[0, i, 1], paint[last, i, 1], paint[i, 0, 1], paint[i, last, 1] });
+            }
         }
 
         [Fact]
@@ -260,6 +270,10 @@ namespace Antigravity.Tests
                 Assert.True(GroundY(terrain, c.x, c.z) < c.y - 1f, $"lake bed {GroundY(terrain, c.x, c.z)} under water {c.y}");
             }
             Assert.Contains(root.transform.Cast<Transform>(), t => t.name.StartsWith("decorationPrefabs"));
+            // Lakes and rivers face the sky, so their water is seen from above.
+            var waters = root.transform.Cast<Transform>().Where(t => t.name == "POI_Lac_Eau" || t.name == "Riviere_Eau").ToList();
+            Assert.Contains(waters, t => t.name == "Riviere_Eau");
+            Assert.All(waters, w => Assert.All(w.GetComponent<MeshFilter>().sharedMesh.normals, n => Assert.True(n.y > 0.9f, $"{w.name}: {n}")));
         }
 
         [Fact]

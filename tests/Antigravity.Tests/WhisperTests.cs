@@ -25,11 +25,13 @@ namespace Antigravity.Tests
             JoueComme("noe");
             Start<FriendsPanelUI>();
             Start<WhisperChatUI>();
+            Run("call SocialSyncManager.SyncNow");                 // a click's sync while another is on its way
+            Run("call SocialSyncManager.SyncNow");
             Synchro();
             Run("click FriendsPanelUI/contentAmis/ContactRow");
             Assert.Equal("Discussion avec lea", Texte("WhisperChatUI/titleText"));
             Assert.Equal("lea : Salut noe, on joue ?", Texte("WhisperChatUI/messagesContent/Msg"));
-            Synchro();                                              // the cursor: not received twice
+            Synchro();                                              // the cursor: not received twice, nor by the second sync
             Assert.Single(Find("WhisperChatUI/messagesContent").transform);
         }
     }

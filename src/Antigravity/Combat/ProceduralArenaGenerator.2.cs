@@ -489,15 +489,16 @@ namespace Antigravity.Combat
             if (RenderSettings.skybox != null)
             {
                 // A copy is edited so the shared skybox asset keeps its values. On each later call
-                // the copy from the previous call is copied again.
+                // the copy from the previous call is copied again, then destroyed.
                 var sky = new Material(RenderSettings.skybox);
+                if (RenderSettings.skybox == _skyboxCopy) Destroy(_skyboxCopy);
                 if (sky.HasProperty("_SkyTint"))
                     sky.SetColor("_SkyTint", Color.Lerp(horizonColor, Color.white, 0.3f));
                 if (sky.HasProperty("_GroundColor"))
                     sky.SetColor("_GroundColor", Color.Lerp(horizonColor, Color.black, 0.35f));
                 if (sky.HasProperty("_Exposure"))
                     sky.SetFloat("_Exposure", 1.1f);
-                RenderSettings.skybox = sky;
+                RenderSettings.skybox = _skyboxCopy = sky;
             }
         }
 

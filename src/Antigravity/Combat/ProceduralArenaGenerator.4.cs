@@ -773,12 +773,13 @@ namespace Antigravity.Combat
                 int r0 = i * 2 + 1;
                 int l1 = (i + 1) * 2;
                 int r1 = (i + 1) * 2 + 1;
+                // Clockwise seen from above, so the surface faces up.
                 triangles[t++] = l0;
-                triangles[t++] = l1;
-                triangles[t++] = r0;
                 triangles[t++] = r0;
                 triangles[t++] = l1;
+                triangles[t++] = r0;
                 triangles[t++] = r1;
+                triangles[t++] = l1;
             }
 
             Mesh mesh = new Mesh { name = "RiviereMesh" };

@@ -129,11 +129,11 @@ namespace Antigravity.Combat
                 // The modulo closes the fan, so the last triangle joins rim vertex 32 back to rim
                 // vertex 1.
                 int innerB = 1 + (i + 1) % directions;
-                // The winding is centre, angle i, angle i+1, which fixes which way the
-                // recalculated normals face.
+                // The winding is centre, angle i+1, angle i: clockwise seen from above, so the
+                // recalculated normals face up.
                 triangles[triIndex++] = 0;
-                triangles[triIndex++] = innerA;
                 triangles[triIndex++] = innerB;
+                triangles[triIndex++] = innerA;
             }
             Mesh mesh = new Mesh
             {
@@ -807,10 +807,10 @@ namespace Antigravity.Combat
                 {
                     for (int ax = 0; ax < alphaResolution; ax++)
                     {
-                        // Alphamap coordinates cover only the room itself, not the 25-unit
-                        // margins, so the path paint is stretched over the whole terrain.
-                        float localX = (ax / (float)(alphaResolution - 1)) * roomWidth - roomWidth / 2f;
-                        float localZ = (az / (float)(alphaResolution - 1)) * roomDepth - roomDepth / 2f;
+                        // Alphamap coordinates cover the whole terrain, 25-unit margins included,
+                        // as the heightmap's do, so the path paint lies on the carved trench.
+                        float localX = (ax / (float)(alphaResolution - 1)) * totalSizeX - roomWidth / 2f - edgeMarginWest;
+                        float localZ = (az / (float)(alphaResolution - 1)) * totalSizeZ - roomDepth / 2f - edgeMargin;
                         float linear = PathProximityFactor(localX, localZ, pathPoints, flattenRadius);
                         // A power of 0.4 makes the path layer reach near-full weight well before
                         // the path centre.

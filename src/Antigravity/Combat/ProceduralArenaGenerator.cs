@@ -32,6 +32,8 @@ namespace Antigravity.Combat
         public const float FogBubbleRadiusMax = 20f;
         private PlayerCubeController _fogPlayer;
         private float _fogHeightNoiseSeed;
+        // La copie du skybox faite par la dernière génération.
+        private Material _skyboxCopy;
 
         private Transform _generatedRoot;
         private Material _fallbackWallMaterial;

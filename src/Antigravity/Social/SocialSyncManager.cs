@@ -51,6 +51,12 @@ namespace Antigravity.Social
         /// </summary>
         private int _cursor = 0;
 
+        /// <summary>
+        /// True while a sync waits for its answer: the next one waits for it, then asks from the
+        /// cursor it advanced.
+        /// </summary>
+        private bool _syncInFlight;
+
         // Tous les abonnements sont executes sur le thread principal (StartCoroutine/WWW).
         public event Action OnStateUpdated;
         public event Action<ChatMessageInfo> OnMessageReceived;
@@ -70,9 +76,9 @@ namespace Antigravity.Social
 
         /// <summary>
         /// Each OnEnable starts a new loop; the loop never ends on its own and stops only when the
-        /// object is disabled or destroyed.
+        /// object is disabled or destroyed. A sync cut off there holds no later one.
         /// </summary>
-        private void OnEnable() { StartCoroutine(PollLoop()); }
+        private void OnEnable() { _syncInFlight = false; StartCoroutine(PollLoop()); }
 
         private IEnumerator PollLoop()
         {
@@ -90,6 +96,7 @@ namespace Antigravity.Social
 
         private IEnumerator DoSync()
         {
+            while (_syncInFlight) yield return null;
             var form = new WWWForm();
             form.AddField("since_cursor", _cursor);
 
@@ -97,9 +104,11 @@ namespace Antigravity.Social
             string errorMsg = null;
             string rawResponse = null;
 
+            _syncInFlight = true;
             yield return SocialApiClient.Post("sync.php", form,
                 raw => rawResponse = raw,
                 err => { gotError = true; errorMsg = err; });
+            _syncInFlight = false;
 
             if (gotError)
             {
@@ -155,7 +164,7 @@ namespace Antigravity.Social
         /// </summary>
         public void SyncNow()
         {
-            // This coroutine can overlap with one started by PollLoop; both send the same cursor.
+            // Waits for a sync of PollLoop still in flight, then asks from the cursor its answer advanced.
             if (!string.IsNullOrEmpty(ConnectionCompte.SessionToken))
                 StartCoroutine(DoSync());
         }
