@@ -135,7 +135,7 @@ public class CadreShaderController : MonoBehaviour
         float cropScaleY = 1f;
         if (!_stretchToFill && _image.sprite != null)
         {
-            Texture2D src = _image.sprite.texture;
+            Rect src = _image.sprite.rect;
             float effW = src.width  * imageSize;
             float effH = src.height * imageSize;
             // Worked example: a 400-pixel-wide rect and an 800-pixel sprite at imageSize 1 give

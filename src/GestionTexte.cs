@@ -28,6 +28,10 @@ public class GestionTexte : MonoBehaviour
 
     private void Update()
     {
+        // Le champ clique a la souris devient le champ actif, pour Tab et Entree.
+        int champClique = System.Array.FindIndex(inputFields, champ => champ != null && champ.isFocused);
+        if (champClique >= 0) currentInputIndex = champClique;
+
         // V�rifier si la touche Tab est press�e
         if (Keyboard.current.tabKey.wasPressedThisFrame)
         {
@@ -61,7 +65,7 @@ public class GestionTexte : MonoBehaviour
             currentInputIndex++;
         }
 
-        // currentInputIndex follows only Tab and Enter, not fields clicked with the mouse.
+        // currentInputIndex follows Tab and Enter, and fields clicked with the mouse (Update).
         FocusInputField(currentInputIndex);
     }
 

@@ -18,9 +18,9 @@ public class LoadSceneOnClick : MonoBehaviour
         if (buttonText != null)
         {
             string currentSceneName = SceneManager.GetActiveScene().name;
-            // On the target scene the button shows buttonTextForTargetScene, elsewhere
-            // buttonTextForCurrentScene. The text is set only once, at Start.
-            buttonText.text = (currentSceneName == targetSceneName) ? buttonTextForTargetScene : buttonTextForCurrentScene;
+            // On the target scene the button shows buttonTextForCurrentScene, elsewhere
+            // buttonTextForTargetScene. The text is set only once, at Start.
+            buttonText.text = (currentSceneName == targetSceneName) ? buttonTextForCurrentScene : buttonTextForTargetScene;
         }
     }
 

@@ -77,6 +77,12 @@ namespace Antigravity.Tests
             Assert.Empty(clicked);
             Run("key Enter");
             Assert.Single(clicked);
+
+            // A field clicked with the mouse: Enter moves on from it.
+            Run("click GestionTexte/inputFields0");
+            Run("key Enter");
+            Assert.True(Field(1).isFocused);
+            Assert.Single(clicked);
         }
     }
 }

@@ -36,6 +36,15 @@ namespace Antigravity.Tests
             Same(contour, frame.ContourColor);
             Assert.Equal(0f, Layer("NeonFrameBuilder/Highlight").color.a);
             Assert.Equal(1f, frame.transform.localScale.x, 3);
+
+            // Hidden while pressed (its click opens another panel), it comes back at rest.
+            Run("hover NeonFrameBuilder");
+            frame.GetComponent<ButtonHoverClickAnimator>().OnPointerDown(null);
+            frame.gameObject.SetActive(false);
+            frame.gameObject.SetActive(true);
+            Same(fill, Layer("NeonFrameBuilder/Layer_Base").color);
+            Same(contour, frame.ContourColor);
+            Assert.Equal(0f, Layer("NeonFrameBuilder/Highlight").color.a);
         }
 
         [Fact]

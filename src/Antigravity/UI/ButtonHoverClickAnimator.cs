@@ -190,6 +190,9 @@ namespace Antigravity.UI
         #endregion
         void OnEnable()
         {
+            // A button disabled while hovered or pressed gets back its resting fill, contour,
+            // overlay and glow, before the glow is captured again.
+            if (_hovering || _pressed) OnPointerExit(null);
             // Re-capture le glow ici aussi, pas seulement dans Awake, puis remet le bouton au repos.
             if (boostGlowOnHover && _frame != null)
             {

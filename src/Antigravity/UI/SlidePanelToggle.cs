@@ -21,6 +21,7 @@ namespace Antigravity.UI
         Coroutine _anim;
         Vector2 _restPos;
         bool _initialized;
+        bool _closing;
 
         void EnsureInit()
         {
@@ -40,13 +41,14 @@ namespace Antigravity.UI
             }
             EnsureInit();
             // Open state is read from activeSelf, so a panel left active in the scene counts as
-            // open and the first Toggle slides it out.
-            bool open = !targetPanel.gameObject.activeSelf;
+            // open and the first Toggle slides it out; a panel still sliding out counts as closed.
+            bool open = !targetPanel.gameObject.activeSelf || _closing;
 
             // A reversed toggle starts from wherever the running slide left off. A stopped close
             // never runs its deactivate callback.
             if (_anim != null) StopCoroutine(_anim);
 
+            _closing = !open;
             if (open)
             {
                 targetPanel.gameObject.SetActive(true);
@@ -57,7 +59,7 @@ namespace Antigravity.UI
             }
 
             var offscreen = _restPos + new Vector2(slideDistance, 0f);
-            _anim = StartCoroutine(SlideTo(offscreen, () => targetPanel.gameObject.SetActive(false)));
+            _anim = StartCoroutine(SlideTo(offscreen, () => { _closing = false; targetPanel.gameObject.SetActive(false); }));
         }
 
         IEnumerator SlideTo(Vector2 target, System.Action onDone)
