@@ -171,16 +171,14 @@ public class CiblageParametreUI : MonoBehaviour
         dropdownMode.SetValueWithoutNotify(modeIndex);
         _estAOE = modeIndex == 1;
 
-        if (!_estSelf)
-        {
-            float min = _estAOE ? ZONE_MIN : CIBLES_MIN;
-            float max = _estAOE ? ZONE_MAX : CIBLES_MAX;
-            slider.minValue = min;
-            slider.maxValue = max;
-            Valeur = Mathf.Clamp(valeur, min, max);
-            slider.SetValueWithoutNotify(Valeur);
-            inputValeur.SetTextWithoutNotify(((int)Valeur).ToString());
-        }
+        // Self too: its hidden mode and value come back when the faction changes.
+        float min = _estAOE ? ZONE_MIN : CIBLES_MIN;
+        float max = _estAOE ? ZONE_MAX : CIBLES_MAX;
+        slider.minValue = min;
+        slider.maxValue = max;
+        Valeur = Mathf.Clamp(valeur, min, max);
+        slider.SetValueWithoutNotify(Valeur);
+        inputValeur.SetTextWithoutNotify(((int)Valeur).ToString());
 
         MajVisibilite();
     }

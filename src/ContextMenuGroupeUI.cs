@@ -180,6 +180,7 @@ public class ContextMenuGroupeUI : MonoBehaviour
             nom         = _sortCible.nom + " (copie)",
             lore        = _sortCible.lore,
             cheminIcone = _sortCible.cheminIcone,
+            effets      = _sortCible.effets.ConvertAll(e => JsonUtility.FromJson<SpellEffetData>(JsonUtility.ToJson(e))),
             effectType  = _sortCible.effectType,
             effectValue = _sortCible.effectValue,
             tickValue   = _sortCible.tickValue,

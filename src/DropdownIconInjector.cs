@@ -54,8 +54,8 @@ public class DropdownIconInjector : MonoBehaviour
 
         _canvas = GetComponentInParent<Canvas>();
         // Walks up to the outermost canvas so the tooltip is not clipped by nested canvases.
-        while (_canvas != null && _canvas.transform.parent?.GetComponent<Canvas>() != null)
-            _canvas = _canvas.transform.parent.GetComponent<Canvas>();
+        while (_canvas != null && _canvas.transform.parent?.GetComponentInParent<Canvas>() != null)
+            _canvas = _canvas.transform.parent.GetComponentInParent<Canvas>();
         if (_canvas != null)
             _canvasRect = _canvas.GetComponent<RectTransform>();
 
@@ -154,8 +154,9 @@ public class DropdownIconInjector : MonoBehaviour
                     var tooltipCanvas = tooltipPanel.GetComponentInParent<Canvas>();
                     var cam = tooltipCanvas != null && tooltipCanvas.renderMode != RenderMode.ScreenSpaceOverlay
                         ? tooltipCanvas.worldCamera : null;
-                    if (RectTransformUtility.ScreenPointToWorldPointInRectangle(parent, mousePos, cam, out var worldPos))
-                        tooltipPanel.position = worldPos + new Vector3(20f, 20f, 0f);
+                    // The 20-pixel offset is taken on screen, so it stays 20 pixels on a camera canvas.
+                    if (RectTransformUtility.ScreenPointToWorldPointInRectangle(parent, mousePos + new Vector2(20f, 20f), cam, out var worldPos))
+                        tooltipPanel.position = worldPos;
                 }
                 foundHover = true;
                 break;

@@ -298,14 +298,14 @@ public class EffetParametreUI : MonoBehaviour
             dropdownElement.onValueChanged.AddListener(val =>
             {
                 // While a restriction is active, only Neutre (0) and the allowed element are
-                // accepted; any other choice is reverted without notifying, so OnChanged does not
-                // fire.
+                // accepted; any other choice falls back to Neutre, and OnChanged reprices the spell.
                 if (_elementRestreint != -1 && val != 0 && val != _elementRestreint)
                 {
                     // Both branches give 0, so a refused element always falls back to Neutre.
                     int retour = _elementRestreint == 0 ? 0 : 0;
                     dropdownElement.SetValueWithoutNotify(retour);
                     MajIconeElement();
+                    OnChanged?.Invoke();
                 }
                 else
                 {
@@ -1078,15 +1078,16 @@ public class EffetParametreUI : MonoBehaviour
             dropdownAlterationElement.SetValueWithoutNotify(data.alterationElementIndex);
 
         // The visibility updates come after every dropdown has been set.
-        // MajVisibiliteSousCategorie may replace the list with "Direct", and
-        // MajVisibiliteAlteration may force Magique and rebuild the sub-categories.
+        // MajVisibiliteSousCategorie may replace the list with "Direct" and its icon, so the
+        // sub-category icon is set before it; MajVisibiliteAlteration may force Magique and
+        // rebuild the sub-categories.
+        MajIconeSousCategorie();
         MajVisibiliteSousCategorie();
         MajVisibiliteDuree();
         MajVisibiliteAlteration();
         MajVisibiliteAlterationFiltres();
         MajNomMalediction();
         MajIconeElement();
-        MajIconeSousCategorie();
         MajIconeEffet();
         MajTitreEffet();
         MajIconeAlteration();

@@ -137,8 +137,9 @@ public class ElementDropdownHelper : MonoBehaviour
             Camera pCam = pCanvas != null && pCanvas.renderMode != RenderMode.ScreenSpaceOverlay
                 ? pCanvas.worldCamera : null;
 
-            if (RectTransformUtility.ScreenPointToWorldPointInRectangle(parentRt, pointer, pCam, out Vector3 worldPos))
-                tooltipPanel.position = worldPos + new Vector3(12f, -12f, 0f);
+            // The offset is taken on screen, in pixels, whatever the canvas's scale.
+            if (RectTransformUtility.ScreenPointToWorldPointInRectangle(parentRt, pointer + new Vector2(12f, -12f), pCam, out Vector3 worldPos))
+                tooltipPanel.position = worldPos;
         }
     }
 

@@ -67,8 +67,8 @@ public class SpellBarSlotUI : MonoBehaviour,
             if (sort == null) AjusterCadre(_spriteFondDefault);
         }
 
-        // The load is not cancelled on reassign, so a slow earlier load can finish after a newer
-        // one and overwrite the icon.
+        // A load that ends after the slot was emptied or given another spell is dropped
+        // (ChargerIcone).
         if (sort != null && !string.IsNullOrEmpty(sort.cheminIcone))
             StartCoroutine(ChargerIcone(sort.cheminIcone));
 
@@ -189,6 +189,7 @@ public class SpellBarSlotUI : MonoBehaviour,
         yield return req.SendWebRequest();
         // On failure the icon stays empty; the default background is not restored.
         if (req.result != UnityWebRequest.Result.Success) yield break;
+        if (_sort == null || _sort.cheminIcone != chemin) yield break;
 
         var tex    = UnityEngine.Networking.DownloadHandlerTexture.GetContent(req);
         // A new texture and sprite are made on each load, and the old ones are not destroyed here.

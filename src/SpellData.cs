@@ -183,7 +183,8 @@ public class SpellData : ScriptableObject
         }
 
         // ── Portée : portee / porteeBase ──
-        result *= portee / config.porteeBase;
+        // Jusqu'à 5 m, la mêlée, comptée 5 m comme le minimum de la forge.
+        result *= Mathf.Max(portee, 5f) / config.porteeBase;
 
         // ── Ciblage ──
         result *= CiblageMultiplier();

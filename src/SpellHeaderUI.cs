@@ -44,7 +44,7 @@ public class SpellHeaderUI : MonoBehaviour
 
         System.Threading.Thread threadUI = new System.Threading.Thread(() =>
         {
-            var dialog = new System.Windows.Forms.OpenFileDialog
+            using var dialog = new System.Windows.Forms.OpenFileDialog
             {
                 Title = "Choisir une icône de sort",
                 Filter = "Images|*.png;*.jpg;*.jpeg"

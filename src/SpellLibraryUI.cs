@@ -321,9 +321,8 @@ public class SpellLibraryUI : MonoBehaviour
     /// <summary>Copie les champs principaux sans l'id.</summary>
     private static SpellSaveData CopierSort(SpellSaveData src, string suffixe = "")
     {
-        // Effects are copied one by one so the duplicate does not share effect objects with the
-        // source. Only the four listed effect fields are carried over; the category, element and
-        // alteration indexes stay at 0.
+        // Effects are copied one by one, every field, so the duplicate does not share effect
+        // objects with the source.
         var effets = new System.Collections.Generic.List<SpellEffetData>();
         if (src.effets != null)
             foreach (var e in src.effets)
@@ -332,6 +331,13 @@ public class SpellLibraryUI : MonoBehaviour
                     effectValue = e.effectValue,
                     tickValue   = e.tickValue,
                     duration    = e.duration,
+                    categorieIndex = e.categorieIndex,
+                    sousCategorieIndex = e.sousCategorieIndex,
+                    elementIndex = e.elementIndex,
+                    alterationTypeIndex = e.alterationTypeIndex,
+                    alterationCategorieIndex = e.alterationCategorieIndex,
+                    alterationSousCategorieIndex = e.alterationSousCategorieIndex,
+                    alterationElementIndex = e.alterationElementIndex,
                 });
 
         return new SpellSaveData

@@ -52,6 +52,13 @@ namespace Antigravity.Tests
             Assert.Equal("Sort \"Boule de feu\" modifié (57 mana) !", Texte("SpellForgeUI/texteErreur"));
             Assert.Single(SpellLibrary.Instance.Sorts);
             Assert.Contains("\"manaCost\": 57", File.ReadAllText(fichier));
+
+            // An area spell, then a self one: turned on an enemy, the self spell counts its targets again, 1 to 5.
+            forge.Charger(new SpellSaveData { nom = "Zone", factionIndex = 2, modeIndex = 1, cibleValeur = 40f });
+            forge.Charger(new SpellSaveData { nom = "Soi", factionIndex = 0, modeIndex = 0, cibleValeur = 1f });
+            Run("select SpellForgeUI/rowCiblage/dropdownFaction Ennemi");
+            Assert.Equal((5f, 1f), (Find("SpellForgeUI/rowCiblage/slider").GetComponent<Slider>().maxValue,
+                Find("SpellForgeUI/rowCiblage/slider").GetComponent<Slider>().value));
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace Antigravity.Tests
 
         // sorts.json as the game writes it; "Eclair" is an old save with no effets list.
         const string Sauvegarde = @"{""sorts"":[
-            {""id"":""s-feu"",""nom"":""Boule de feu"",""effets"":[{""effectType"":0,""effectValue"":30.0}],""castType"":1,""manaCost"":25},
+            {""id"":""s-feu"",""nom"":""Boule de feu"",""effets"":[{""effectType"":0,""effectValue"":30.0,""elementIndex"":1}],""castType"":1,""manaCost"":25},
             {""id"":""s-soin"",""nom"":""Soin"",""effets"":[{""effectType"":2,""effectValue"":40.0}]},
             {""id"":""s-eclair"",""nom"":""Eclair"",""effectType"":0,""effectValue"":0.0}],
           ""groupes"":[
@@ -53,6 +53,7 @@ namespace Antigravity.Tests
             StartLibrary();
             Assert.Equal(new[] { "Boule de feu", "Eclair", "Boule de feu (copie)" }, Grille());
             Assert.Equal(25, SpellLibrary.Instance.Sorts[2].manaCost);
+            Assert.Equal(1, SpellLibrary.Instance.Sorts[2].effets.Single().elementIndex);   // the copy keeps its element
             Assert.Empty(SpellLibrary.Instance.Groupes[1].sortIds);             // the deleted spell left its group
         }
 
@@ -146,6 +147,7 @@ namespace Antigravity.Tests
             Run($"click {Bouton}[3]");
             Run("select SpellLibraryUI/dropdownGroupes Tous");
             Assert.Equal(new[] { "Boule de feu", "Soin", "Eclair", "Soin (copie)" }, Grille());
+            Assert.Equal(40f, SpellLibrary.Instance.Sorts[3].effets.Single().effectValue);    // and its effects
             Run($"rightclick {Icone}[3]");
             Run($"click {Bouton}[4]");
             Assert.Equal(new[] { "Boule de feu", "Soin", "Eclair" }, Grille());

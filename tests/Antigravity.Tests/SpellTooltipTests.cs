@@ -151,6 +151,11 @@ namespace Antigravity.Tests
             (sort.effectType, sort.deplacementType, sort.castType, sort.castTime, sort.portee, sort.cooldown) =
                 (EffectType.Deplacement, DeplacementType.Soi, CastType.Incantation, 4f, 5f, 60f);
             Assert.Equal((5, 5), (Cost(sort).manaCost, sort.level));
+
+            // 2 m is melee, priced as 5 m: 100 damage x10, 1 s cast x2, x0.25, one target x1.5, no cooldown x4.
+            sort = New();
+            (sort.effectType, sort.effectValue, sort.castType, sort.castTime, sort.portee) = (EffectType.Degats, 100f, CastType.Incantation, 1f, 2f);
+            Assert.Equal(30, Cost(sort).manaCost);
         }
     }
 }
