@@ -31,6 +31,7 @@ public class ChatUI : MonoBehaviour
         if (role == lastRole && lastBodyText != null)
         {
             AppendToLastMessage(text);
+            if (log) ConversationLogger.Log(name, text);
         }
         else
         {
@@ -79,7 +80,8 @@ public class ChatUI : MonoBehaviour
                     if (systemIcon != null) icon.sprite = systemIcon; break;
             }
 
-            // Only the first text of a new bubble is logged. AppendToLastMessage never logs.
+            // A text is logged whether it opens a bubble or joins the last one. AppendToLastMessage
+            // never logs.
             if (log) ConversationLogger.Log(name, text);
         }
 

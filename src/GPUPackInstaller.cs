@@ -190,6 +190,7 @@ public class GPUPackInstaller : MonoBehaviour
             yield return new WaitForSeconds(2f);
             SetActive(progressPanel, false);
             SetActive(intelInstallPanel, true);
+            SetActive(boutonInstaller, true);
             yield break;
         }
 
@@ -202,6 +203,8 @@ public class GPUPackInstaller : MonoBehaviour
         {
             Debug.LogError("[GPUPackInstaller] ollama.exe introuvable dans " + InstallPath);
             SetStatus("ollama.exe introuvable dans le ZIP !", 0f);
+            yield return new WaitForSeconds(2f);
+            RefreshUI();
             yield break;
         }
 

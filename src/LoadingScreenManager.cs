@@ -86,9 +86,9 @@ public class LoadingScreenManager : MonoBehaviour
                 estimatedTimeText.text = "Le jeu va bientôt débuter…";
             else
             {
-                int min = Mathf.FloorToInt(remaining / 60f);
+                int min = Mathf.CeilToInt(remaining) / 60;
                 // Splits the remaining time into minutes and seconds, e.g. 125.3s shows as 02:06.
-                int sec = Mathf.CeilToInt(remaining % 60f);
+                int sec = Mathf.CeilToInt(remaining) % 60;
                 estimatedTimeText.text = $"{min:00}:{sec:00}";
             }
 

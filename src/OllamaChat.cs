@@ -255,8 +255,12 @@ public class OllamaChat : MonoBehaviour
     private IEnumerator ClassifyThenSend(string playerMessage)
     {
         AttackClassification classification = AttackClassification.None;
+        // The send button waits for the classifier too; SendMessageCoroutine takes the flag over
+        // in the same frame.
+        isWaitingForResponse = true;
         // The lambda captures the result. The value stays None if the classifier fails.
         yield return StartCoroutine(ClassifyAttackIntent(playerMessage, result => classification = result));
+        isWaitingForResponse = false;
         // An attack adds the tag reminder to the request, while a provocation only enables the
         // check on the narration afterwards.
         yield return StartCoroutine(SendMessageCoroutine(

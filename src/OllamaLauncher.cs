@@ -45,6 +45,9 @@ public class OllamaLauncher : MonoBehaviour
     /// </summary>
     [Serializable] private class PullProgress { public string status; public long total; public long completed; }
 
+    // Vrai quand le dernier PullModel a echoue : le panneau reste ouvert sur son erreur.
+    private bool _pullEchoue;
+
     // -------------------------------------------------------------------------
 
     void Awake()
@@ -198,6 +201,7 @@ public class OllamaLauncher : MonoBehaviour
         catch (Exception ex)
         {
             UnityEngine.Debug.LogError($"[OllamaLauncher] Erreur lancement installateur : {ex.Message}");
+            ShowProgression("Erreur au lancement de l'installateur.", 0f);
         }
     }
 
@@ -223,7 +227,7 @@ public class OllamaLauncher : MonoBehaviour
         ShowProgression($"Telechargement du modele {defaultModel}...", 0f);
         yield return StartCoroutine(PullModel(defaultModel));
 
-        if (fondOllamaSetup != null) fondOllamaSetup.SetActive(false);
+        if (fondOllamaSetup != null && !_pullEchoue) fondOllamaSetup.SetActive(false);
     }
 
     // -------------------------------------------------------------------------
@@ -307,6 +311,10 @@ public class OllamaLauncher : MonoBehaviour
             }
             yield return new WaitForSeconds(0.2f);
         }
+
+        // Requete refusee ou coupee, ou erreur annoncee dans le flux : le modele n'est pas installe.
+        _pullEchoue = req.result != UnityWebRequest.Result.Success || req.downloadHandler.text.Contains("\"error\"");
+        if (_pullEchoue) ShowProgression($"Erreur de telechargement du modele {modelName}. Verifiez votre connexion.", 0f);
     }
 
     void ShowProgression(string message, float progress)
@@ -439,7 +447,7 @@ public class OllamaLauncher : MonoBehaviour
         ShowProgression($"Telechargement du modele {defaultModel}...", 0f);
         yield return StartCoroutine(PullModel(defaultModel));
 
-        if (fondOllamaSetup != null) fondOllamaSetup.SetActive(false);
+        if (fondOllamaSetup != null && !_pullEchoue) fondOllamaSetup.SetActive(false);
     }
 
     /// <summary>

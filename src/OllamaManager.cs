@@ -626,7 +626,7 @@ public static class OllamaMemoryUpdater
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden
             };
-            Process.Start(psi).WaitForExit();
+            using (Process process = Process.Start(psi)) process.WaitForExit();
             // This logs even when no model existed, since the exit code is not checked.
             Debug.Log("[OllamaMemoryUpdater] Ancien mod�le supprim� (s'il existait) : " + safeModelName);
         }
@@ -648,6 +648,6 @@ public static class OllamaMemoryUpdater
         };
         // Unlike DeleteOllamaModel, a launch failure here is not caught and propagates to the
         // caller.
-        Process.Start(psi).WaitForExit();
+        using (Process process = Process.Start(psi)) process.WaitForExit();
     }
 }

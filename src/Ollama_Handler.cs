@@ -37,10 +37,10 @@ public class Ollama_Handler : MonoBehaviour
 
             using (Process process = Process.Start(psi))
             {
-                // Stdout is read fully before stderr; a child that fills the stderr pipe first can
-                // stall until stdout closes.
-                string output = await process.StandardOutput.ReadToEndAsync();
+                // Both streams are read at once, so a child filling stderr never blocks on it.
+                Task<string> outputTask = process.StandardOutput.ReadToEndAsync();
                 string error = await process.StandardError.ReadToEndAsync();
+                string output = await outputTask;
                 process.WaitForExit();
 
                 if (!string.IsNullOrEmpty(error))
@@ -88,8 +88,10 @@ public class Ollama_Handler : MonoBehaviour
 
             using (Process process = Process.Start(psi))
             {
-                string output = await process.StandardOutput.ReadToEndAsync();
+                // Both streams are read at once, so a child filling stderr never blocks on it.
+                Task<string> outputTask = process.StandardOutput.ReadToEndAsync();
                 string error = await process.StandardError.ReadToEndAsync();
+                string output = await outputTask;
                 process.WaitForExit();
 
                 if (!string.IsNullOrEmpty(error))

@@ -138,6 +138,13 @@ namespace Antigravity.Tests
             WaitFor(() => !Find("OllamaLauncher/fondOllamaSetup").activeSelf);
             Assert.Equal("100%", Text("OllamaLauncher/progressText"));
             Assert.Equal(new[] { "llama3.2:3b" }, ModelNames());
+
+            // A pull the server refuses (a model name it can't take) keeps the panel open on its error.
+            Find("OllamaLauncher").GetComponent<OllamaLauncher>().defaultModel = "";
+            Run("call OllamaLauncher.TesterTelechargementModele");
+            Run("call OllamaLauncher.OnConfirmerTelechargement");
+            WaitFor(() => Text("OllamaLauncher/statusText").StartsWith("Erreur de telechargement du modele"));
+            Assert.True(Find("OllamaLauncher/fondOllamaSetup").activeSelf);
         }
 
         [Fact]

@@ -92,6 +92,8 @@ namespace Antigravity.Tests
             StartChat();
             const string Long = "Je fouille la salle de fond en comble, pierre par pierre, en quête d'un passage secret.";
             Dis(Long);
+            Dis("Un loup bloque le passage");                    // while the classifier answers: it waits in the field
+            Assert.Equal("Un loup bloque le passage", Find("OllamaChat/inputField").GetComponent<TMPro.TMP_InputField>().text);
             WaitFor(() => Historique().Last().content == "Tu dis : « " + Long + " »");   // streamed whole, still being typed
             Assert.False(Bulle(3).EndsWith("</size>"));
             Dis("Un loup bloque le passage");

@@ -102,6 +102,15 @@ namespace Antigravity.Tests
                 WaitFor(() => Reponses().Count > avant);
                 Assert.StartsWith("Tu dis : « " + reponse, Reponses().Last());
             }
+
+            // A provocation narrated as an attack: the corrective retry waits for the reply typed whole.
+            const string Provocation = "Je provoque le garde (provocation), oui, en lui montrant les dents et en grognant.";
+            Run("set OllamaChat.enableCommandProtocol true");
+            WaitFor(() => Bulle(Bulles - 1).EndsWith("</size>"));
+            Run("type OllamaChat/inputField " + Provocation);
+            Run("click OllamaChat/sendButton");
+            WaitFor(() => Reponses().Last().StartsWith("Tu dis : « [Rappel système] Ta narration"));
+            Assert.Contains("Tu dis : « " + Provocation + " »\n<size=1>", Bulle(Bulles - 1));
         }
 
         [Fact]
