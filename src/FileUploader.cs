@@ -168,7 +168,7 @@ public class FileUploader : MonoBehaviour
         byte[] fileData = System.Text.Encoding.UTF8.GetBytes(fileContent);
         form.AddBinaryData("file", fileData, Path.GetFileName(selectedFilePath), "text/plain");
 
-        UnityWebRequest www = UnityWebRequest.Post(
+        using UnityWebRequest www = UnityWebRequest.Post(
             "https://stories.example/unity/export-txt.php",
             form
         );

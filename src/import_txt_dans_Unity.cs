@@ -33,6 +33,9 @@ public class import_txt_dans_Unity : MonoBehaviour
     [Header("Summary Settings")]
     public int maxSummaryLength = 150;
 
+    // Numero de la derniere recherche lancee : la reponse d'une recherche plus ancienne est ignoree.
+    private int derniereRecherche;
+
     // Classes JSON
     [System.Serializable]
     public class FileData
@@ -131,8 +134,10 @@ public class import_txt_dans_Unity : MonoBehaviour
         form.AddField("duration", duration);
         form.AddField("magic", magic);
 
-        UnityWebRequest www = UnityWebRequest.Post(serverUrl, form);
+        int recherche = ++derniereRecherche;
+        using UnityWebRequest www = UnityWebRequest.Post(serverUrl, form);
         yield return www.SendWebRequest();
+        if (recherche != derniereRecherche) yield break;
 
         if (www.result != UnityWebRequest.Result.Success)
         {
@@ -189,7 +194,7 @@ public class import_txt_dans_Unity : MonoBehaviour
 
     IEnumerator DownloadAndSaveFile(FileData file)
     {
-        UnityWebRequest www = UnityWebRequest.Get(file.filePath);
+        using UnityWebRequest www = UnityWebRequest.Get(file.filePath);
         yield return www.SendWebRequest();
 
         if (www.result != UnityWebRequest.Result.Success)
@@ -205,7 +210,7 @@ public class import_txt_dans_Unity : MonoBehaviour
 
         // Télécharger le fichier MJ depuis le serveur
         string mjUrl = "https://stories.example/unity/FichierTXT/MJ/Shadow.txt";
-        UnityWebRequest wwwMJ = UnityWebRequest.Get(mjUrl);
+        using UnityWebRequest wwwMJ = UnityWebRequest.Get(mjUrl);
         yield return wwwMJ.SendWebRequest();
 
         if (wwwMJ.result == UnityWebRequest.Result.Success)
@@ -238,7 +243,7 @@ public class import_txt_dans_Unity : MonoBehaviour
 
     IEnumerator ShowFullStory(FileData file)
     {
-        UnityWebRequest www = UnityWebRequest.Get(file.filePath);
+        using UnityWebRequest www = UnityWebRequest.Get(file.filePath);
         yield return www.SendWebRequest();
 
         if (www.result != UnityWebRequest.Result.Success)

@@ -51,11 +51,11 @@ namespace Antigravity.Networking
 
                 // Trouve un Canvas dans la scène active
                 Canvas canvas = null;
-                // Searches root objects in hierarchy order and includes inactive Canvases, so the
-                // popup may attach under a hidden Canvas.
+                // Searches root objects in hierarchy order for an active Canvas, so the popup is
+                // never attached under a hidden one.
                 foreach (GameObject root in SceneManager.GetActiveScene().GetRootGameObjects())
                 {
-                    canvas = root.GetComponentInChildren<Canvas>(true);
+                    canvas = root.GetComponentInChildren<Canvas>();
                     if (canvas != null) break;
                 }
                 if (canvas == null) yield break;
