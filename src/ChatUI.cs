@@ -31,7 +31,6 @@ public class ChatUI : MonoBehaviour
         if (role == lastRole && lastBodyText != null)
         {
             AppendToLastMessage(text);
-            if (log) ConversationLogger.Log(name, text);
         }
         else
         {
@@ -79,12 +78,11 @@ public class ChatUI : MonoBehaviour
                 case "system":
                     if (systemIcon != null) icon.sprite = systemIcon; break;
             }
-
-            // A text is logged whether it opens a bubble or joins the last one. AppendToLastMessage
-            // never logs.
-            if (log) ConversationLogger.Log(name, text);
         }
 
+        // A text is logged whether it opens a bubble or joins the last one. AppendToLastMessage
+        // never logs.
+        if (log) ConversationLogger.Log(name, text);
         lastRole = role;
         ScrollToBottomSmooth();
     }

@@ -304,14 +304,9 @@ public class EffetParametreUI : MonoBehaviour
                     // Both branches give 0, so a refused element always falls back to Neutre.
                     int retour = _elementRestreint == 0 ? 0 : 0;
                     dropdownElement.SetValueWithoutNotify(retour);
-                    MajIconeElement();
-                    OnChanged?.Invoke();
                 }
-                else
-                {
-                    MajIconeElement();
-                    OnChanged?.Invoke();
-                }
+                MajIconeElement();
+                OnChanged?.Invoke();
             });
             MajIconeElement();
         }

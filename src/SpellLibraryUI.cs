@@ -321,24 +321,12 @@ public class SpellLibraryUI : MonoBehaviour
     /// <summary>Copie les champs principaux sans l'id.</summary>
     private static SpellSaveData CopierSort(SpellSaveData src, string suffixe = "")
     {
-        // Effects are copied one by one, every field, so the duplicate does not share effect
-        // objects with the source.
+        // Effects are cloned whole, as ContextMenuGroupeUI's duplicate does, so the duplicate
+        // does not share effect objects with the source.
         var effets = new System.Collections.Generic.List<SpellEffetData>();
         if (src.effets != null)
             foreach (var e in src.effets)
-                effets.Add(new SpellEffetData {
-                    effectType  = e.effectType,
-                    effectValue = e.effectValue,
-                    tickValue   = e.tickValue,
-                    duration    = e.duration,
-                    categorieIndex = e.categorieIndex,
-                    sousCategorieIndex = e.sousCategorieIndex,
-                    elementIndex = e.elementIndex,
-                    alterationTypeIndex = e.alterationTypeIndex,
-                    alterationCategorieIndex = e.alterationCategorieIndex,
-                    alterationSousCategorieIndex = e.alterationSousCategorieIndex,
-                    alterationElementIndex = e.alterationElementIndex,
-                });
+                effets.Add(JsonUtility.FromJson<SpellEffetData>(JsonUtility.ToJson(e)));
 
         return new SpellSaveData
         {
