@@ -499,7 +499,7 @@ namespace Antigravity.Combat
                 union = Mathf.Max(union, _massifContribBuf[i]) + blend * blend * 0.75f;
             }
 
-            float zoneFade = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, Mathf.Max(1f, bestZone.AvgRadius * MaxPathGrade), bestW));
+            float zoneFade = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, Mathf.Max(1f, bestZone.AvgRadius * 0.15f), bestW));
             float corridorFade = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-jumpStepHeight / MaxPathGrade, 0f, bestPathW));
             float spawnFade = 1f;
             if (_sharedSpawnClearRadius > 0f)
@@ -514,7 +514,7 @@ namespace Antigravity.Combat
         /// </summary>
         private float SharedPlateauHeightAt(float worldX, float worldZ, float bestW, float bestPathW, ZoneShape bestZone, out float peakWeight)
         {
-            float zoneFade = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, Mathf.Max(1f, bestZone.AvgRadius * MaxPathGrade), bestW));
+            float zoneFade = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, Mathf.Max(1f, bestZone.AvgRadius * 0.15f), bestW));
             float corridorFade = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-jumpStepHeight / MaxPathGrade, 0f, bestPathW));
             float fade = zoneFade * corridorFade;
             peakWeight = SharedPeakWeightAt(worldX, worldZ) * fade;
@@ -585,7 +585,7 @@ namespace Antigravity.Combat
             }
             if (best <= 0f) return 0f;
 
-            float zoneFade = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, Mathf.Max(1f, bestZone.AvgRadius * MaxPathGrade), bestW));
+            float zoneFade = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, Mathf.Max(1f, bestZone.AvgRadius * 0.15f), bestW));
             float corridorFade = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(-jumpStepHeight / MaxPathGrade, 0f, bestPathW));
             float spawnFade = 1f;
             if (_sharedSpawnClearRadius > 0f)

@@ -54,7 +54,7 @@ namespace Antigravity.Combat
             for (int attempt = 0; attempt < 30; attempt++)
             {
                 float angle = Random.Range(0f, 2f * Mathf.PI);
-                float rOffset = Random.Range(MaxPathGrade, 0.65f);
+                float rOffset = Random.Range(0.15f, 0.65f);
                 float zoneRadiusAtAngle = shape.RadiusAt(angle);
                 Vector2 candidate = shape.center +
                     new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * zoneRadiusAtAngle * rOffset;
@@ -169,8 +169,8 @@ namespace Antigravity.Combat
                     mainStart = BulgeEdgePoint(shape, shape.bulges[mainA]);
                     mainEnd = BulgeEdgePoint(shape, shape.bulges[mainB]);
                 }
-                // The main road's waviness scales with zone size through AvgRadius × MaxPathGrade.
-                var mainPath = BuildSerpentinePath(mainStart, mainEnd, shape.AvgRadius * MaxPathGrade, massifObstacles);
+                // The main road's waviness scales with zone size through AvgRadius × 0.15.
+                var mainPath = BuildSerpentinePath(mainStart, mainEnd, shape.AvgRadius * 0.15f, massifObstacles);
                 shape.roads.Add(NewZoneRoad(mainPath));
 
                 // branches : les autres excroissances, et les points d'intérêt d'une Forêt.
@@ -462,12 +462,12 @@ namespace Antigravity.Combat
                 float roll = Random.value;
                 // The density is skewed toward thin fog: a roll of 0 gives 0, a roll of 1 gives
                 // 0.03 × 9 / 9 = 0.03, and a roll of 0.5 gives 0.03 × (3.162 − 1) / 9 ≈ 0.0072.
-                float density = 0.03f * (Mathf.Pow(10f, roll) - 1f) / 9f;
+                float density = FogDensityRandomMax * (Mathf.Pow(10f, roll) - 1f) / 9f;
                 aeroFogMaterial.SetFloat("_Density", density);
-                float densityT = Mathf.Clamp01(density / 0.03f);
-                // The densest fog (0.03) shrinks the fog distance to 5, and zero density leaves it
-                // at FogBubbleRadiusMax.
-                float maxDistance = Mathf.Lerp(FogBubbleRadiusMax, 5f, densityT);
+                float densityT = Mathf.Clamp01(density / FogDensityRandomMax);
+                // The densest fog (0.03) shrinks the fog distance to FogBubbleRadiusMin, and zero
+                // density leaves it at FogBubbleRadiusMax.
+                float maxDistance = Mathf.Lerp(FogBubbleRadiusMax, FogBubbleRadiusMin, densityT);
                 aeroFogMaterial.SetFloat("_Max_Distance", maxDistance);
             }
             else

@@ -57,7 +57,7 @@ namespace Antigravity.Combat
 			placed.Add(spawnRoom.gridPos);
 			placeQueue.Enqueue(spawnRoom);
 			// This gap is rolled once and used for every pair of zones.
-			float plateauGap = UnityEngine.Random.Range(12f, FogBubbleRadiusMax); // Zone dégagée entre les zones pour que les montagnes ne se rejoignent pas au centre
+			float plateauGap = UnityEngine.Random.Range(12f, 20f); // Zone dégagée entre les zones pour que les montagnes ne se rejoignent pas au centre
 			Vector2Int[] dirGrid = { new Vector2Int(0, 1), new Vector2Int(1, 0), new Vector2Int(0, -1), new Vector2Int(-1, 0) };
 			Vector2[] dirVec = { new Vector2(0, 1), new Vector2(1, 0), new Vector2(0, -1), new Vector2(-1, 0) };
 
@@ -82,7 +82,7 @@ namespace Antigravity.Combat
 					// example, radii 20 and 15 with a gap of 14 put the centres 49 apart.
 					float gap = curShape.RadiusAt(angleToNeighbor) + neighborShape.RadiusAt(angleToNeighbor + Mathf.PI) + plateauGap;
 					// This is the horizontal run a level change needs to stay within MaxPathGrade.
-					// For example, 2 levels × 3 m / 0.5 gives 12 m. The centres are pushed apart
+					// For example, 2 levels × 1.5 m / 0.15 gives 20 m. The centres are pushed apart
 					// at least that far.
 					float heightDiff = Mathf.Abs(neighbor.level - current.level) * jumpStepHeight / MaxPathGrade;
 					gap = Mathf.Max(gap, heightDiff);
@@ -253,7 +253,7 @@ namespace Antigravity.Combat
 						float zh = shape.level * jumpStepHeight;
 						if (!leakedThroughWall)
 						{
-							float rampWidth = shape.AvgRadius * MaxPathGrade; // Rampe proportionnelle : un plateau plus grand monte plus loin, gardant la pente douce
+							float rampWidth = shape.AvgRadius * 0.15f; // Rampe proportionnelle : un plateau plus grand monte plus loin, gardant la pente douce
 							// The ramp only applies within rampWidth of the zone edge, and only
 							// where the sample did not leak through a wall.
 							if (zw < rampWidth)

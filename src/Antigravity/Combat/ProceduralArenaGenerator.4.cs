@@ -68,7 +68,7 @@ namespace Antigravity.Combat
             foreach (ZoneShape zone in shapeList)
             {
                 // The grid spacing grows with the smaller zone radius but stays between 3 and 8.
-                float step = Mathf.Clamp(Mathf.Min(zone.radiusX, zone.radiusZ) / FogBubbleRadiusMax, 3f, 8f);
+                float step = Mathf.Clamp(Mathf.Min(zone.radiusX, zone.radiusZ) / 20f, 3f, 8f);
                 // The square scan extends 10 % past the larger radius, so outlines that reach
                 // beyond their nominal radius are still covered.
                 float half = Mathf.Max(zone.radiusX, zone.radiusZ) * 1.1f;
@@ -78,8 +78,8 @@ namespace Antigravity.Combat
                 {
                     for (float v = -half; v <= half; v += step)
                     {
-                        float jx = Random.Range(-step * MaxPathGrade, step * MaxPathGrade);
-                        float jz = Random.Range(-step * MaxPathGrade, step * MaxPathGrade);
+                        float jx = Random.Range(-step * 0.15f, step * 0.15f);
+                        float jz = Random.Range(-step * 0.15f, step * 0.15f);
                         float px = zone.center.x + v + jx;
                         float pz = zone.center.y + u + jz;
                         Vector2 p = new Vector2(px, pz);
@@ -111,9 +111,9 @@ namespace Antigravity.Combat
                         float mFactor = SharedMountainFactorAt(px, pz, bestSigned, bestMaxR, bestShape);
                         // Aucun arbre au-delà de 0.3 sur la racine des monts, de moins en moins en s'en approchant.
                         if (mFactor > 0.3f) continue;
-                        // passableFactor goes from 1 when mFactor is 0 down to MaxPathGrade when
-                        // mFactor is 0.3, thinning trees as the mountain foot gets closer.
-                        float passableFactor = Mathf.Lerp(1f, MaxPathGrade, Mathf.InverseLerp(0f, 0.3f, mFactor));
+                        // passableFactor goes from 1 when mFactor is 0 down to 0.15 when mFactor is
+                        // 0.3, thinning trees as the mountain foot gets closer.
+                        float passableFactor = Mathf.Lerp(1f, 0.15f, Mathf.InverseLerp(0f, 0.3f, mFactor));
                         // edgeFactor is 0 on the outline and reaches 1 at AvgRadius inside it. The
                         // thresholds below therefore carve a dense border band and a sparser
                         // interior.
@@ -122,7 +122,7 @@ namespace Antigravity.Combat
                         float density;
                         // The outermost band gets full density and three attempts per grid point,
                         // giving a thicker forest edge.
-                        if (edgeFactor < FogDensityAlmostOpaque)
+                        if (edgeFactor < 0.05f)
                         {
                             density = 1f;
                             treeAttempts = 3;
@@ -452,7 +452,7 @@ namespace Antigravity.Combat
 
             // Hauteur de l'eau : moyenne des deux berges trouvées perpendiculairement à la pente,
             // sinon moyenne pondérée des berges proches.
-            int probe = Mathf.Max(2, Mathf.RoundToInt(LakeTemplateMaxDepthMeters / cellSize));
+            int probe = Mathf.Max(2, Mathf.RoundToInt(10f / cellSize));
             // The bank search gives up after about 40 of world distance.
             int maxReach = Mathf.RoundToInt(40f / cellSize);
             for (int row = 0; row < grid; row++)

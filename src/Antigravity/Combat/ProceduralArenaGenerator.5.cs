@@ -213,9 +213,9 @@ namespace Antigravity.Combat
                     }
 
                     int levelDelta;
-                    // MaxPathGrade is used here as the chance of a large jump of up to ±6 levels;
-                    // otherwise the change is at most one level.
-                    if (levelCount > 1 && UnityEngine.Random.value < MaxPathGrade)
+                    // A 15% chance of a large jump of up to ±6 levels; otherwise the change is at
+                    // most one level.
+                    if (levelCount > 1 && UnityEngine.Random.value < 0.15f)
                     {
                         levelDelta = UnityEngine.Random.Range(-6, 7);
                     }
@@ -236,7 +236,7 @@ namespace Antigravity.Combat
                     // Décale l'emplacement de ce passage si les deux pièces ont au moins trois
                     // marches d'écart, pour que la cassure de terrain ne tombe pas pile au milieu
                     // de la largeur de la pièce.
-                    if (Mathf.Abs(level - current.level) * jumpStepHeight >= jumpStepHeight * 3f)
+                    if (Mathf.Abs(level - current.level) * jumpStepHeight >= jumpStepHeight * LargeGapJumpSteps)
                     {
                         // North/south doors slide along the room's width and east/west doors along
                         // its depth; both rooms get the same offset so the openings line up.
@@ -661,7 +661,7 @@ namespace Antigravity.Combat
             // Une fosse/saut de vraie amplitude (>= 3 marches) doit rester franchissable depuis les
             // portes : on élargit la plage autorisée du terrain de sorte qu'elle contienne toujours
             // la hauteur du sol de la pièce connectée.
-            float connectorStride = jumpStepHeight * 3f;
+            float connectorStride = jumpStepHeight * LargeGapJumpSteps;
             if (_roomGrid != null)
             {
                 Vector2Int[] connectorDirs = { new Vector2Int(0, 1), new Vector2Int(0, -1), new Vector2Int(1, 0), new Vector2Int(-1, 0) };
@@ -775,7 +775,7 @@ namespace Antigravity.Combat
                 {
                     diffuseTexture = MakeNoiseTexture(grassColor, 0.22f, 64),
                     tileSize = new Vector2(8f, 8f),
-                    smoothness = FogDensityAlmostOpaque,
+                    smoothness = 0.05f,
                     metallic = 0f,
                 };
             }
@@ -789,9 +789,9 @@ namespace Antigravity.Combat
             {
                 pathLayer = new TerrainLayer
                 {
-                    diffuseTexture = MakeNoiseTexture(new Color(0.36f, 0.26f, MaxPathGrade), 0.3f, 64),
+                    diffuseTexture = MakeNoiseTexture(new Color(0.36f, 0.26f, 0.15f), 0.3f, 64),
                     tileSize = new Vector2(6f, 6f),
-                    smoothness = FogDensityAlmostOpaque,
+                    smoothness = 0.05f,
                     metallic = 0f,
                 };
             }

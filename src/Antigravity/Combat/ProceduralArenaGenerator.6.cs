@@ -56,7 +56,7 @@ namespace Antigravity.Combat
                         // even j on the left and odd j on the right.
                         float side = j % 2 == 0 ? 1f : -1f;
                         float offset = doorwayWidth * UnityEngine.Random.Range(1.2f, 2.2f) * side;
-                        float t = UnityEngine.Random.Range(MaxPathGrade, 0.85f);
+                        float t = UnityEngine.Random.Range(0.15f, 0.85f);
                         Vector2 worldPos = start + pathDir * t * segLen + perp * offset;
 
                         float localX = worldPos.x;
@@ -84,7 +84,7 @@ namespace Antigravity.Combat
                         }
                         else
                         {
-                            float rockY = UnityEngine.Random.Range(MaxPathGrade, 0.35f) * wallHeight;
+                            float rockY = UnityEngine.Random.Range(0.15f, 0.35f) * wallHeight;
                             // The cube's pivot is at its centre, so it is lifted by half its edge
                             // to sit on the ground.
                             GameObject rock = SpawnCube(roomParent,
@@ -121,10 +121,10 @@ namespace Antigravity.Combat
 
         private void BuildMountainEdgeSkirt(Transform roomParent, ArenaRoomNode node, float minH, float maxH)
         {
-            // The skirt reaches 2 m above the highest point and FogBubbleRadiusMax below the
-            // lowest. A wall is placed only on sides without a door.
+            // The skirt reaches 2 m above the highest point and 20 m below the lowest. A wall is
+            // placed only on sides without a door.
             float wallTopY = maxH + 2.0f;
-            float wallBotY = minH - FogBubbleRadiusMax;
+            float wallBotY = minH - 20f;
             float height = wallTopY - wallBotY;
             float centerY = (wallTopY + wallBotY) / 2f;
             Material mat = CurrentWallMaterial;
@@ -205,13 +205,13 @@ namespace Antigravity.Combat
                 new CombineInstance { mesh = cube, transform = Matrix4x4.TRS(foliageLocal, Quaternion.identity, Vector3.one * foliageSize) }
             };
 
-            GameObject[] prototypes = new GameObject[4];
+            GameObject[] prototypes = new GameObject[ForestTreeVariantCount];
             for (int i = 0; i < prototypes.Length; i++)
             {
                 Material trunkMat = MakeMaterial(new Color(
                     UnityEngine.Random.Range(0.26f, 0.34f),
                     UnityEngine.Random.Range(0.17f, 0.23f),
-                    UnityEngine.Random.Range(0.09f, MaxPathGrade)));
+                    UnityEngine.Random.Range(0.09f, 0.15f)));
 
                 float greenHue = UnityEngine.Random.Range(0.24f, 0.34f); // vert pur = 0.333
                 float greenSaturation = UnityEngine.Random.Range(0.45f, 0.75f);
@@ -257,12 +257,12 @@ namespace Antigravity.Combat
                 new CombineInstance { mesh = cube, transform = Matrix4x4.TRS(topLocal, Quaternion.identity, new Vector3(bushTopWidth, bushTopWidth * 0.75f, bushTopWidth)) }
             };
 
-            GameObject[] prototypes = new GameObject[3];
+            GameObject[] prototypes = new GameObject[ForestBushVariantCount];
             for (int i = 0; i < prototypes.Length; i++)
             {
                 Material baseMat = MakeMaterial(new Color(
                     UnityEngine.Random.Range(0.22f, 0.30f),
-                    UnityEngine.Random.Range(MaxPathGrade, 0.21f),
+                    UnityEngine.Random.Range(0.15f, 0.21f),
                     UnityEngine.Random.Range(0.08f, 0.14f)));
 
                 float greenHue = UnityEngine.Random.Range(0.22f, 0.33f);
@@ -302,8 +302,8 @@ namespace Antigravity.Combat
             float baseH = (raw - 0.5f) * 2f * truncated + MountainHeightAt(localX, localZ);
 
             // Atténuation lisse vers les bords pour que deux salles voisines raccordent.
-            float borderBlendX = Mathf.Max(1f, roomWidth * MaxPathGrade);
-            float borderBlendZ = Mathf.Max(1f, roomDepth * MaxPathGrade);
+            float borderBlendX = Mathf.Max(1f, roomWidth * 0.15f);
+            float borderBlendZ = Mathf.Max(1f, roomDepth * 0.15f);
             // Distance to the nearest edge, divided by the blend width and clamped. The result is
             // 0 on the edge and 1 once the point is a blend width inside, with a minimum blend of
             // 1 m.
@@ -614,7 +614,7 @@ namespace Antigravity.Combat
                     // Each follower peak is placed around the first peak, not around the previous
                     // one, because the chain offset is never updated after i = 0. Overshoot is
                     // reduced by 8–20% per peak.
-                    float chainOffset = UnityEngine.Random.Range(5f, FogBubbleRadiusMax);
+                    float chainOffset = UnityEngine.Random.Range(5f, 20f);
                     pivotX = chainOffsetX + Mathf.Cos(chainAngle) * chainOffset;
                     pivotZ = chainOffsetZ + Mathf.Sin(chainAngle) * chainOffset;
                     overshootFactor *= UnityEngine.Random.Range(0.80f, 0.92f);

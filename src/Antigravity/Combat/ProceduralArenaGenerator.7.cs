@@ -22,7 +22,7 @@ namespace Antigravity.Combat
         float axisLen = Mathf.Max(1f, axis.magnitude);
         // Horizontal run the ramp must cover so its slope stays within MaxPathGrade for the given
         // height difference.
-        float need = Mathf.Abs(totalDelta) / (MaxPathGrade);
+        float need = Mathf.Abs(totalDelta) / MaxPathGrade;
         int zigs = 2;
         // Picks the fewest zigs (from 2 up to 14) whose summed leg length reaches the needed run.
         // If even 14 falls short, 14 is used and the slope ends up steeper. Example: axisLen 60
@@ -222,7 +222,7 @@ namespace Antigravity.Combat
         float segmentLength = (length - gapWidth) / 2f;
 
         // If the pieces would be too short, no wall is built at all, not even a solid one.
-        if (segmentLength <= FogDensityAlmostOpaque)
+        if (segmentLength <= 0.05f)
         {
           return;
         }
@@ -438,7 +438,7 @@ namespace Antigravity.Combat
          if (hasLake)
          {
            lakeCenter = new Vector2(Random.Range(-roomWidth * 0.25f, roomWidth * 0.25f), Random.Range(-roomDepth * 0.25f, roomDepth * 0.25f));
-           lakeRadius = Mathf.Min(roomWidth, roomDepth) * Random.Range(0.08f, MaxPathGrade);
+           lakeRadius = Mathf.Min(roomWidth, roomDepth) * Random.Range(0.08f, 0.15f);
          }
 
          ArenaRoomNode node = _currentRoomNode;
@@ -488,18 +488,18 @@ namespace Antigravity.Combat
 
              float prob;
              int treesToPlace = 1;
-             if (edgeDist < FogDensityAlmostOpaque)
+             if (edgeDist < 0.05f)
              {
                prob = 1.0f;
                treesToPlace = 3; // Increase tree density heavily at the walls.
              }
-             else if (edgeDist < MaxPathGrade)
+             else if (edgeDist < 0.15f)
              {
                prob = 0.65f;
              }
              else
              {
-               prob = largeForest ? Random.Range(0.25f, 0.45f) : FogDensityAlmostOpaque;
+               prob = largeForest ? Random.Range(0.25f, 0.45f) : 0.05f;
              }
 
              // Extra trees in the same cell are scattered up to ±1.5 around the first, which stays
@@ -557,7 +557,7 @@ namespace Antigravity.Combat
          DestroyImmediate(lake.GetComponent<Collider>());
          lake.transform.SetParent(roomParent, false);
          lake.transform.localPosition = new Vector3(center.x, waterY, center.y);
-         lake.transform.localScale = new Vector3(radius * 2f, MaxPathGrade, radius * 2f);
+         lake.transform.localScale = new Vector3(radius * 2f, 0.15f, radius * 2f);
 
          Material lakeMat = MakeMaterial(new Color(0.18f, 0.32f, 0.42f, 1f));
          if (lakeMat.HasProperty("_Smoothness"))
@@ -606,7 +606,7 @@ namespace Antigravity.Combat
            {
              offsetX = Mathf.Cos(angle) * offset,
              offsetZ = Mathf.Sin(angle) * offset,
-             radius = Random.Range(radius * MaxPathGrade, radius * 0.35f),
+             radius = Random.Range(radius * 0.15f, radius * 0.35f),
              delta = sign * Random.Range(0.4f, 1.4f)
            });
          }

@@ -16,7 +16,7 @@ namespace Antigravity.Combat
                 name = fallbackName,
                 diffuseTexture = MakeNoiseTexture(fallbackColor, 0.22f, 64),
                 tileSize = new Vector2(fallbackTileSize, fallbackTileSize),
-                smoothness = ProceduralArenaGenerator.FogDensityAlmostOpaque,
+                smoothness = 0.05f,
                 metallic = 0f
             };
             // Terrain layers live in a plain array, so adding one means copying into an array one

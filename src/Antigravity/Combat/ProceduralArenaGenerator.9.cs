@@ -277,7 +277,7 @@ namespace Antigravity.Combat
             ParticleSystem.MainModule main = particles.main;
             main.startLifetime = 1.5f;
             main.startSpeed = 0.3f;
-            main.startSize = MaxPathGrade;
+            main.startSize = 0.15f;
             main.startColor = color;
             main.maxParticles = 20;
             // Local simulation space makes the particles follow the light object if the room is

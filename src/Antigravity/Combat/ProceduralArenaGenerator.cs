@@ -132,10 +132,8 @@ namespace Antigravity.Combat
             for (int i = 0; i < pixels.Length; i++) {
                 // G/B/A = présence d'eau quel que soit le canal (tidal/berge/herbe).
                 Color c = pixels[i];
-                // The water test reuses FogDensityAlmostOpaque (0.05) as its threshold, so
-                // changing that fog constant also changes which patch pixels count as water here
-                // and in GetRiverTemplateAnchors.
-                if (c.g + c.b + c.a > FogDensityAlmostOpaque) {
+                // A pixel counts as water above 0.05, here and in GetRiverTemplateAnchors.
+                if (c.g + c.b + c.a > 0.05f) {
                     covered++;
                 }
             }
@@ -182,7 +180,7 @@ namespace Antigravity.Combat
             for (int py = 0; py < h; py++) {
                 for (int px = 0; px < w; px++) {
                     Color c = pixels[py * w + px];
-                    if (c.g + c.b + c.a > FogDensityAlmostOpaque) {
+                    if (c.g + c.b + c.a > 0.05f) {
                         // UVs are divided by (w - 1) and (h - 1) so the last pixel maps to exactly
                         // 1; a texture 1 pixel wide or tall would divide by zero here.
                         water.Add(new Vector2(px / (float)(w - 1), py / (float)(h - 1)));
