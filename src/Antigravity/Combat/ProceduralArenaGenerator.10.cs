@@ -14,7 +14,6 @@ namespace Antigravity.Combat
             Plaine,
             Foret,
             Montagne,
-            Forest = Foret,
         }
 
         private enum PoiType

@@ -35,7 +35,7 @@ namespace Antigravity.Combat
 				// The fields are set through this reference after the dictionary insert. The later
 				// center writes on shapes read from the dictionary also rely on that.
 				ZoneShape created = shapes[room.gridPos];
-				created.fullForestRoom = created.kind == ZoneKind.Forest && UnityEngine.Random.value < 0.35f;
+				created.fullForestRoom = created.kind == ZoneKind.Foret && UnityEngine.Random.value < 0.35f;
 				created.useCrevasse = UnityEngine.Random.value < 0.35f;
 				created.boundaryHeight = created.useCrevasse ? -wallHeight : wallHeight;
 				created.mountainArcCenter = UnityEngine.Random.Range(0f, Mathf.PI * 2f);

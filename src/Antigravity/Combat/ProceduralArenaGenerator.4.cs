@@ -84,31 +84,31 @@ namespace Antigravity.Combat
                         float pz = zone.center.y + u + jz;
                         Vector2 p = new Vector2(px, pz);
                         float bestSigned = float.MinValue;
-                        bool bestMount = false;
-                        float bestMaxR = float.MinValue;
+                        bool bestLeakedThroughWall = false;
+                        float bestPathW = float.MinValue;
                         ZoneShape bestShape = null;
                         for (int i = 0; i < shapeList.Count; i++)
                         {
-                            float signedDist = shapeList[i].EdgeDist(p, out bool isMountain, out float maxR);
-                            if (maxR > bestMaxR)
+                            float signedDist = shapeList[i].EdgeDist(p, out bool leakedThroughWall, out float pathW);
+                            if (pathW > bestPathW)
                             {
-                                bestMaxR = maxR;
+                                bestPathW = pathW;
                             }
                             if (signedDist > bestSigned)
                             {
                                 bestSigned = signedDist;
-                                bestMount = isMountain;
+                                bestLeakedThroughWall = leakedThroughWall;
                                 bestShape = shapeList[i];
                             }
                         }
                         // The point belongs to whichever shape has the largest signed distance, so
                         // where zones overlap only one of them plants there. The loop continues
-                        // unless that owner is the current zone, the point is inside it, and it is
-                        // not mountain. bestMaxR is still the maximum over all shapes, whichever
-                        // shape wins.
-                        if (bestShape != zone || bestSigned <= 0f || bestMount || bestShape == null) continue;
+                        // unless that owner is the current zone, the point is inside it, and it did
+                        // not leak through a wall. bestPathW is still the maximum over all shapes,
+                        // whichever shape wins.
+                        if (bestShape != zone || bestSigned <= 0f || bestLeakedThroughWall || bestShape == null) continue;
                         if (IsInsideTreeExcludingPoi(bestShape, p)) continue;
-                        float mFactor = SharedMountainFactorAt(px, pz, bestSigned, bestMaxR, bestShape);
+                        float mFactor = SharedMountainFactorAt(px, pz, bestSigned, bestPathW, bestShape);
                         // Aucun arbre au-delà de 0.3 sur la racine des monts, de moins en moins en s'en approchant.
                         if (mFactor > 0.3f) continue;
                         // passableFactor goes from 1 when mFactor is 0 down to 0.15 when mFactor is
@@ -137,7 +137,7 @@ namespace Antigravity.Combat
                         }
                         density = density * passableFactor;
                         // Zones that are not forests keep only 12 % of the computed density.
-                        density = bestShape.kind != ZoneKind.Forest ? density * 0.12f : density;
+                        density = bestShape.kind != ZoneKind.Foret ? density * 0.12f : density;
                         for (int attempt = 0; attempt < treeAttempts; attempt++)
                         {
                             if (Random.value > density) continue;
@@ -173,27 +173,27 @@ namespace Antigravity.Combat
                         if (radius <= 0f) continue;
                         Vector2 p = new Vector2(zone.center.x + Mathf.Cos(angle) * radius, zone.center.y + Mathf.Sin(angle) * radius);
                         float bestSigned = float.MinValue;
-                        bool bestMount = false;
-                        float bestMaxR = float.MinValue;
+                        bool bestLeakedThroughWall = false;
+                        float bestPathW = float.MinValue;
                         ZoneShape bestShape = null;
                         for (int i = 0; i < shapeList.Count; i++)
                         {
-                            float signedDist = shapeList[i].EdgeDist(p, out bool isMountain, out float maxR);
-                            if (maxR > bestMaxR)
+                            float signedDist = shapeList[i].EdgeDist(p, out bool leakedThroughWall, out float pathW);
+                            if (pathW > bestPathW)
                             {
-                                bestMaxR = maxR;
+                                bestPathW = pathW;
                             }
                             if (signedDist > bestSigned)
                             {
                                 bestSigned = signedDist;
-                                bestMount = isMountain;
+                                bestLeakedThroughWall = leakedThroughWall;
                                 bestShape = shapeList[i];
                             }
                         }
-                        if (bestShape != zone || bestSigned <= 0f || bestMount) continue;
+                        if (bestShape != zone || bestSigned <= 0f || bestLeakedThroughWall) continue;
                         if (IsInsideTreeExcludingPoi(zone, p)) continue;
-                        if (SharedMountainFactorAt(p.x, p.y, bestSigned, bestMaxR, zone) > 0.3f) continue;
-                        float chance = zone.kind == ZoneKind.Forest ? 1f : 0.5f;
+                        if (SharedMountainFactorAt(p.x, p.y, bestSigned, bestPathW, zone) > 0.3f) continue;
+                        float chance = zone.kind == ZoneKind.Foret ? 1f : 0.5f;
                         if (Random.value > chance) continue;
                         SpawnOneTree(parent, terrain, treePrefabs, p.x, p.y);
                     }

@@ -605,12 +605,12 @@ namespace Antigravity.Combat
         {
             float boundaryMinHeight = Mathf.Max(0.5f, wallHeight * 0.1f);
 
-            // A 35% chance of an ascending room, whose edges sink down to -wallHeight; otherwise
+            // A 35% chance of a crevasse room, whose edges sink down to -wallHeight; otherwise
             // edges rise up to +wallHeight.
-            bool ascending = UnityEngine.Random.value < 0.35f;
-            float maxBoundary = ascending ? -wallHeight : wallHeight;
-            float minHeight = ascending ? -wallHeight : -boundaryMinHeight;
-            float maxHeight = ascending ? boundaryMinHeight : wallHeight;
+            bool useCrevasse = UnityEngine.Random.value < 0.35f;
+            float maxBoundary = useCrevasse ? -wallHeight : wallHeight;
+            float minHeight = useCrevasse ? -wallHeight : -boundaryMinHeight;
+            float maxHeight = useCrevasse ? boundaryMinHeight : wallHeight;
 
             // Pentes variées : on tire un nombre de côtés "montants" (1 ou 2) et un côté de départ
             // aléatoires. L'altitude réelle d'une cloison se dérive de ces forces par arête via

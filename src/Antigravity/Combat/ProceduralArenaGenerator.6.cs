@@ -49,8 +49,8 @@ namespace Antigravity.Combat
                     Vector2 perp = new Vector2(-pathDir.y, pathDir.x);
 
                     float segLen = Vector2.Distance(start, end);
-                    int graveyardCount = UnityEngine.Random.Range(2, 5);
-                    for (int j = 0; j < graveyardCount; j++)
+                    int rockCount = UnityEngine.Random.Range(2, 5);
+                    for (int j = 0; j < rockCount; j++)
                     {
                         // Alternating the sign places rocks on both sides of the segment, with
                         // even j on the left and odd j on the right.
@@ -298,8 +298,8 @@ namespace Antigravity.Combat
                                      _roomNoiseFrequency, octaves);
             // Noise from 0..1 is re-centred to ±22% of wallHeight before the mountain height is
             // added.
-            float truncated = wallHeight * 0.22f;
-            float baseH = (raw - 0.5f) * 2f * truncated + MountainHeightAt(localX, localZ);
+            float noiseAmplitude = wallHeight * 0.22f;
+            float baseH = (raw - 0.5f) * 2f * noiseAmplitude + MountainHeightAt(localX, localZ);
 
             // Atténuation lisse vers les bords pour que deux salles voisines raccordent.
             float borderBlendX = Mathf.Max(1f, roomWidth * 0.15f);
@@ -436,15 +436,15 @@ namespace Antigravity.Combat
 
         private float MountainHeightAt(float localX, float localZ)
         {
-            float propagation = MountainFactorAt(localX, localZ);
-            if (propagation <= 0f) return 0f;
+            float mountainFactor = MountainFactorAt(localX, localZ);
+            if (mountainFactor <= 0f) return 0f;
 
             // The extra 7300 offset moves the ridge sampling away from the wander noise, so the
             // crest pattern is not tied to the axis bending.
             float ridge = RidgedNoise(localX + _roomMountain.offsetX + 7300f,
                                       localZ + _roomMountain.offsetZ + 7300f,
                                       _roomMountain.ridgeFrequency);
-            return ridge * _roomMountain.amplitude * propagation;
+            return ridge * _roomMountain.amplitude * mountainFactor;
         }
 
         // Tire un massif par zone Montagne, plus 1 à 3 sous-massifs avec 40 % de chance.
@@ -514,8 +514,8 @@ namespace Antigravity.Combat
                 if (currentRadius < 12f) break;
                 float stepHeight = UnityEngine.Random.Range(2f, 8f);
                 currentHeight += stepHeight;
-                float nativeOffsetX = offsetX;
-                float nativeOffsetZ = offsetZ;
+                float tierOffsetX = offsetX;
+                float tierOffsetZ = offsetZ;
                 if (i > 0)
                 {
                     // Décale le palier, offset borné pour rester dans le rayon de base.
@@ -523,20 +523,20 @@ namespace Antigravity.Combat
                     float offsetAngle = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
                     float offsetMagnitude = UnityEngine.Random.Range(previousRadius * 0.7f,
                                                                        previousRadius);
-                    nativeOffsetX = offsetX + Mathf.Cos(offsetAngle) * offsetMagnitude;
-                    nativeOffsetZ = offsetZ + Mathf.Sin(offsetAngle) * offsetMagnitude;
+                    tierOffsetX = offsetX + Mathf.Cos(offsetAngle) * offsetMagnitude;
+                    tierOffsetZ = offsetZ + Mathf.Sin(offsetAngle) * offsetMagnitude;
                     float maxOffset = Mathf.Max(0f, baseRadius - currentRadius);
-                    float offsetMagnitudeClamped = Mathf.Sqrt(
-                        nativeOffsetX * nativeOffsetX + nativeOffsetZ * nativeOffsetZ);
-                    if (offsetMagnitudeClamped > maxOffset && offsetMagnitudeClamped > 1e-4f)
+                    float offsetLength = Mathf.Sqrt(
+                        tierOffsetX * tierOffsetX + tierOffsetZ * tierOffsetZ);
+                    // Shrinks the offset back so its length equals baseRadius minus the current
+                    // radius, which keeps this tier's disc inside the base disc. Example: base 100
+                    // and current 64 allow an offset of at most 36. The 1e-4 guard avoids dividing
+                    // by a near-zero length.
+                    if (offsetLength > maxOffset && offsetLength > 1e-4f)
                     {
-                        float clampFactor = maxOffset / offsetMagnitudeClamped;
-                        nativeOffsetX *= clampFactor;
-                        // Shrinks the offset back so its length equals baseRadius minus the
-                        // current radius, which keeps this tier's disc inside the base disc.
-                        // Example: base 100 and current 64 allow an offset of at most 36. The 1e-4
-                        // guard avoids dividing by a near-zero length.
-                        nativeOffsetZ *= clampFactor;
+                        float clampFactor = maxOffset / offsetLength;
+                        tierOffsetX *= clampFactor;
+                        tierOffsetZ *= clampFactor;
                     }
                 }
 
@@ -546,8 +546,8 @@ namespace Antigravity.Combat
                 {
                     radius = currentRadius,            // ABSOLU (m).
                     height = currentHeight,
-                    offsetX = nativeOffsetX,
-                    offsetZ = nativeOffsetZ,
+                    offsetX = tierOffsetX,
+                    offsetZ = tierOffsetZ,
                     rampAngleCenter = rampAngleCenter,
                     rampAngleHalfSpan = rampAngleHalfSpan,
                     heightStep = stepHeight,
@@ -556,10 +556,10 @@ namespace Antigravity.Combat
                 // its radius. It starts at baseRadius, so it is never smaller than the base disc,
                 // and it becomes the massif's radius and owner radius.
                 envelopeRadius = Mathf.Max(envelopeRadius,
-                    Mathf.Sqrt(nativeOffsetX * nativeOffsetX + nativeOffsetZ * nativeOffsetZ)
+                    Mathf.Sqrt(tierOffsetX * tierOffsetX + tierOffsetZ * tierOffsetZ)
                     + currentRadius);
-                offsetX = nativeOffsetX;
-                offsetZ = nativeOffsetZ;
+                offsetX = tierOffsetX;
+                offsetZ = tierOffsetZ;
                 currentRadius *= 0.8f;
             }
             // With no tiers there is no top height to use as amplitude, and the later code indexes

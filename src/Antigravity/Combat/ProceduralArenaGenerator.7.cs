@@ -443,7 +443,7 @@ namespace Antigravity.Combat
 
          ArenaRoomNode node = _currentRoomNode;
          float doorGap = doorwayWidth * 1.5f;
-         float minH = 2f;
+         float wallMargin = 2f;
 
          bool hasPath = _currentRoomPathPoints != null && _currentRoomPathPoints.Count > 0;
          float pathWidth = _currentPathFlattenWidth;
@@ -451,9 +451,9 @@ namespace Antigravity.Combat
          // The grid step is 1/40 of the smaller room side, held between 3 and 8.
          float stepSize = Mathf.Clamp(Mathf.Min(roomWidth, roomDepth) / 40f, 3f, 8f);
 
-         for (float z = -roomDepth / 2f + minH; z <= roomDepth / 2f - minH; z += stepSize)
+         for (float z = -roomDepth / 2f + wallMargin; z <= roomDepth / 2f - wallMargin; z += stepSize)
          {
-           for (float x = -roomWidth / 2f + minH; x <= roomWidth / 2f - minH; x += stepSize)
+           for (float x = -roomWidth / 2f + wallMargin; x <= roomWidth / 2f - wallMargin; x += stepSize)
            {
              // Each cell is jittered by up to ±40% of the step so the grid pattern does not show.
              float jx = x + Random.Range(-stepSize * 0.4f, stepSize * 0.4f);
@@ -707,11 +707,11 @@ namespace Antigravity.Combat
          var lakeLevels = ComputeLakeWaterLevels(roomParent, terrain, lakeList, null);
          var levels = lakeLevels[lake];
          // Below the water → bare terrain so grass/flower details don't show through the water.
-         ClearDetailUnderwater(td, roomParent, terrain, lake, levels.Item1 - 0.3f);
+         ClearDetailUnderwater(td, roomParent, terrain, lake, levels.waterY - 0.3f);
          // The water marker is built only when a forest lake material is assigned.
          if (forestLakeMaterial != null)
          {
-           BuildLakeMarker(roomParent, terrain, lake, levels.Item1, levels.Item2);
+           BuildLakeMarker(roomParent, terrain, lake, levels.waterY, levels.depth);
          }
        }
 

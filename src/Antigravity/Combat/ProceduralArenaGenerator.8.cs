@@ -41,12 +41,12 @@ namespace Antigravity.Combat
             GetOrCreateTreePrototypes();
             GetOrCreateBushPrototypes();
 
-            float halfH = Mathf.Max(0.5f, wallHeight * 0.1f);
+            float boundaryMinHeight = Mathf.Max(0.5f, wallHeight * 0.1f);
             // Plage de hauteur réelle du terrain de cette pièce — repli sur une plage par défaut si elle n'a pas été mesurée.
             float terrainMinH = _currentTerrainMinH, terrainMaxH = _currentTerrainMaxH;
             // A measured span under 0.01 counts as not measured. Keeping the real span would make
             // InverseLerp divide by almost zero and squash every height to 0 or 1.
-            if (terrainMaxH - terrainMinH < 0.01f) { terrainMinH = -halfH; terrainMaxH = wallHeight; }
+            if (terrainMaxH - terrainMinH < 0.01f) { terrainMinH = -boundaryMinHeight; terrainMaxH = wallHeight; }
             // Bushes use 60% of this margin and of the path clearance, so they may sit closer to
             // the edges and the path than trees.
             float cliffMargin = CliffMarginFor();
@@ -178,9 +178,9 @@ namespace Antigravity.Combat
                     bool onPath = hasPath && PathProximityFactor(localCellX, localCellZ, _currentRoomPathPoints, pathClearance) > 0f;
                     if (onPath) continue;
                     // Cells closer than cliffMargin to any room edge are left bare.
-                    float terrainEdgeMargin = roomWidth / 2f - Mathf.Abs(localCellX);
-                    float roomEdgeMargin = roomDepth / 2f - Mathf.Abs(localCellZ);
-                    if (terrainEdgeMargin < cliffMargin || roomEdgeMargin < cliffMargin)
+                    float edgeMarginX = roomWidth / 2f - Mathf.Abs(localCellX);
+                    float edgeMarginZ = roomDepth / 2f - Mathf.Abs(localCellZ);
+                    if (edgeMarginX < cliffMargin || edgeMarginZ < cliffMargin)
                         continue;
                     // Sommet/face abrupte de montagne.
                     bool onMountainPeak = MountainFactorAt(localCellX, localCellZ) > 0.8f;
