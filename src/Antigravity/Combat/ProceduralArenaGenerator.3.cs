@@ -95,7 +95,6 @@ namespace Antigravity.Combat
 
 			// Renforts de terrain : chaque porte prolonge sa zone jusqu'au voisin, sur une fraction de la largeur de la porte
 			float bulgeDepth = UnityEngine.Random.Range(3f, 6f); // Épaisseur des renforts, identique pour tous
-			Vector2Int[] gridDirs = dirGrid;
 			var bulgeWidths = new Dictionary<(Vector2Int, Vector2Int), (float relWidth, float offsetScale)>(); // Une porte = un pont : la même largeur et le même décalage pour les deux côtés
 			foreach (ArenaRoomNode room in rooms)
 			{
@@ -103,14 +102,14 @@ namespace Antigravity.Combat
 				for (int dir = 0; dir < 4; dir++)
 				{
 					if (!hasDoor[dir]) continue;
-					Vector2Int neighborPos = room.gridPos + gridDirs[dir];
+					Vector2Int neighborPos = room.gridPos + dirGrid[dir];
 					if (!_roomGrid.TryGetValue(neighborPos, out var neighbor)) continue;
 
-					Vector2 along = gridDirs[dir].x != 0 ? new Vector2(gridDirs[dir].x, 0) : new Vector2(0, gridDirs[dir].y);
+					Vector2 along = dirGrid[dir].x != 0 ? new Vector2(dirGrid[dir].x, 0) : new Vector2(0, dirGrid[dir].y);
 					Vector2 perp = new Vector2(-along.y, along.x);
 					ZoneShape curShape = shapes[room.gridPos];
 					ZoneShape nShape = shapes[neighborPos];
-					float ownRadius = gridDirs[dir].x != 0 ? curShape.radiusX : curShape.radiusZ; // Largeur réelle de la porte
+					float ownRadius = dirGrid[dir].x != 0 ? curShape.radiusX : curShape.radiusZ; // Largeur réelle de la porte
 					// This is the neighbour's radius along the direction back toward this room.
 					float neighborRadius = nShape.RadiusAt(Mathf.Atan2(-along.y, -along.x));
 					float dist = Vector2.Distance(curShape.center, nShape.center);
@@ -122,7 +121,7 @@ namespace Antigravity.Combat
 					if (!bulgeWidths.TryGetValue(bridgeKey, out var bridge))
 					{
 						float[] widthChoices = { 0.35f, 0.55f, 0.8f };
-						float minAcross = Mathf.Min(gridDirs[dir].x != 0 ? curShape.radiusZ : curShape.radiusX, gridDirs[dir].x != 0 ? nShape.radiusZ : nShape.radiusX);
+						float minAcross = Mathf.Min(dirGrid[dir].x != 0 ? curShape.radiusZ : curShape.radiusX, dirGrid[dir].x != 0 ? nShape.radiusZ : nShape.radiusX);
 						// The offset is 10–30% of the narrower cross-axis radius of the two rooms,
 						// with a random sign.
 						bridge = (widthChoices[UnityEngine.Random.Range(0, 3)], UnityEngine.Random.Range(0.1f, 0.3f) * minAcross * (UnityEngine.Random.value < 0.5f ? 1f : -1f));

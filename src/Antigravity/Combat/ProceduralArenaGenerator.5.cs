@@ -375,8 +375,7 @@ namespace Antigravity.Combat
             // the shader has it.
             if (material.HasProperty("_Glossiness")) material.SetFloat("_Glossiness", 0.08f);
             if (material.HasProperty("_Metallic")) material.SetFloat("_Metallic", 0f);
-            Texture2D grain = GetSharedGrainTexture();
-            material.mainTexture = grain;
+            material.mainTexture = GetSharedGrainTexture();
             material.mainTextureScale = new Vector2(4f, 4f);
             return material;
         }

@@ -1,18 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Runtime.CompilerServices;
-using System.Text;
-using System.Net.Http;
-using Unity.Collections;
-using Unity.Netcode;
-using UnityEngine.Rendering;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.Networking;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
-using UnityEngine.UIElements;
 
 namespace Antigravity.Combat
 {
@@ -667,7 +655,7 @@ namespace Antigravity.Combat
                 float topTierH = tiers[tiers.Count - 1].height;
                 for (int i = 0; i < peaks.Count; i++)
                     pStr.Append((topTierH * peaks[i].overshootFactor).ToString("F1")).Append("m ");
-                UnityEngine.Debug.Log(
+                Debug.Log(
                     $"[Massif] zone={host.GetHashCode()} centre=({massifCenter.x:F0},{massifCenter.y:F0}) " +
                     $"echelle={radiusScale:F2} paliers={tiers.Count} [{tStr}] " +
                     $"pics={peaks.Count} [{pStr}] enveloppe={envelopeRadius:F0}m");

@@ -1,7 +1,6 @@
 namespace Antigravity.Combat
 {
     using System.Collections.Generic;
-    using TMPro;
     using UnityEngine;
 
     /// <summary>
@@ -65,7 +64,7 @@ namespace Antigravity.Combat
             int steps = i == segs - 2 ? 7 : 6;
             for (int j = 0; j < steps; j++)
             {
-                float s = (float)j / 6f;
+                float s = j / 6f;
                 points.Add(CatmullRom(p0, p1, p2, p3, s));
                 heights.Add(Mathf.Lerp(segmentHeights[i], segmentHeights[i + 1], s));
             }
@@ -701,7 +700,7 @@ namespace Antigravity.Combat
          td.SetAlphamaps(0, 0, alphamaps);
 
          // Water surface level for this lake, then the marker built at that level.
-         System.Collections.Generic.List<ZonePointOfInterest> lakeList = new System.Collections.Generic.List<ZonePointOfInterest>();
+         List<ZonePointOfInterest> lakeList = new List<ZonePointOfInterest>();
          lakeList.Add(lake);
          // The water level is computed after the heightmap change, so it reflects the carved bed.
          var lakeLevels = ComputeLakeWaterLevels(roomParent, terrain, lakeList, null);

@@ -1,10 +1,5 @@
 using System.Collections.Generic;
-using Unity.Collections;
-using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Rendering;
-using UnityEngine.Rendering.Universal;
-using TMPro;
 
 namespace Antigravity.Combat
 {
