@@ -17,7 +17,7 @@ namespace Antigravity.Combat
                 List<PoiType> types;
                 if (forcePoiLakesOnly)
                 {
-                    // retour utilisateur 27/08 (soir) : expérimentation — tous les POI d'une Forêt sont des Lacs,
+                    // Expérimentation : tous les POI d'une Forêt sont des Lacs,
                     // pour focaliser l'itération visuelle/profondeur sur le seul Lac (voir forcePoiLakesOnly).
                     types = new List<PoiType>(count);
                     for (int k = 0; k < count; k++) types.Add(PoiType.Lac);

@@ -138,7 +138,7 @@ namespace Antigravity.Combat
 			// Points d'intérêt et routes : une proposition par zone, consommée par la pente (routes), la carte et les spawns (POI)
 			RollZonePointsOfInterest(shapes);
 
-			// === ÉTAPE 4 : Calcul du bounding box global ===
+			// === Calcul du bounding box global ===
 			float minX = float.MaxValue, maxX = float.MinValue;
 			float minZ = float.MaxValue, maxZ = float.MinValue;
 			int minLevel = int.MaxValue, maxLevel = int.MinValue;
@@ -174,14 +174,14 @@ namespace Antigravity.Combat
 			_sharedSpawnCenter = spawnZone.center;
 			_sharedSpawnClearRadius = spawnZone.AvgRadius * 0.3f;
 
-			// === ÉTAPE 5 : Tirage des massifs (placement dans le terrain unifié) ===
+			// === Tirage des massifs (placement dans le terrain unifié) ===
 			RollSharedMassifs(minX, maxX, minZ, maxZ, allZones);
 			float mountainAmp = SharedMountainMaxAmplitude();
 			RollZoneRoads(shapes);
 			// Lacs et rivières cheminent le long des combes creusées par les massifs : il faut connaître l'amplitude maximale des vagues avant de les placer.
 			PlaceZoneRivers(shapes);
 
-			// === ÉTAPE 6 : Construction du Terrain unique ===
+			// === Construction du Terrain unique ===
 			float noiseAmp = Mathf.Max(0.5f, wallHeight * 0.1f);
 			// The range is at least 1, so a single-level arena still has a nonzero height span.
 			float levelRange = Mathf.Max(1f, (maxLevel - minLevel) * jumpStepHeight);

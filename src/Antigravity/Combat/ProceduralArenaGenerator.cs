@@ -216,20 +216,20 @@ namespace Antigravity.Combat
         // Profondeur max. (canal R) en mètres.
         private const float LakeTemplateMaxDepthMeters = 10f;
 
-        #region Montagnes — vraies heightmaps (retour utilisateur 25/08)
+        #region Montagnes — vraies heightmaps
 
         [Tooltip("Vraies heightmaps de montagne (texture R16, une par massif tiré au hasard dedans) au lieu du bruit procédural (RidgedNoise) — retour utilisateur 25/08 \"tes montagnes sont ridicules\". Vide = comportement d'origine (RidgedNoise). Assigné sur ce composant : mountain01-11 depuis Assets/TerrainDemoScene_HDRP/Terrain/Brushes/Heightmaps (déjà présentes dans le projet, passées en Read/Write le 25/08).")]
         public Texture2D[] mountainHeightmaps;
 
         #endregion
 
-        #region Points d'intérêt typés (27/08 — lacs utilisateur + détour 28/08 visibilité)
+        #region Points d'intérêt typés
 
         [Header("Points d'intérêt (Forêt)")]
         [Tooltip("Matériau de surface d'eau pour le point d'intérêt Lac (27/08, asset \"Procedural Water Shader\" importé en variante URP — voir Assets/Procedural Water Shader/). Assigner la copie du projet (Assets/Settings/ForestLakeWater.mat), pas les matériaux d'origine de l'asset. Vide = repli sur l'ancien cube coloré provisoire (voir BuildPointOfInterestMarkers/PoiMarkerColor).")]
         public Material forestLakeMaterial;
 
-        #region Lac par pièce (30/08 — recette vraies texture du projet Forêt)
+        #region Lac par pièce
 
         [Header("Lac par pièce (BuildRealLake, voir SpawnEdgeDensityForest)")]
         [Tooltip("30/08 : recette à 4 layers mesurée sur les 3 lacs peints à la main dans Sandbox_Foret (terrain lac, GameObjects \"lac\"/\"lac (2)\"/\"lac (3)\") — retour utilisateur \"tes lacs sont tristes, t'as même pas plusieurs layers différents\". Ces 4 champs remplacent le fond plat généré par bruit d'un seul tenant. Vide = repli sur l'ancien fond plat par bruit (comportement d'origine, un seul layer).\nTidal Pools = texture dominante du fond/lit du lac (présente ~30-50% même près de la rive dans les exemples peints, jamais 0).")]
