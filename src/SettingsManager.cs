@@ -9,7 +9,7 @@ using TMPro;
 public class SettingsManager : MonoBehaviour
 {
     [Header("UI References")]
-    public TMPro.TMP_Dropdown hardwareDropdown;
+    public TMP_Dropdown hardwareDropdown;
 
     /// <summary>
     /// The stored value is the dropdown index, so the option order in PopulateDropdown must stay
@@ -32,10 +32,10 @@ public class SettingsManager : MonoBehaviour
 
         var options = new System.Collections.Generic.List<string>();
 
-        string cpuName = UnityEngine.SystemInfo.processorType;
+        string cpuName = SystemInfo.processorType;
         options.Add("CPU: " + cpuName);
 
-        string gpuName = UnityEngine.SystemInfo.graphicsDeviceName;
+        string gpuName = SystemInfo.graphicsDeviceName;
         options.Add("GPU: " + gpuName);
 
         hardwareDropdown.AddOptions(options);

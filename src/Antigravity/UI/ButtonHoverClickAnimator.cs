@@ -139,11 +139,11 @@ namespace Antigravity.UI
 
             // Reutilise un enfant "Highlight" existant, sinon en cree un qui couvre
             // tout le bouton et est ignore par le layout.
-            var layerBase = transform.Find("Highlight");
+            var highlight = transform.Find("Highlight");
             GameObject go;
-            if (layerBase != null)
+            if (highlight != null)
             {
-                go = layerBase.gameObject;
+                go = highlight.gameObject;
             }
             else
             {
