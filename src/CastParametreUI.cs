@@ -89,9 +89,9 @@ public class CastParametreUI : MonoBehaviour
 
     void OnSliderChange(float val)
     {
-        // Rounds to tenths: CAST_MAX is 10, so 3.14 becomes 3.1. The slider's own range already
-        // keeps the value within 1 to 10.
-        CastTime = Mathf.Round(val * CAST_MAX) / CAST_MAX;
+        // Rounds to tenths, so 3.14 becomes 3.1. The slider's own range already keeps the value
+        // within 1 to 10.
+        CastTime = Mathf.Round(val * 10f) / 10f;
         inputValeur.SetTextWithoutNotify(CastTime.ToString("F1"));
         RafraichirMana();
     }
@@ -101,7 +101,7 @@ public class CastParametreUI : MonoBehaviour
         // Parses with the current culture, so "2,5" or "2.5" is accepted depending on the system
         // locale. Unparseable text keeps the previous value.
         if (!float.TryParse(texte, out float val)) return;
-        CastTime = Mathf.Clamp(Mathf.Round(val * CAST_MAX) / CAST_MAX, CAST_MIN, CAST_MAX);
+        CastTime = Mathf.Clamp(Mathf.Round(val * 10f) / 10f, CAST_MIN, CAST_MAX);
         slider.SetValueWithoutNotify(CastTime);
         // Deferred one frame because rewriting the text inside onEndEdit can be overwritten by the
         // field's own end-of-edit handling.

@@ -1,8 +1,7 @@
-/// <summary>Type de lancement d'un sort ; Channeled est l'ancien nom de Canalisation.</summary>
+/// <summary>Type de lancement d'un sort.</summary>
 public enum CastType
 {
     Instant = 0,
     Incantation,
     Canalisation,
-    Channeled = Canalisation,
 }

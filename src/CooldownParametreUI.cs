@@ -35,8 +35,7 @@ public class CooldownParametreUI : MonoBehaviour
 
     private void Awake()
     {
-        var forge = GetComponentInParent<SpellForgeUI>();
-        config = forge?.Config;
+        config = GetComponentInParent<SpellForgeUI>()?.Config;
 
         slider.wholeNumbers  = true;
         slider.minValue      = 0f;

@@ -302,8 +302,8 @@ public class DropdownIconInjector : MonoBehaviour
 
         // Chercher le Viewport : soit une propriété du ScrollRect,
         // soit un composant Mask ou RectMask2D enfant.
-        var scrollRect = scroll.GetComponent<RectTransform>();
-        if (scrollRect == null) yield break;
+        var popupRect = scroll.GetComponent<RectTransform>();
+        if (popupRect == null) yield break;
 
         RectTransform viewport = scroll.viewport;
         if (viewport == null)
@@ -323,19 +323,19 @@ public class DropdownIconInjector : MonoBehaviour
             : totalH + paddingHaut;
 
         // Sauvegarder la hauteur AVANT modification pour recalcul du pivot.
-        float hauteurOriginale = scrollRect.sizeDelta.y;
-        float pivotY = scrollRect.pivot.y;
+        float hauteurOriginale = popupRect.sizeDelta.y;
+        float pivotY = popupRect.pivot.y;
 
         // Ancrer le panel en top-left pour qu'il grandisse vers le bas.
         var dropdownRect = dropdown.GetComponent<RectTransform>();
-        float largeur = dropdownRect != null ? dropdownRect.rect.width : scrollRect.rect.width;
+        float largeur = dropdownRect != null ? dropdownRect.rect.width : popupRect.rect.width;
 
-        var anchorMax = scrollRect.anchorMax;
+        var anchorMax = popupRect.anchorMax;
         // anchorMax.x is set to 0 so sizeDelta.x becomes an absolute width equal to the dropdown's
         // width.
         anchorMax.x = 0f;
-        scrollRect.anchorMax = anchorMax;
-        scrollRect.sizeDelta = new Vector2(largeur, hauteurFinale);
+        popupRect.anchorMax = anchorMax;
+        popupRect.sizeDelta = new Vector2(largeur, hauteurFinale);
 
         // Recalcul du positionnement pour qu'il pointe toujours vers le bas,
         // quel que soit son pivot d'origine (y=0 pour le popup standard de Unity,
@@ -343,7 +343,7 @@ public class DropdownIconInjector : MonoBehaviour
         if (pivotY < 0.99f)
         {
             float differenceHauteur = (hauteurFinale - hauteurOriginale);
-            scrollRect.anchoredPosition += new Vector2(0f, -differenceHauteur * (1f - pivotY));
+            popupRect.anchoredPosition += new Vector2(0f, -differenceHauteur * (1f - pivotY));
         }
 
         if (viewport != null)

@@ -168,7 +168,7 @@ public class EffetParametreUI : MonoBehaviour
             ElementBonuses bonus = ElementBonusTable.GetBonuses((ElementSort)ElementIndex);
             // Only Dégâts, Soins and Bouclier take the element's degats or soins bonus;
             // AbsorptionSoins and Altération keep ×1 here.
-            float bonusSoins = EffetActuel switch
+            float multiplicateurElement = EffetActuel switch
             {
                 EffectType.Degats => 1f + (bonus.degats / 100f),
                 EffectType.DegatsParSeconde => 1f + (bonus.degats / 100f),
@@ -184,7 +184,7 @@ public class EffetParametreUI : MonoBehaviour
             // Worked example: Degats of 500 with uniteDegats 50, an element with degats +20 and
             // coutMana +10 gives 10 × 1.2 × 0.9 = 10.8, before the duration and specificity
             // multipliers.
-            float resultat = valeurBase * bonusSoins * bonusMana;
+            float resultat = valeurBase * multiplicateurElement * bonusMana;
 
             // ── Multiplicateur durée ─────────────────────────────────────────
             if (NecessiteDuree(EffetActuel))
@@ -301,9 +301,8 @@ public class EffetParametreUI : MonoBehaviour
                 // accepted; any other choice falls back to Neutre, and OnChanged reprices the spell.
                 if (_elementRestreint != -1 && val != 0 && val != _elementRestreint)
                 {
-                    // Both branches give 0, so a refused element always falls back to Neutre.
-                    int retour = _elementRestreint == 0 ? 0 : 0;
-                    dropdownElement.SetValueWithoutNotify(retour);
+                    // A refused element always falls back to Neutre.
+                    dropdownElement.SetValueWithoutNotify(0);
                 }
                 MajIconeElement();
                 OnChanged?.Invoke();
@@ -867,8 +866,8 @@ public class EffetParametreUI : MonoBehaviour
             // 10000.
             ValeurActuelle = Mathf.Clamp(Mathf.Round(val), 10f, 10000f);
             // The inverse of the log mapping: 1000 gives (3−1)/3 ≈ 0.667.
-            float exponent = (Mathf.Log10(ValeurActuelle) - LOG_MIN) / (LOG_MAX - LOG_MIN);
-            slider.SetValueWithoutNotify(exponent);
+            float positionSlider = (Mathf.Log10(ValeurActuelle) - LOG_MIN) / (LOG_MAX - LOG_MIN);
+            slider.SetValueWithoutNotify(positionSlider);
         }
 
         // Anti-saisie caractère par caractère : attendre la frame suivante pour corriger
@@ -891,7 +890,7 @@ public class EffetParametreUI : MonoBehaviour
         // Affaiblissement is not in the dropdown table; without this line IndexOf would return -1
         // and the effect would fall back to index 0, Degats.
         if (type == EffectType.Affaiblissement) type = EffectType.Amelioration;
-        int idx = System.Array.IndexOf(_dropdownVersEffet, type);
+        int idx = Array.IndexOf(_dropdownVersEffet, type);
         // An unknown type falls back to index 0 (Degats), so the effect dropdown is never left on
         // an invalid index.
         dropdownEffet.SetValueWithoutNotify(idx >= 0 ? idx : 0);
@@ -913,8 +912,8 @@ public class EffetParametreUI : MonoBehaviour
             // This has no rounding, unlike the slider path. A saved 2500.7 stays as is, and log10
             // gives a slider position of (3.398−1)/3 ≈ 0.799.
             ValeurActuelle = Mathf.Clamp(valeur, 10f, 10000f);
-            float exponent = (Mathf.Log10(ValeurActuelle) - LOG_MIN) / (LOG_MAX - LOG_MIN);
-            slider.SetValueWithoutNotify(exponent);
+            float positionSlider = (Mathf.Log10(ValeurActuelle) - LOG_MIN) / (LOG_MAX - LOG_MIN);
+            slider.SetValueWithoutNotify(positionSlider);
         }
 
         inputValeur.SetTextWithoutNotify(ValeurActuelle.ToString());
@@ -1026,10 +1025,9 @@ public class EffetParametreUI : MonoBehaviour
     /// <summary>Recharge l'IHM depuis un SpellEffetData.</summary>
     public void Charger(SpellEffetData data)
     {
-        // The literal 6 must match the Amelioration slot of the EffectType enum (not the dropdown
-        // index). The signed Altération value is passed through as is; any other type is raised to
-        // the slider floor of 10.
-        float valeur = data.effectType == 6 ? data.effectValue :
+        // The signed Altération value is passed through as is; any other type is raised to the
+        // slider floor of 10.
+        float valeur = (EffectType)data.effectType == EffectType.Amelioration ? data.effectValue :
                        (data.effectValue >= 10f ? data.effectValue : 10f);
         // Charger(type, valeur) switches the effect dropdown without notifying, so the per-control
         // updates below have to be run by hand.

@@ -191,7 +191,7 @@ public class SpellBarSlotUI : MonoBehaviour,
         if (req.result != UnityWebRequest.Result.Success) yield break;
         if (_sort == null || _sort.cheminIcone != chemin) yield break;
 
-        var tex    = UnityEngine.Networking.DownloadHandlerTexture.GetContent(req);
+        var tex    = DownloadHandlerTexture.GetContent(req);
         // A new texture and sprite are made on each load, and the old ones are not destroyed here.
         var sprite = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f));
         imageIcone.sprite = sprite;
@@ -203,13 +203,13 @@ public class SpellBarSlotUI : MonoBehaviour,
     {
         if (sprite == null || sprite.texture == null) return;
         var rt     = imageIcone.rectTransform;
-        var shader = imageIcone.GetComponent<CadreShaderController>();
-        if (shader != null)
+        var cadre  = imageIcone.GetComponent<CadreShaderController>();
+        if (cadre != null)
         {
             // Takes the larger of the width and height ratios, so a 64-unit rect showing a 128×256
             // texture gives max(0.5, 0.25) = 0.5.
-            shader.imageSize = Mathf.Max(rt.rect.width / sprite.texture.width, rt.rect.height / sprite.texture.height);
-            shader.Refresh();
+            cadre.imageSize = Mathf.Max(rt.rect.width / sprite.texture.width, rt.rect.height / sprite.texture.height);
+            cadre.Refresh();
         }
     }
 }

@@ -46,7 +46,7 @@ public class SpellForgeUI : MonoBehaviour
     private readonly System.Collections.Generic.List<EffetParametreUI> _rowsEffet
         = new System.Collections.Generic.List<EffetParametreUI>();
 
-    // Un spacer par ligne d'effet, directement sous elle
+    // Un spacer par ligne d'effet, directement au-dessus d'elle
     private readonly System.Collections.Generic.Dictionary<EffetParametreUI, GameObject> _spacers
         = new System.Collections.Generic.Dictionary<EffetParametreUI, GameObject>();
 
@@ -381,10 +381,9 @@ public class SpellForgeUI : MonoBehaviour
 
     private void MettreAJourBoutonsSuppression()
     {
-        // Despite its name, this is true when more than one row exists; the last remaining row can
-        // never be deleted.
-        bool estSeul = _rowsEffet.Count > 1;
+        // The last remaining row can never be deleted.
+        bool estSupprimable = _rowsEffet.Count > 1;
         foreach (var row in _rowsEffet)
-            row.SetSupprimable(estSeul);
+            row.SetSupprimable(estSupprimable);
     }
 }

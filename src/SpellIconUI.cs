@@ -105,7 +105,7 @@ public class SpellIconUI : MonoBehaviour, IPointerEnterHandler, IPointerExitHand
     {
         if (d.effets != null && d.effets.Count > 0)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             foreach (var e in d.effets)
             {
                 if (sb.Length > 0) sb.Append('\n');
@@ -148,14 +148,14 @@ public class SpellIconUI : MonoBehaviour, IPointerEnterHandler, IPointerExitHand
     {
         string[] factions = { "Soi", "Allié", "Ennemi", "Tout" };
         // An out-of-range faction index yields an empty faction label rather than throwing.
-        string f = d.factionIndex >= 0 && d.factionIndex < factions.Length ? factions[d.factionIndex] : "";
+        string faction = d.factionIndex >= 0 && d.factionIndex < factions.Length ? factions[d.factionIndex] : "";
         // Mode 1 treats cibleValeur as a radius in metres; otherwise it is a target count, and any
         // value of 1 or less reads "1 cible".
-        string v = d.modeIndex == 1
+        string cible = d.modeIndex == 1
             ? $"AoE {d.cibleValeur:F0}m"
             : d.cibleValeur <= 1 ? "1 cible" : $"{d.cibleValeur:F0} cibles";
         // Faction 0 overrides everything and shows only "Soi", whatever the mode or count.
-        return d.factionIndex == 0 ? "Soi" : $"{v} ({f})";
+        return d.factionIndex == 0 ? "Soi" : $"{cible} ({faction})";
     }
 
     public void OnPointerExit(PointerEventData _)
@@ -206,13 +206,13 @@ public class SpellIconUI : MonoBehaviour, IPointerEnterHandler, IPointerExitHand
 
             // Adapter l'échelle du cadre shader à cette image
             var rt = imageIcone.rectTransform;
-            var csc = imageIcone.GetComponent<CadreShaderController>();
-            if (csc != null)
+            var cadre = imageIcone.GetComponent<CadreShaderController>();
+            if (cadre != null)
             {
                 // Scale factor that makes the texture cover the frame, e.g. a 100x100 rect with a
                 // 200x50 texture gives max(0.5, 2) = 2.
-                csc.imageSize = Mathf.Max(rt.rect.width / tex.width, rt.rect.height / tex.height);
-                csc.Refresh(false);
+                cadre.imageSize = Mathf.Max(rt.rect.width / tex.width, rt.rect.height / tex.height);
+                cadre.Refresh(false);
             }
         }
     }

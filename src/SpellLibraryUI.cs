@@ -52,7 +52,7 @@ public class SpellLibraryUI : MonoBehaviour
     /// <summary>
     /// Decides what AppliquerNomGroupe does: null creates a group, a group id renames that group.
     /// </summary>
-    private string _groupeEnEdition;              // null = création, sinon = renommage
+    private string _idGroupeEnEdition;              // null = création, sinon = renommage
     private Color _couleurTitreBanqueDefaut;
     private bool _fondTitreBanqueSelectionne;
     private TMP_Text _labelEditer, _labelDupliquer, _labelSupprimer;
@@ -79,7 +79,7 @@ public class SpellLibraryUI : MonoBehaviour
         if (boutonSupprimer != null) boutonSupprimer.onClick.AddListener(Supprimer);
         if (boutonCreerGroupe != null) boutonCreerGroupe.onClick.AddListener(DemanderCreerGroupe);
 
-        if (boutonConfirmerGroupe != null) boutonConfirmerGroupe.onClick.AddListener(ConfirmerCreerGroupe);
+        if (boutonConfirmerGroupe != null) boutonConfirmerGroupe.onClick.AddListener(ConfirmerNomGroupe);
         // The null-conditional call keeps the cancel button working even when no panel is
         // assigned.
         if (boutonAnnulerGroupe   != null) boutonAnnulerGroupe.onClick.AddListener(() => panelNouveauGroupe?.SetActive(false));
@@ -244,7 +244,7 @@ public class SpellLibraryUI : MonoBehaviour
         if (!_fondTitreBanqueSelectionne) return;
         SpellGroupe groupeActif = GroupeActif();
         if (groupeActif == null) return;
-        _groupeEnEdition = groupeActif.id;
+        _idGroupeEnEdition = groupeActif.id;
         OuvrirPanelNom(groupeActif.nom);
     }
 
@@ -323,7 +323,7 @@ public class SpellLibraryUI : MonoBehaviour
     {
         // Effects are cloned whole, as ContextMenuGroupeUI's duplicate does, so the duplicate
         // does not share effect objects with the source.
-        var effets = new System.Collections.Generic.List<SpellEffetData>();
+        var effets = new List<SpellEffetData>();
         if (src.effets != null)
             foreach (var e in src.effets)
                 effets.Add(JsonUtility.FromJson<SpellEffetData>(JsonUtility.ToJson(e)));
@@ -476,7 +476,7 @@ public class SpellLibraryUI : MonoBehaviour
 
     private void DemanderCreerGroupe()
     {
-        _groupeEnEdition = null;
+        _idGroupeEnEdition = null;
         OuvrirPanelNom("");
     }
 
@@ -497,7 +497,7 @@ public class SpellLibraryUI : MonoBehaviour
         }
     }
 
-    private void ConfirmerCreerGroupe()
+    private void ConfirmerNomGroupe()
     {
         string nom = inputNomGroupe != null ? inputNomGroupe.text.Trim() : "";
         if (string.IsNullOrEmpty(nom))
@@ -509,10 +509,10 @@ public class SpellLibraryUI : MonoBehaviour
     private void AppliquerNomGroupe(string nom)
     {
         SpellLibrary library = SpellLibrary.Instance;
-        if (_groupeEnEdition != null)
+        if (_idGroupeEnEdition != null)
         {
-            library.RenommerGroupe(_groupeEnEdition, nom);
-            _groupeEnEdition = null;
+            library.RenommerGroupe(_idGroupeEnEdition, nom);
+            _idGroupeEnEdition = null;
         }
         else
         {

@@ -17,7 +17,7 @@ public class SpellTestInjector : MonoBehaviour
             lore        = "Les flammes obéissent à ta volonté, consumant tout sur leur passage.",
             effectType  = (int)SpellEffetType.DegatsMagiques,
             effectValue = 500f,
-            castType    = (int)CastType.Channeled,
+            castType    = (int)CastType.Canalisation,
             castTime    = 2f,
             portee      = 30f,
             factionIndex = (int)SpellFaction.Ennemi,

@@ -384,15 +384,15 @@ namespace Antigravity.Combat
             }
 
             var netEffets = new NetSpellEffet[effets.Count];
-            for (int e = 0; e < effets.Count; e++)
+            for (int i = 0; i < effets.Count; i++)
             {
                 int bonus = 0;
-                if (effets[e].effectType == 0
+                if (effets[i].effectType == 0
                     && _selfUnit is IStatBonusSource src)
                 {
-                    bonus = src.GetAttackPower((CategorieEffet)effets[e].categorieIndex);
+                    bonus = src.GetAttackPower((CategorieEffet)effets[i].categorieIndex);
                 }
-                netEffets[e] = NetSpellEffet.From(effets[e], bonus);
+                netEffets[i] = NetSpellEffet.From(effets[i], bonus);
             }
 
             EncodeTargets(cibles, out int[] enemyIndices, out ulong[] playerIds);
@@ -467,8 +467,8 @@ namespace Antigravity.Combat
 
             // Cubes distants : bonus porté par le message, appliqué via une source relais côté receveur.
             ICombatUnit casterRef = IsOwner
-                ? (ICombatUnit)_selfUnit
-                : (ICombatUnit)new RemoteCasterSource(_selfUnit);
+                ? _selfUnit
+                : new RemoteCasterSource(_selfUnit);
 
             foreach (var ne in effets)
             {

@@ -196,8 +196,8 @@ namespace Antigravity.Personnage
         // Texte d'un effet, façon lore MMORPG
         public static string EffetLibelle(SpellEffetData effet, SpellSaveData sort)
         {
-            string portee = CiblageStr(sort);
-            string cibleStr = portee == "Soi" ? "" : $" à {portee}";
+            string ciblage = CiblageStr(sort);
+            string cibleStr = ciblage == "Soi" ? "" : $" à {ciblage}";
             var type = (EffectType)effet.effectType;
 
             // An improvement with a negative value counts as harmful, so its subject uses the
@@ -212,12 +212,12 @@ namespace Antigravity.Personnage
             // Effet neutre physique/physique : pas de qualificatif "physique" inutile
             if (benefique && effet.categorieIndex == 0 && effet.elementIndex == 0) qualif = "";
 
-            // « Physique » sans sous-type : pas de sujet (« inflige 30 points de dégâts »),
+            // « Magique » / sous-catégorie Magie : pas de sujet (« inflige 30 points de dégâts »),
             // on garde le lore avec « un/une » pour les autres sous-catégories.
             if (effet.categorieIndex == 1 && effet.sousCategorieIndex == 0)
                 sujet = "";
-            // Computed after the physical/no-subtype override so that case also gets the
-            // capitalised verb.
+            // Computed after the magic/Magie override so that case also gets the capitalised
+            // verb.
             bool sansSujet = string.IsNullOrEmpty(sujet);
 
             // Displayed damage and heal numbers include the element bonus; absorption, improvement
@@ -273,14 +273,11 @@ namespace Antigravity.Personnage
             }
             else // Altération magique
             {
-                string bien = benefique ? "Une bénédiction qui " : "Une malédiction qui ";
-                string pure = benefique ? "Une pureté qui "
-                                        : "Une maladie qui ";
                 return sousCategorieIndex switch
                 {
                     0 => "Une magie qui ",
-                    1 => bien,
-                    _ => pure
+                    1 => benefique ? "Une bénédiction qui " : "Une malédiction qui ",
+                    _ => benefique ? "Une pureté qui " : "Une maladie qui "
                 };
             }
         }
