@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// Zone 3 — Paramètre Portée de la SpellForge.
+/// Paramètre Portée de la SpellForge.
 /// Slider + champ de saisie.
 /// Fait aussi office d'affichage du mana.
 /// </summary>

@@ -15,30 +15,30 @@ using Antigravity.Personnage;
 /// Shift+Clic droit : Libérer le sort du slot.
 /// </summary>
 public class SpellBarSlotUI : MonoBehaviour,
-    IDropHandler,                       // O15 Bloc 8 : drop Banque → reçoit sort
+    IDropHandler,                       // drop Banque → reçoit sort
     IPointerEnterHandler,
     IPointerExitHandler,
-    IPointerClickHandler,               // O15 Bloc 6 : clic droit → retire slot
-    IBeginDragHandler, IDragHandler, IEndDragHandler,  // O25 : drag drop
-    ISpellDragSource                     // O25 : réutilisation sort
+    IPointerClickHandler,               // clic droit → retire slot
+    IBeginDragHandler, IDragHandler, IEndDragHandler,  // drag drop
+    ISpellDragSource                     // réutilisation sort
 {
     [SerializeField] private Image imageIcone;
     [SerializeField] private Image overlaySelection;
     [SerializeField] private TMP_Text texteNumero;
 
     private SpellSaveData _sort;
-    SpellSaveData _sortAvantDrag;  // O25 : sauvegarde pour GetDraggedSpell
+    SpellSaveData _sortAvantDrag;  // sauvegarde pour GetDraggedSpell
     private Sprite _spriteFondDefault;
 
     public SpellSaveData Sort => _sort;
 
     public event Action<SpellBarSlotUI>  OnSortChange;
-    public event Action<SpellSaveData>   OnCastRequested;  // O29 Hotbar
+    public event Action<SpellSaveData>   OnCastRequested;  // Hotbar
 
     private void Awake()
     {
         if (imageIcone != null)
-            _spriteFondDefault = imageIcone.sprite;  // O23 : sauvegarder le fond PNG original
+            _spriteFondDefault = imageIcone.sprite;  // sauvegarder le fond PNG original
     }
 
     /// <summary>Initialisation : numéro du slot (index 0→8 affiche 1→9, index 9 affiche 0).</summary>
@@ -79,10 +79,10 @@ public class SpellBarSlotUI : MonoBehaviour,
     public void Vider() => AssignerSort(null);
 
     // ═══════════════════════════════════════════════════════════════════════
-    // O15 BLOC 4-7 : Déplacement + suppression
+    // Déplacement + suppression
     // ═══════════════════════════════════════════════════════════════════════
 
-    /// <summary>O25 : Début du déplacement (Shift+Glisser). </summary>
+    /// <summary>Début du déplacement (Shift+Glisser). </summary>
     public void OnBeginDrag(PointerEventData e)
     {
         if (_sort == null) return;
@@ -97,30 +97,30 @@ public class SpellBarSlotUI : MonoBehaviour,
         Vider();
     }
 
-    /// <summary>O25 : Mise à jour de la position. </summary>
+    /// <summary>Mise à jour de la position. </summary>
     public void OnDrag(PointerEventData e) =>
         SpellDragDropHandler.Instance?.UpdatePosition(e.position);
 
     public void OnEndDrag(PointerEventData _) =>
         SpellDragDropHandler.Instance?.CancelDrag();
 
-    /// <summary>O25 : ISpellDragSource — retourne le sort pour réassignation. </summary>
+    /// <summary>ISpellDragSource — retourne le sort pour réassignation. </summary>
     public SpellSaveData GetDraggedSpell() => _sortAvantDrag;
 
-    /// <summary>O25 : Succès. </summary>
+    /// <summary>Succès. </summary>
     public void OnDragSuccessful()
     {
         _sortAvantDrag = null;
     }
 
-    /// <summary>O25 : Annulation. </summary>
+    /// <summary>Annulation. </summary>
     public void OnDragCancelled()
     {
         AssignerSort(_sortAvantDrag);
         _sortAvantDrag = null;
     }
 
-    /// <summary>O25 : Drop sur ce slot (Shift+Glisser).</summary>
+    /// <summary>Drop sur ce slot (Shift+Glisser).</summary>
     public void OnDrop(PointerEventData _)
     {
         var handler = SpellDragDropHandler.Instance;
@@ -168,7 +168,7 @@ public class SpellBarSlotUI : MonoBehaviour,
         SpellTooltipUI.Instance?.Hide();
     }
 
-    /// <summary> O15 Bloc 6 : Shift+RClic = retirer le sort du slot.</summary>
+    /// <summary>Shift+RClic = retirer le sort du slot.</summary>
     public void OnPointerClick(PointerEventData e)
     {
         // Shift-right-click clears the slot and returns, so it never casts.
@@ -176,7 +176,7 @@ public class SpellBarSlotUI : MonoBehaviour,
             Keyboard.current != null && Keyboard.current.shiftKey.isPressed)
         { Vider(); return; }
 
-        // O29: Clic gauche sur un slot occupé → cast rapide
+        // Clic gauche sur un slot occupé → cast rapide
         if (e.button == PointerEventData.InputButton.Left && _sort != null)
             OnCastRequested?.Invoke(_sort);
     }

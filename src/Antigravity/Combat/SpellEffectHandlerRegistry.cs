@@ -6,7 +6,7 @@ namespace Antigravity.Combat
     /// <summary>
     /// Résout l'effet concret d'un sort (effectType de l'asset SpellEffetData) en action in-game,
     /// via le dictionnaire _handlers (Strategy pattern).
-    /// PoC : gère Degats (DegatsEffectHandler) et Soins (SoinsEffectHandler) — les autres types
+    /// Gère Degats (DegatsEffectHandler) et Soins (SoinsEffectHandler) — les autres types
     /// d'effet sont signalés par un avertissement et ignorés ici.
     /// </summary>
     public static class SpellEffectHandlerRegistry
