@@ -58,7 +58,7 @@ namespace Antigravity.Tests
             Start<InventoryUI>();
             Start<CharacterSheetUI>();
             Run("add EquipmentSlotUI CharacterSheetUI/Tete");
-            CharacterManager.Instance.AddStat("Force", 10);
+            CharacterManager.Instance.SetStat("Force", 10);
             CharacterManager.Instance.AddToInventory(Objet("Casque", EquipmentSlot.Tete, "Force", 5));
             CharacterManager.Instance.AddToInventory(Objet("Anneau", EquipmentSlot.Doigt1, "Force", 3));
 
@@ -105,7 +105,7 @@ namespace Antigravity.Tests
 
             Run("call CharacterSheetUI.ToggleFiche");
             Assert.False(fiche.gameObject.activeSelf);
-            perso.AddStat("Force", 4);
+            perso.SetStat("Force", 4);
             Run("call CharacterSheetUI.ToggleFiche");
             Assert.True(fiche.gameObject.activeSelf);
             Assert.Equal("14", Texte(Stats + "[4]/statValueText"));
@@ -140,7 +140,7 @@ namespace Antigravity.Tests
         public void EquippingOverAnItem_ReplacesItsBonus_AndPutsItInTheFreedBagSlot()
         {
             Start<InventoryUI>();
-            CharacterManager.Instance.AddStat("Force", 10);
+            CharacterManager.Instance.SetStat("Force", 10);
             CharacterManager.Instance.AddToInventory(Objet("Casque +5", EquipmentSlot.Tete, "Force", 5));
             CharacterManager.Instance.AddToInventory(Objet("Casque +3", EquipmentSlot.Tete, "Force", 3));
 

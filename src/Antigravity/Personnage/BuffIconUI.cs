@@ -62,9 +62,9 @@ namespace Antigravity.Personnage
                     // Example with iconSize 64 and a text height of 20: y = -32 + 8 + 10 = -14.
                     // The text's centre sits 14 units below the icon centre, just above its lower
                     // edge.
-                    float visibilityPct = iconSize / 8f;
-                    float textH = textRect.sizeDelta.y / 2f;
-                    float belowCenterY = -iconSize * 0.5f + visibilityPct + textH;
+                    float bottomInset = iconSize / 8f;
+                    float halfTextHeight = textRect.sizeDelta.y / 2f;
+                    float belowCenterY = -iconSize * 0.5f + bottomInset + halfTextHeight;
                     textRect.anchoredPosition = new Vector2(0f, belowCenterY);
                 }
             }

@@ -124,10 +124,10 @@ namespace Antigravity.Personnage
             {
                 _itemCache = new Dictionary<string, ItemData>();
                 ItemData[] all = Resources.LoadAll<ItemData>("Items");
-                foreach (ItemData i in all)
+                foreach (ItemData asset in all)
                 {
-                    if (i != null && !string.IsNullOrEmpty(i.id) && !_itemCache.ContainsKey(i.id))
-                        _itemCache[i.id] = i;
+                    if (asset != null && !string.IsNullOrEmpty(asset.id) && !_itemCache.ContainsKey(asset.id))
+                        _itemCache[asset.id] = asset;
                 }
             }
             _itemCache.TryGetValue(id, out ItemData item);
@@ -283,9 +283,9 @@ namespace Antigravity.Personnage
         }
 
         /// <summary>
-        /// Despite the name, an existing stat is overwritten with value, not incremented.
+        /// An existing stat is overwritten with value, not incremented.
         /// </summary>
-        public void AddStat(string name, int value)
+        public void SetStat(string name, int value)
         {
             Stat existing = _data.Stats.Find(s => s.Name == name);
             if (existing != null) existing.Value = value;
@@ -317,13 +317,13 @@ namespace Antigravity.Personnage
         /// </summary>
         private void AddEquipmentInternal(EquipmentItem item)
         {
-            int existing = _data.Equipment.FindIndex(e => e.SlotName == item.SlotName);
-            if (existing >= 0)
+            int existingIndex = _data.Equipment.FindIndex(e => e.SlotName == item.SlotName);
+            if (existingIndex >= 0)
             {
                 // replacing an item in the slot, remove its stat modifiers
-                foreach (Stat mod in _data.Equipment[existing].StatModifiers)
+                foreach (Stat mod in _data.Equipment[existingIndex].StatModifiers)
                     ModifyStat(mod.Name, -mod.Value);
-                _data.Equipment[existing] = item;
+                _data.Equipment[existingIndex] = item;
             }
             else
             {

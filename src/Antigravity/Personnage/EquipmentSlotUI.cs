@@ -18,7 +18,7 @@ namespace Antigravity.Personnage
         private EquipmentItem _item;
         private bool _isHovered;
 
-        private Image _fondImage;
+        private Image _iconImage;
         private NeonFrameBuilder _neonFrame;
         private IconInteractionFX _iconFX;
         private GameObject _iconLibre;
@@ -31,12 +31,12 @@ namespace Antigravity.Personnage
         /// Looks up child references once. The early return relies on the cached image, so if
         /// IconMask/IconItem is missing nothing is cached and every call searches again.
         /// </summary>
-        private void GetFondRefs()
+        private void CacheIconRefs()
         {
-            if (_fondImage != null) return;
+            if (_iconImage != null) return;
             var iconItem = transform.Find("IconMask/IconItem");
             if (iconItem == null) return;
-            _fondImage = iconItem.GetComponent<Image>();
+            _iconImage = iconItem.GetComponent<Image>();
             _neonFrame = GetComponent<NeonFrameBuilder>();
             _iconFX = GetComponent<IconInteractionFX>();
             var libre = transform.Find("IconPlaceLibre");
@@ -67,21 +67,21 @@ namespace Antigravity.Personnage
         public void Setup(EquipmentItem item)
         {
             _item = item;
-            GetFondRefs();
+            CacheIconRefs();
 
             // IconPlaceLibre masquée si un objet est équipé, visible sinon.
             bool hasItem = item != null && !string.IsNullOrEmpty(item.ItemName);
             if (_iconLibre != null) _iconLibre.SetActive(!hasItem);
 
-            if (_fondImage != null)
+            if (_iconImage != null)
             {
                 Sprite sprite = null;
                 if (item != null)
                     sprite = (item.IconSprite != null) ? item.IconSprite :
                              (string.IsNullOrEmpty(item.IconPath) ? null : Resources.Load<Sprite>(item.IconPath));
-                _fondImage.sprite = sprite != null ? sprite : emptySlotIcon;
+                _iconImage.sprite = sprite != null ? sprite : emptySlotIcon;
                 // IconItem reste visible même avec le placeholder, pour que IconPlaceLibre soit masquée par RectMask2D
-                var fc = _fondImage.color; fc.a = 1f; _fondImage.color = fc;
+                var iconColor = _iconImage.color; iconColor.a = 1f; _iconImage.color = iconColor;
 
                 // Symétrique de l'inventaire : couleur semi-transparente au repos si un objet est équipé
                 Color c = sprite != null ? item.RarityColor : _defaultContourColor;
@@ -117,7 +117,7 @@ namespace Antigravity.Personnage
             TooltipUI.Instance?.Hide();
         }
 
-        public Antigravity.Personnage.ItemData GetDraggedItem()
+        public ItemData GetDraggedItem()
         {
             // Return ItemData from source item
             return _item?.SourceItem;
@@ -166,7 +166,7 @@ namespace Antigravity.Personnage
                 return; // Can't drop if slot doesn't match
 
             // Dragging from inventory to this equipment slot
-            if (DragDropHandler.Instance.DragSource is InventorySlotUI invSlot)
+            if (DragDropHandler.Instance.DragSource is InventorySlotUI)
             {
                 // Looks the item up by reference. If it is not in the bag (-1), nothing is
                 // equipped and the drop is not confirmed.

@@ -21,17 +21,17 @@ namespace Antigravity.Personnage
         private int _slotIndex;
         private bool _isHovered;
 
-        private Image _fondImage;
+        private Image _iconImage;
         private NeonFrameBuilder _neonFrame;
         private IconInteractionFX _iconFX;
         private Color _defaultContourColor;
 
-        private void GetFondRefs()
+        private void CacheIconRefs()
         {
-            if (_fondImage != null) return;
+            if (_iconImage != null) return;
             var iconItem = transform.Find("IconMask/IconItem");
             if (iconItem == null) return;
-            _fondImage = iconItem.GetComponent<Image>();
+            _iconImage = iconItem.GetComponent<Image>();
             _neonFrame = GetComponent<NeonFrameBuilder>();
             _iconFX = GetComponent<IconInteractionFX>();
             if (_iconFX != null) _defaultContourColor = _iconFX.restContourColor;
@@ -56,14 +56,14 @@ namespace Antigravity.Personnage
         {
             _item = item;
             _slotIndex = index;
-            GetFondRefs();
+            CacheIconRefs();
             // Without the IconItem child, only the data and index are stored. Icon, contour and
             // open tooltip are left untouched.
-            if (_fondImage == null) return;
+            if (_iconImage == null) return;
             var icon = item != null ? item.icon : null;
-            _fondImage.sprite = icon != null ? icon : emptySlotIcon;
+            _iconImage.sprite = icon != null ? icon : emptySlotIcon;
             // IconItem reste visible même avec le placeholder, pour que IconPlaceLibre soit masquée par RectMask2D
-            var fc = _fondImage.color; fc.a = 1f; _fondImage.color = fc;
+            var iconColor = _iconImage.color; iconColor.a = 1f; _iconImage.color = iconColor;
 
             // An item without an icon keeps the default contour, not its rarity colour.
             Color c = icon != null ? item.GetRarityColor() : _defaultContourColor;
@@ -83,7 +83,7 @@ namespace Antigravity.Personnage
             TooltipUI.Instance?.Show(header, _item.statModifiers, _item.description, _item.GetRarityColor());
         }
 
-        public Antigravity.Personnage.ItemData GetDraggedItem()
+        public ItemData GetDraggedItem()
         {
             // Return only ItemData, not EquipmentItem
             return _item;

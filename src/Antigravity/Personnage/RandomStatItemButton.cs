@@ -13,7 +13,7 @@ namespace Antigravity.Personnage
         [SerializeField] private int bonusMin = 10;
         [SerializeField] private int bonusMax = 100;
 
-        private static readonly string[] StatsPossibles = { "Force", "Agilité", "Intelligence" };
+        private static readonly string[] StatsPossibles = { StatDerivation.Force, StatDerivation.Agilite, StatDerivation.Intelligence };
 
         public void GenerateAndAddRandomItem()
         {

@@ -71,10 +71,10 @@ namespace Antigravity.Personnage
             float y = localPos.y - h * 0.5f; // tooltip à droite du curseur
 
             // Clamp bas
-            var safe = (rootCanvas.transform as RectTransform).rect;
+            var canvasRect = (rootCanvas.transform as RectTransform).rect;
             // Only the bottom is clamped. Example: height 100, yMin -540 and cursor -500 give
             // centre -550, so it is moved up to -490.
-            if (y - h * 0.5f < safe.yMin) y = safe.yMin + h * 0.5f;
+            if (y - h * 0.5f < canvasRect.yMin) y = canvasRect.yMin + h * 0.5f;
 
             panel.anchoredPosition = new Vector2(x, y);
         }
