@@ -28,7 +28,7 @@ public class PlayerCubeController : NetworkBehaviour, ICombatUnit, IStatBonusSou
     private float _nextAttackTime;
     private TargetSelector _targetSelector;
     private RpgOrbitCamera _orbitCamera;
-    private Antigravity.Combat.PlayerAnimatorBridge _animatorBridge;
+    private PlayerAnimatorBridge _animatorBridge;
     private EnemyCube _autoAttackTarget;
     private bool _bothMouseWasHeld;
 
@@ -65,7 +65,7 @@ public class PlayerCubeController : NetworkBehaviour, ICombatUnit, IStatBonusSou
         _rb.freezeRotation = true;
         _targetSelector = GetComponent<TargetSelector>();
         _orbitCamera = FindObjectOfType<RpgOrbitCamera>();
-        _animatorBridge = GetComponent<Antigravity.Combat.PlayerAnimatorBridge>();
+        _animatorBridge = GetComponent<PlayerAnimatorBridge>();
     }
 
     private void OnEnable()
@@ -251,10 +251,10 @@ public class PlayerCubeController : NetworkBehaviour, ICombatUnit, IStatBonusSou
                                ObstacleProbeDistance, ~0, QueryTriggerInteraction.Ignore))
         {
             // The probe starts inside the player's own collider, so hitting it means no obstacle.
-            if (hit.collider.gameObject == this.gameObject) return worldDir;
+            if (hit.collider.gameObject == gameObject) return worldDir;
 
             Vector3 normal = new Vector3(hit.normal.x, 0f, hit.normal.z);
-            // Floors, ceilings and steep slopes (|normal.y| > 0.5) are not treated as walls.
+            // Floors, ceilings and gentle slopes (|normal.y| > 0.5) are not treated as walls.
             if (Mathf.Abs(hit.normal.y) > 0.5f || normal.sqrMagnitude < 0.0001f) return worldDir;
 
             normal.Normalize();

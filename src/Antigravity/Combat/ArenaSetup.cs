@@ -6,7 +6,7 @@ using UnityEngine;
 namespace Antigravity.Combat
 {
     /// <summary>
-    /// Arène de combat (PoC) : un sol, et les ennemis de la CombatRequest alignés face au joueur.
+    /// Arène de combat : un sol, et les ennemis de la CombatRequest alignés face au joueur.
     /// Publie le début du combat sur CombatEvents quand les ennemis sont posés, et sa fin : victoire
     /// quand le dernier meurt ou, pour SURVIVE_TIMER:N, après N secondes tenues ; fuite quand le joueur
     /// atteint la sortie (FLEE_REACHED). L'issue est envoyée au MJ ([COMBAT_RESULT]).

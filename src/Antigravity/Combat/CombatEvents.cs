@@ -6,8 +6,6 @@ namespace Antigravity.Combat
     /// Bus d'événements de combat — même pattern que les callbacks HUD (cf.
     /// CharacterManager.OnHPChanged / EnemyCube.OnDeath) : les systèmes de jeu publient,
     /// les consommateurs (combat log, meters) s'abonnent. Totalement inerte sans abonné.
-    ///
-    /// PoC — même statut que le reste du combat in-game (voir InGameSpellCaster.cs).
     /// </summary>
     public static class CombatEvents
     {

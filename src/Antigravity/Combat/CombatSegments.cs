@@ -25,11 +25,11 @@ namespace Antigravity.Combat
             public float EndTime = -1f;
         }
 
-        private readonly List<Segment> _list = new List<Segment>();
+        private readonly List<Segment> _segments = new List<Segment>();
         private readonly CombatMeter _overall = new CombatMeter();
         private Segment _current;
 
-        public int Count => _list.Count;
+        public int Count => _segments.Count;
 
         /// <summary>Vrai tant qu'un engagement est en cours.</summary>
         public bool InCombat => _current != null && _current.EndTime < 0;
@@ -37,7 +37,7 @@ namespace Antigravity.Combat
         /// <summary>Remet tout à zéro pour une nouvelle partie.</summary>
         public void ResetAll()
         {
-            _list.Clear();
+            _segments.Clear();
             _overall.Reset();
             _current = null;
         }
@@ -48,7 +48,7 @@ namespace Antigravity.Combat
             // Beginning a new segment while one is still open leaves the old one open in the list,
             // and it keeps counting elapsed time.
             _current = new Segment { StartTime = now };
-            _list.Add(_current);
+            _segments.Add(_current);
         }
 
         /// <summary>Ferme le segment courant (sortie de combat, respawn, inactivité…) — idempotent.</summary>
@@ -74,8 +74,8 @@ namespace Antigravity.Combat
             if (source == SOURCE_CURRENT) return _current != null ? _current.Meter : null;
             // Any other negative value, or an index past the end, returns null instead of
             // throwing.
-            if (source < 0 || source >= _list.Count) return null;
-            return _list[source].Meter;
+            if (source < 0 || source >= _segments.Count) return null;
+            return _segments[source].Meter;
         }
 
         /// <summary>Durée (s) de la source — somme des segments pour «Ensemble», live pour le courant.</summary>
@@ -86,12 +86,12 @@ namespace Antigravity.Combat
                 float sum = 0f;
                 // The overall duration sums segment durations, so gaps between fights are not
                 // counted.
-                foreach (var s in _list) sum += SegElapsed(s, now);
+                foreach (var s in _segments) sum += SegElapsed(s, now);
                 return sum;
             }
             if (source == SOURCE_CURRENT) return _current != null ? SegElapsed(_current, now) : 0f;
-            if (source < 0 || source >= _list.Count) return 0f;
-            return SegElapsed(_list[source], now);
+            if (source < 0 || source >= _segments.Count) return 0f;
+            return SegElapsed(_segments[source], now);
         }
 
         private static float SegElapsed(Segment s, float now)

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Antigravity.Combat
 {
     /// <summary>
-    /// Ennemi de l'arène (PoC : un cube) : points de vie, dégâts et soins reçus, mort. Publie ses
+    /// Ennemi de l'arène (un cube) : points de vie, dégâts et soins reçus, mort. Publie ses
     /// dégâts et sa mort sur <see cref="CombatEvents"/> ; TargetSelector et TargetHUD s'abonnent à
     /// OnDeath et OnHPChanged. Un ennemi mort reste dans la scène (ArenaSetup garde ses indices).
     /// </summary>

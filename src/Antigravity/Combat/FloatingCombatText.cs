@@ -84,14 +84,14 @@ namespace Antigravity.Combat
         /// </summary>
         private const float Rise = 1.4f;
 
-        private TMPro.TextMeshPro _tmp;
+        private TextMeshPro _tmp;
         private float _age;
         private Color _start;
         private Camera _cam;
 
         private void Awake()
         {
-            _tmp = GetComponent<TMPro.TextMeshPro>();
+            _tmp = GetComponent<TextMeshPro>();
             _start = _tmp != null ? _tmp.color : Color.white;
             // The camera is cached once per number; if Camera.main is null at spawn, that number
             // never rotates.
@@ -112,7 +112,7 @@ namespace Antigravity.Combat
             if (_tmp != null)
             {
                 Color c = _start;
-                // Alpha falls linearly from 1 to 0 over Life, for example t = 0.45 gives half
+                // Alpha falls linearly from 1 to 0 over Life, for example t = 0.5 gives half
                 // opacity.
                 c.a = Mathf.Clamp01(1f - t);
                 _tmp.color = c;

@@ -41,7 +41,7 @@ namespace Antigravity.Combat
         /// <summary>
         /// Starts on the first fixed entry of the source menu.
         /// </summary>
-        private int _sourceIndex = -1;
+        private int _sourceIndex = CombatSegments.SOURCE_CURRENT;
         private RectTransform _root;
         private TMP_Text _titleText;
         private TMP_Text _sourceText;
@@ -103,27 +103,27 @@ namespace Antigravity.Combat
             // Two separate buttons so picking a source doesn't also trigger the metric picker.
             // Source button, left - opens its own popup menu directly under the header listing the fixed
             // entries plus every segment the manager currently holds.
-            var sourceBtn = NewChild("SourceButton", header);
-            sourceBtn.anchorMin = new Vector2(0f, 0f);
-            sourceBtn.anchorMax = new Vector2(0f, 1f);
-            sourceBtn.pivot = new Vector2(0f, 0.5f);
-            sourceBtn.sizeDelta = new Vector2(SrcW, 0f);
-            sourceBtn.anchoredPosition = new Vector2(6f, 0f);
-            var sourceButton = sourceBtn.gameObject.AddComponent<Button>();
-            AddImage(sourceBtn.gameObject, new Color(1f, 1f, 1f, 0.08f), true);
+            var sourceRect = NewChild("SourceButton", header);
+            sourceRect.anchorMin = new Vector2(0f, 0f);
+            sourceRect.anchorMax = new Vector2(0f, 1f);
+            sourceRect.pivot = new Vector2(0f, 0.5f);
+            sourceRect.sizeDelta = new Vector2(SrcW, 0f);
+            sourceRect.anchoredPosition = new Vector2(6f, 0f);
+            var sourceButton = sourceRect.gameObject.AddComponent<Button>();
+            AddImage(sourceRect.gameObject, new Color(1f, 1f, 1f, 0.08f), true);
             sourceButton.onClick.AddListener(ToggleSourceMenu);
-            _sourceText = AddText(sourceBtn.gameObject, "", 12f, TextAlignmentOptions.Center, FontStyles.Normal);
+            _sourceText = AddText(sourceRect.gameObject, "", 12f, TextAlignmentOptions.Center, FontStyles.Normal);
 
             // Metric button, middle - stretch-filled between the source button (left) and the three
             // square control buttons (right).
-            var metricBtn = NewChild("MetricButton", header);
+            var metricRect = NewChild("MetricButton", header);
             // The left offset clears the 66 wide source button plus its 6 inset and a gap, and the
             // right offset clears the three controls at 0, 26 and 52 from the right edge.
-            Stretch(metricBtn, new Vector2(SrcW + 10f, 0f), new Vector2(-82f, 0f));
-            var metricButton = metricBtn.gameObject.AddComponent<Button>();
-            AddImage(metricBtn.gameObject, new Color(0, 0, 0, 0), true);
+            Stretch(metricRect, new Vector2(SrcW + 10f, 0f), new Vector2(-82f, 0f));
+            var metricButton = metricRect.gameObject.AddComponent<Button>();
+            AddImage(metricRect.gameObject, new Color(0, 0, 0, 0), true);
             metricButton.onClick.AddListener(ToggleMetricMenu);
-            _titleText = AddText(metricBtn.gameObject, "", 15f, TextAlignmentOptions.Left, FontStyles.Bold);
+            _titleText = AddText(metricRect.gameObject, "", 15f, TextAlignmentOptions.Left, FontStyles.Bold);
 
             // Right-side controls - square, header-height buttons placed side by side from the header's
             // right edge (nothing auto-layouts the header, so each button carries its own right offset).
@@ -142,12 +142,12 @@ namespace Antigravity.Combat
 
         private void MakeHeaderButton(RectTransform header, string label, float size, float offsetFromRight, UnityEngine.Events.UnityAction onClick)
         {
-            var btn = NewChild("Btn_" + label, header);
-            SetRightSquare(btn, HeaderH, offsetFromRight);
-            var b = btn.gameObject.AddComponent<Button>();
-            AddImage(btn.gameObject, new Color(1f, 1f, 1f, 0.1f), true);
-            AddText(btn.gameObject, label, size, TextAlignmentOptions.Center, FontStyles.Bold);
-            b.onClick.AddListener(onClick);
+            var rect = NewChild("Btn_" + label, header);
+            SetRightSquare(rect, HeaderH, offsetFromRight);
+            var button = rect.gameObject.AddComponent<Button>();
+            AddImage(rect.gameObject, new Color(1f, 1f, 1f, 0.1f), true);
+            AddText(rect.gameObject, label, size, TextAlignmentOptions.Center, FontStyles.Bold);
+            button.onClick.AddListener(onClick);
         }
 
         private void BuildBody()
@@ -249,10 +249,9 @@ namespace Antigravity.Combat
 
             foreach (var m in CombatMeter.AllMetrics)
             {
-                var captured = m;
                 AddMenuItem(_metricMenu, CombatMeter.Title(m), () =>
                 {
-                    SetMetric(captured);
+                    SetMetric(m);
                     CloseMenus();
                 });
             }
@@ -272,7 +271,7 @@ namespace Antigravity.Combat
 
             // The two negative indices are the fixed entries; segment indices from 0 to
             // SegmentCount - 1 follow.
-            var entries = new List<int> { -1, -2 };
+            var entries = new List<int> { CombatSegments.SOURCE_CURRENT, CombatSegments.SOURCE_OVERALL };
             int count = _manager != null ? _manager.SegmentCount : 0;
             for (int i = 0; i < count; i++) entries.Add(i);
 
@@ -281,10 +280,9 @@ namespace Antigravity.Combat
             _sourceMenu.GetComponent<RectTransform>().sizeDelta = new Vector2(130f, entries.Count * 22f + 4f);
             foreach (var idx in entries)
             {
-                var captured = idx;
                 AddMenuItem(_sourceMenu, CombatSegments.SourceLabel(idx), () =>
                 {
-                    SetSource(captured);
+                    SetSource(idx);
                     CloseMenus();
                 });
             }

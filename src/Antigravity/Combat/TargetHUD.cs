@@ -7,7 +7,7 @@ namespace Antigravity.Combat
     /// <summary>
     /// HUD de l'ennemi actuellement ciblé : nom + barre de points de vie, affichés uniquement
     /// quand une cible existe (visibilité pilotée par un CanvasGroup). Se construit dans Unity
-    /// comme SpellBarUI/SpellGridUI : une Panel fixée en haut du Canvas, contenant une barre de vie
+    /// comme SpellBarUI : une Panel fixée en haut du Canvas, contenant une barre de vie
     /// Image Filled (Fill Method = Horizontal) et deux TextMeshPro (nom de l'ennemi, valeur HP "x / y").
     /// </summary>
     public class TargetHUD : MonoBehaviour

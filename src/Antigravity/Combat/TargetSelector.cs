@@ -5,10 +5,10 @@ using UnityEngine;
 namespace Antigravity.Combat
 {
     /// <summary>
-    /// Cibles des sorts offensifs (PoC) : Tab fait défiler les ennemis vivants (du plus proche au
+    /// Cibles des sorts offensifs : Tab fait défiler les ennemis vivants (du plus proche au
     /// plus lointain) ; un clic gauche tap sur un ennemi (collider sur le cube) le sélectionne.
     /// Échap vide la cible. Les autres scripts lisent CurrentTarget ou s'abonnent à OnTargetChanged.
-    /// Attendu sur un GameObject CombatSystem (lié aux autres scripts de combat alpha).
+    /// Attendu sur le GameObject du joueur (à côté de PlayerCubeController).
     /// </summary>
     public class TargetSelector : MonoBehaviour
     {
