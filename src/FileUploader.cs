@@ -143,7 +143,7 @@ public class FileUploader : MonoBehaviour
     {
         if (string.IsNullOrEmpty(selectedFilePath))
         {
-            UnityEngine.Debug.LogError("Aucun fichier sélectionné !");
+            Debug.LogError("Aucun fichier sélectionné !");
             return;
         }
 
@@ -177,7 +177,7 @@ public class FileUploader : MonoBehaviour
 
         if (www.result == UnityWebRequest.Result.Success)
         {
-            UnityEngine.Debug.Log("Upload réussi : " + www.downloadHandler.text);
+            Debug.Log("Upload réussi : " + www.downloadHandler.text);
 
             // Reset le chemin en mémoire
             selectedFilePath = null;
@@ -193,7 +193,7 @@ public class FileUploader : MonoBehaviour
         }
         else
         {
-            UnityEngine.Debug.LogError("Erreur upload : " + www.error);
+            Debug.LogError("Erreur upload : " + www.error);
         }
     }
 }

@@ -37,7 +37,7 @@ public class import_txt_dans_Unity : MonoBehaviour
     private int derniereRecherche;
 
     // Classes JSON
-    [System.Serializable]
+    [Serializable]
     public class FileData
     {
         public string title;
@@ -45,7 +45,7 @@ public class import_txt_dans_Unity : MonoBehaviour
         public string filePath;
     }
 
-    [System.Serializable]
+    [Serializable]
     public class FileList
     {
         public List<FileData> files;
@@ -59,7 +59,7 @@ public class import_txt_dans_Unity : MonoBehaviour
 
     void OnDisable()
     {
-        // ✅ Nettoyage pour éviter doublons + appels prématurés
+        // Nettoyage pour éviter doublons + appels prématurés
         UnsubscribeDropdowns();
     }
 
@@ -88,7 +88,7 @@ public class import_txt_dans_Unity : MonoBehaviour
 
 
     // =========================================================
-    // ✅ RESET UI + RELOAD LIST
+    // RESET UI + RELOAD LIST
     // =========================================================
     public void ResetFilters()
     {
@@ -204,8 +204,8 @@ public class import_txt_dans_Unity : MonoBehaviour
         }
 
         string fileText = www.downloadHandler.text;
-        string persistentPath = System.IO.Path.Combine(Application.persistentDataPath, "Instructions.txt");
-        System.IO.File.WriteAllText(persistentPath, fileText);
+        string persistentPath = Path.Combine(Application.persistentDataPath, "Instructions.txt");
+        File.WriteAllText(persistentPath, fileText);
         Debug.Log("Instructions sauvegardées : " + persistentPath);
 
         // Télécharger le fichier MJ depuis le serveur
@@ -215,8 +215,8 @@ public class import_txt_dans_Unity : MonoBehaviour
 
         if (wwwMJ.result == UnityWebRequest.Result.Success)
         {
-            string mjPath = System.IO.Path.Combine(Application.persistentDataPath, "Instruction-mj.txt");
-            System.IO.File.WriteAllText(mjPath, wwwMJ.downloadHandler.text);
+            string mjPath = Path.Combine(Application.persistentDataPath, "Instruction-mj.txt");
+            File.WriteAllText(mjPath, wwwMJ.downloadHandler.text);
             Debug.Log("MJ Shadow sauvegardé dans : " + mjPath);
         }
         else

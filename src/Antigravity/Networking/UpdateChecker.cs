@@ -9,7 +9,7 @@ using Antigravity.Networking;
 namespace Antigravity.Networking
 {
     /// <summary>
-    /// Checks once per scene start for a newer published version and, if one exists, offers a
+    /// Checks once per scene start for a different published version and, if one exists, offers a
     /// download prompt on the first Canvas found.
     /// </summary>
     public class UpdateChecker : MonoBehaviour
