@@ -50,7 +50,7 @@ namespace Antigravity.Social
         /// </summary>
         public static int SelectedFriendId { get; private set; } = -1;
         public static string SelectedFriendName { get; private set; } = null;
-        public static System.Action OnSelectedFriendChanged;
+        public static Action OnSelectedFriendChanged;
 
         [Header("15/09/2026 : icones theme des boutons Inviter (+) / Chuchoter (...)")]
         [Tooltip("Masque rond utilise par les icones bouton du theme - Assets/UI_AntigraviteTheme/Textures/RoundedMask.png (voir Icon_32 dans GalerieUI.unity).")]
@@ -500,8 +500,8 @@ namespace Antigravity.Social
             bool invited = !alreadyInMyGroup && _invitedFriendIds.Contains(friendId);
             bool active = alreadyInMyGroup || invited;
             bool groupedElsewhere = !active && _groupedElsewhereIds.Contains(friendId);
-            Sprite calm = groupedElsewhere ? inviteIconGraySprite : (active ? inviteIconActiveSprite : inviteIconSprite);
-            var plusBtn = AddIconButton(rowGO.transform, "+", calm, active, grayedOut: groupedElsewhere);
+            Sprite inviteIcon = groupedElsewhere ? inviteIconGraySprite : (active ? inviteIconActiveSprite : inviteIconSprite);
+            var plusBtn = AddIconButton(rowGO.transform, "+", inviteIcon, active, grayedOut: groupedElsewhere);
             // Offline friends can never be invited, whatever their group state.
             plusBtn.interactable = online && !alreadyInMyGroup && !groupedElsewhere;
             plusBtn.onClick.AddListener(() => OnInviteClicked(friendId, friendName));
@@ -539,15 +539,14 @@ namespace Antigravity.Social
             const int size = 32;
             var tex = new Texture2D(size, size, TextureFormat.ARGB32, false);
             tex.filterMode = FilterMode.Bilinear;
-            float cx = 16f, cy = 16f;
             float radius = 16f;
-            var c = new Vector2(cx, cy);
+            var center = new Vector2(16f, 16f);
             var pixels = new Color32[size * size];
             for (int y = 0; y < size; y++)
             {
                 for (int x = 0; x < size; x++)
                 {
-                    float dist = Vector2.Distance(new Vector2(x + 0.5f, y + 0.5f), c);
+                    float dist = Vector2.Distance(new Vector2(x + 0.5f, y + 0.5f), center);
                     // Alpha is radius minus the distance from the pixel centre, clamped to 0..1. A
                     // pixel next to the centre is at about 0.7, giving alpha 1. The edge pixel at
                     // (0,16) has its centre at (0.5,16.5), at a distance of about 15.51, giving

@@ -11,7 +11,7 @@ namespace Antigravity.Social
     /// meme convention que le reste du backend (voir /server-app/database/public/):
     /// POST multipart avec champs texte, reponse JSON { ok, data? } ou { ok:false, error }.
     /// On centralise ici l'URL de base et le boilerplate UnityWebRequest de chaque endpoint
-    /// pour que FriendsClient/ChatClient/PartyClient/InvitesClient ne fassent que construire
+    /// pour que FriendsClient/ChatClient/PartyClient/InviteClient ne fassent que construire
     /// leur propre WWWForm et declarer leurs propres types de reponse.
     /// </summary>
     public static class SocialApiClient

@@ -119,7 +119,7 @@ namespace Antigravity.Social
 
         /// <summary>
         /// Code de reservation du jeu (etat "waiting" du backend). null pour un refus, ou un accept
-        /// dont l'hote n'a pas encore rapporte de join_code. Utilise par InvitesClient.Respond()
+        /// dont l'hote n'a pas encore rapporte de join_code. Utilise par InviteClient.Respond()
         /// pour rejoindre automatiquement via RelayConnectionManager.EnsureJoinedAsync().
         /// </summary>
         public string join_code;
