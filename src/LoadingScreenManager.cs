@@ -187,10 +187,10 @@ public class LoadingScreenManager : MonoBehaviour
             .GetFloat(AVG_SPEED_KEY, DEFAULT_SPEED);
 
         // Log-scale penalty based on the character count
-        float modelFactor = 1f
+        float lengthFactor = 1f
             + 0.3f * Mathf.Log10(charCount / 1000f + 1f);
 
-        float aiTime = (charCount / speed) * modelFactor;
+        float aiTime = (charCount / speed) * lengthFactor;
 
         // With memory, 2000 chars at 35 chars/sec gives factor ≈1.143, aiTime ≈65.3s, (15 + 65.3)
         // × 1.1 + 300 ≈ 388s.

@@ -428,7 +428,7 @@ public class OllamaChat : MonoBehaviour
         Debug.Log($"[OllamaChat] Envoi streaming → model='{modelName}'");
         Debug.Log($"[OllamaChat][DEBUG TEMP] Corps JSON envoye ({jsonBody.Length} caracteres) : {jsonBody}");
 
-        var uploadHandler   = new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(jsonBody)) { contentType = "application/json" };
+        var uploadHandler   = new UploadHandlerRaw(Encoding.UTF8.GetBytes(jsonBody)) { contentType = "application/json" };
         var streamHandler   = new OllamaStreamingHandler();
 
         var req = new UnityWebRequest("http://localhost:11434/api/chat", "POST");

@@ -96,13 +96,13 @@ public class OllamaManager : MonoBehaviour
         bool isNvidiaGpu = graphics.IndexOf("NVIDIA", StringComparison.OrdinalIgnoreCase) >= 0;
         // An Intel GPU with an existing portable executable counts like an NVIDIA GPU here, so it
         // also gets the 8b suggestion.
-        bool hasNvidiaGpu = isNvidiaGpu || (isIntelGpu && File.Exists(PlayerPrefs.GetString("IpexLlmOllamaPath", "")));
+        bool hasCapableGpu = isNvidiaGpu || (isIntelGpu && File.Exists(PlayerPrefs.GetString("IpexLlmOllamaPath", "")));
         // 1. Gestion dynamique du libellé CPU/GPU
         string cpu = SystemInfo.processorType ?? "inconnu";
         
         // Example: systemMemorySize 16384 MB gives 16.0 GB and picks llama3.1:8b; 8192 MB with no
         // qualifying GPU picks llama3.2:3b.
-        string suggestedModel = (ramGB >= 16f || hasNvidiaGpu) ? "llama3.1:8b" : "llama3.2:3b";
+        string suggestedModel = (ramGB >= 16f || hasCapableGpu) ? "llama3.1:8b" : "llama3.2:3b";
 
         // 2. Construction du texte sans balises complexes (seul le mot du modèle est en gras)
         string techInfo = $"RAM : {ramGB:F0} Go\nCPU : {cpu}\nGPU : {(string.IsNullOrEmpty(graphics) ? "inconnu" : graphics)}";
@@ -210,9 +210,7 @@ public class OllamaManager : MonoBehaviour
             Button btn = item.GetComponentInChildren<Button>();
             if (btn != null)
             {
-                // The local copy gives each listener its own model name.
-                string nameCopy = model; // Capture pour la delegate
-                btn.onClick.AddListener(() => RequestDeleteModel(nameCopy));
+                btn.onClick.AddListener(() => RequestDeleteModel(model));
             }
         }
     }
@@ -296,7 +294,7 @@ public class OllamaManager : MonoBehaviour
                 UseShellExecute = true
             });
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             Debug.LogError("[OllamaManager] Impossible de lancer le t�l�chargement : " + e.Message);
         }
@@ -315,36 +313,36 @@ public class OllamaManager : MonoBehaviour
     /// The optional callback runs only after a successful file check; an early exit for missing
     /// files never calls it.
     /// </summary>
-    public void GenerateAIModel(System.Action onComplete = null)
+    public void GenerateAIModel(Action onComplete = null)
     {
         StartCoroutine(GenerateAIModelCoroutine(onComplete));
     }
 
-    private IEnumerator GenerateAIModelCoroutine(System.Action onComplete = null)
+    private IEnumerator GenerateAIModelCoroutine(Action onComplete = null)
     {
         Debug.Log("=== G�N�RATION DU MOD�LE IA ===");
 
         var (templateFile, realOllamaModel) = GetModelInfo();
 
-        string defaultIA = Path.Combine(Application.persistentDataPath, instructionFileName);
+        string instructionPath = Path.Combine(Application.persistentDataPath, instructionFileName);
         string mjInstructionPath = Path.Combine(Application.persistentDataPath, mjInstructionFileName);
         string templatePath = Path.Combine(basePath, "Templates", templateFile);
 
         // All three files are required: the template under basePath plus both instruction files in
         // persistentDataPath.
-        if (!File.Exists(templatePath) || !File.Exists(defaultIA) || !File.Exists(mjInstructionPath))
+        if (!File.Exists(templatePath) || !File.Exists(instructionPath) || !File.Exists(mjInstructionPath))
         {
             Debug.LogError("Fichiers requis manquants.");
             yield break;
         }
 
-        string defaultContent = File.ReadAllText(defaultIA);
+        string defaultContent = File.ReadAllText(instructionPath);
         string mjContent = File.ReadAllText(mjInstructionPath);
         string templateContent = File.ReadAllText(templatePath);
 
         // The first line of the instructions file names the model; with a colon, only the part
         // after the first colon is kept, e.g. "Nom : Ma Quete" becomes "Ma_Quete".
-        string defaultModelId = File.ReadLines(defaultIA).FirstOrDefault()?.Trim() ?? "DefaultModel";
+        string defaultModelId = File.ReadLines(instructionPath).FirstOrDefault()?.Trim() ?? "DefaultModel";
         string outputModelName = defaultModelId.Contains(":") ? defaultModelId.Split(':')[1].Trim() : defaultModelId;
         outputModelName = outputModelName.Replace(" ", "_");
 
@@ -469,7 +467,7 @@ public class OllamaManager : MonoBehaviour
         const int MaxNumCtx = 32768;
         // Example: a 7000-character prompt gives 2000 + 3000 + 700 + 1500 = 7200 tokens, so value
         // doubles 2048 → 4096 → 8192.
-        int needed = (int)System.Math.Ceiling(systemPromptCombined.Length / CharsPerTokenEstimate)
+        int needed = (int)Math.Ceiling(systemPromptCombined.Length / CharsPerTokenEstimate)
             + HistoryMarginTokens + ProtocolMarginTokens + GenerationMarginTokens;
         int value = 2048;
         while (value < needed && value < MaxNumCtx) value *= 2;
@@ -494,14 +492,14 @@ public class OllamaManager : MonoBehaviour
             @"[^a-zA-Z0-9_.-]", "_");
     }
 
-    private void CreateMemoryFile(string name, string mdl, string baseM, string mj, string gameI)
+    private void CreateMemoryFile(string name, string mdl, string baseModel, string mj, string gameInstructions)
     {
         string logsPath = Path.Combine(Application.persistentDataPath, "Logs");
         if (!Directory.Exists(logsPath)) Directory.CreateDirectory(logsPath);
         string file = Path.Combine(logsPath, $"logsConversation_{name}.txt");
         // RebuildModelFromConversation relies on these exact header lines and section markers to
         // read the instructions back.
-        string content = $"Mod�le : {name}\nFichierMDL : {mdl}\nMod�le de base : {baseM}\n\n[Instructions MJ]\n{mj}\n\n[Instructions du Jeu]\n{gameI}\n\n[Ce qui a deja ete fait]\n";
+        string content = $"Mod�le : {name}\nFichierMDL : {mdl}\nMod�le de base : {baseModel}\n\n[Instructions MJ]\n{mj}\n\n[Instructions du Jeu]\n{gameInstructions}\n\n[Ce qui a deja ete fait]\n";
         File.WriteAllText(file, content);
     }
 

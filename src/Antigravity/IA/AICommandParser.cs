@@ -19,7 +19,7 @@ namespace Antigravity.IA
     /// </summary>
     public static class AICommandParser
     {
-        // Syntaxe 2.0 : [TAG: arg1, arg2, ...]. Tolère espaces et casse mixte sur le tag.
+        // Syntaxe : [TAG: arg1, arg2, ...]. Tolère espaces et casse mixte sur le tag.
         // Pas d'imbrication de crochets; les valeurs ne contiennent pas de crochet.
         private static readonly Regex _bracketRegex = new Regex(
             @"\[([A-Za-z_]+)\s*:\s*([^\]]*)\]",
@@ -157,7 +157,7 @@ namespace Antigravity.IA
             if (string.IsNullOrEmpty(id)) return null;
 
             // With no RencontreManager instance, or an unknown id, the tag is dropped.
-            CombatRequest req = Combat.RencontreManager.Instance?.Resolve(id);
+            CombatRequest req = RencontreManager.Instance?.Resolve(id);
             if (req == null) return null;
             return new AICommand { Type = AICommandType.CombatStart, CombatRequest = req };
         }
@@ -205,7 +205,7 @@ namespace Antigravity.IA
 
         private static AICommand ParseBuff(string args, bool isDebuff)
         {
-            // A fourth or later argument is ignored.
+            // A third or later argument is ignored.
             string[] parts = args.Split(',');
             string name = parts[0].Trim();
             if (string.IsNullOrEmpty(name)) return null;

@@ -36,7 +36,7 @@ namespace Antigravity.IA
             objective = CombatObjective.KILL_ALL;
             objectiveParam = 0;
             int colonIdx = val.IndexOf(':');
-            // Only the first colon splits name from parameter, e.g. "SURVIVE:30" gives param 30.
+            // Only the first colon splits name from parameter, e.g. "SURVIVE_TIMER:30" gives param 30.
             string objName = colonIdx > 0 ? val.Substring(0, colonIdx).Trim() : val.Trim();
             string objParam = colonIdx > 0 ? val.Substring(colonIdx + 1).Trim() : "";
             // Enum names match case-insensitively; on failure the out value is not reliable and

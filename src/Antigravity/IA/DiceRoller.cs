@@ -24,7 +24,7 @@ namespace Antigravity.IA
         public static int Roll(string spec, out string normalized)
         {
             normalized = spec;
-            // Null or empty spec rolls d20, but normalized keeps the original empty value.
+            // Null or empty spec rolls d20 and is reported as "d20".
             if (string.IsNullOrEmpty(spec)) spec = "d20";
             Match m = _pattern.Match(spec);
             if (!m.Success)

@@ -228,7 +228,7 @@ namespace Antigravity.IA
         /// </summary>
         private IEnumerator AutoRollAndSend(string diceSpec)
         {
-            // The delay runs on unscaled frames only while this object is active.
+            // The delay follows scaled time and runs only while this object is active.
             yield return new WaitForSeconds(0.4f);  // laisse respirer la lecture
 
             string normalized;
